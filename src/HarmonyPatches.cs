@@ -1,0 +1,9 @@
+using HarmonyLib;
+using RimWorld;
+using UnityEngine;
+using Verse;
+using Verse.AI;
+
+namespace StorageNetwork
+{
+}
