@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Tab2 = 1009, LeftControl = 306, RightControl = 305, LeftCommand = 310, RightCommand = 309, M = 109, I = 105, Tab3 = 1010 }
+    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, LeftControl = 306, RightControl = 305, LeftCommand = 310, RightCommand = 309 }
     public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
 
     public class Object
@@ -489,10 +489,7 @@ namespace UnityEngine
             this.height = height;
             _pixels = new Color32[width * height];
         }
-        public static Texture2D whiteTexture => new Texture2D(1, 1);
         public void SetPixels32(Color32[] pixels) => _pixels = (Color32[])pixels.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
