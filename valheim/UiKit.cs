@@ -331,11 +331,11 @@ namespace StorageNetwork
             return Layout(c.gameObject, prefH, prefW, flexW, flexH, minH);
         }
 
-        internal static GameObject Column(Transform parent, float spacing = 8f, string name = "Column")
+        internal static GameObject Column(Transform parent, float gap = 8f, string name = "Column")
         {
             var go = NewUi(name, parent);
             var g = go.AddComponent<VerticalLayoutGroup>();
-            g.spacing = spacing;
+            g.spacing = gap;
             g.childControlWidth = true;
             g.childControlHeight = true;
             g.childForceExpandWidth = true;
@@ -344,11 +344,11 @@ namespace StorageNetwork
             return go;
         }
 
-        internal static GameObject Row(Transform parent, float height, float spacing = 6f)
+        internal static GameObject Row(Transform parent, float height, float gap = 6f)
         {
             var go = NewUi("Row", parent);
             var g = go.AddComponent<HorizontalLayoutGroup>();
-            g.spacing = spacing;
+            g.spacing = gap;
             g.childAlignment = TextAnchor.MiddleLeft;
             g.childControlWidth = true;
             g.childControlHeight = true;
@@ -451,8 +451,8 @@ namespace StorageNetwork
 
         // The take-all button, cleaned: only its click sound script is kept, and
         // the click listeners are replaced so we decide what a click does
-        internal static Button MakeButton(Transform parent, string text, Action onClick, float width = -1f,
-            float height = 34f, float fontSize = 17f)
+        internal static Button MakeButton(Transform parent, string text, Action onClick, float w = -1f,
+            float h = 34f, float size = 17f)
         {
             var go = Clone(_button, parent, "ButtonSfx");
             go.name = "SN_Button";
@@ -480,19 +480,19 @@ namespace StorageNetwork
             {
                 label.gameObject.SetActive(true);
                 label.text = text;
-                label.fontSize = fontSize;
+                label.fontSize = size;
                 label.textWrappingMode = TextWrappingModes.NoWrap;
                 label.overflowMode = TextOverflowModes.Ellipsis;
                 label.color = TextColor;
             }
             // Height is fixed and does not stretch. With no width given, the button shares the
             // row's free width (flexible width 1, minimum 0).
-            var le = Layout(go, height);
+            var le = Layout(go, h);
             le.flexibleHeight = 0f;
-            if (width > 0f)
+            if (w > 0f)
             {
-                le.preferredWidth = width;
-                le.minWidth = width;
+                le.preferredWidth = w;
+                le.minWidth = w;
                 le.flexibleWidth = 0f;
             }
             else
@@ -754,7 +754,7 @@ namespace StorageNetwork
 
         // A flat, clickable strip with a dark fill and a single-line label.
         internal static Button FlatButton(Transform parent, string text, Action onClick,
-            float height = 28f, float fontSize = 15f, TextAlignmentOptions align = TextAlignmentOptions.Center)
+            float h = 28f, float size = 15f, TextAlignmentOptions align = TextAlignmentOptions.Center)
         {
             var go = NewUi("SN_Flat", parent);
             var img = go.AddComponent<Image>();
@@ -768,11 +768,11 @@ namespace StorageNetwork
             cb.selectedColor = cb.normalColor;
             btn.colors = cb;
             btn.onClick.AddListener(() => onClick());
-            var l = Label(go.transform, text, fontSize, TextColor, false, align);
+            var l = Label(go.transform, text, size, TextColor, false, align);
             l.textWrappingMode = TextWrappingModes.NoWrap;
             l.overflowMode = TextOverflowModes.Ellipsis;
             Stretch(l.rectTransform, 8f, 8f, 0f, 0f);
-            Layout(go, height, flexW: 1f);
+            Layout(go, h, flexW: 1f);
             return btn;
         }
 
@@ -835,7 +835,7 @@ namespace StorageNetwork
         // moves the content in fixed steps through StepScroll; the ScrollRect's own
         // wheel and inertia are switched off.
         internal static RectTransform MakeScroll(Transform parent, float minHeight,
-            out ScrollRect scroll, float stepSize = 60f)
+            out ScrollRect scroll, float h2 = 60f)
         {
             var go = NewUi("SN_Scroll", parent);
             var img = go.AddComponent<Image>();
@@ -867,7 +867,7 @@ namespace StorageNetwork
             var step = go.AddComponent<StepScroll>();
             step.Content = crt;
             step.Viewport = rt;
-            step.Step = stepSize;
+            step.Step = h2;
             Layout(go, flexW: 1f, flexH: 1f, minH: minHeight);
             return crt;
         }
