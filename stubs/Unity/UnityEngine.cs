@@ -293,6 +293,10 @@ namespace UnityEngine
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector2 v && v == this;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode();
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
@@ -326,6 +330,10 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new Vector4(0, 0, 0, 0);
+        public static bool operator ==(Vector4 a, Vector4 b) => a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;
+        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector4 v && v == this;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() ^ z.GetHashCode() ^ w.GetHashCode();
     }
 
     public struct Color
@@ -388,6 +396,13 @@ namespace UnityEngine
         public Vector3 center, size;
         public Vector3 max => center + size * 0.5f;
         public Vector3 min => center - size * 0.5f;
+        public void Encapsulate(Bounds b)
+        {
+            Vector3 lo = new Vector3(Mathf.Min(min.x, b.min.x), Mathf.Min(min.y, b.min.y), Mathf.Min(min.z, b.min.z));
+            Vector3 hi = new Vector3(Mathf.Max(max.x, b.max.x), Mathf.Max(max.y, b.max.y), Mathf.Max(max.z, b.max.z));
+            center = (lo + hi) * 0.5f;
+            size = hi - lo;
+        }
     }
 
     public class RectOffset
@@ -557,6 +572,7 @@ namespace UnityEngine
         public Color PropertyColor(int id) => _block.GetColor(id);
     }
     public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
 
     public class LineRenderer : Renderer
     {
