@@ -621,3 +621,20 @@ namespace UnityEngine.Events
         public void Invoke(T v) { foreach (var a in _listeners.ToList()) a(v); }
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>IMGUI state that the RimWorld mod reads and sets; nothing is drawn.</summary>
+    public static class GUI
+    {
+        public static Color color = Color.white;
+    }
+
+    public class Event
+    {
+        public static Event current = new Event();
+        public EventType type = EventType.Repaint;
+        public Vector2 mousePosition;
+        public void Use() { type = EventType.Used; }
+    }
+}
