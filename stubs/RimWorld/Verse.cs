@@ -271,10 +271,9 @@ namespace Verse
     // ---------------------------------------------------------------- content
     public static class ContentFinder<T> where T : class
     {
-        public static string TexturesRoot = "Textures";
         public static T Get(string itemPath, bool reportFailure = true)
         {
-            if (System.IO.File.Exists(System.IO.Path.Combine(TexturesRoot, itemPath + ".png")))
+            if (ContentFinderRoots.Folders.Any(root => System.IO.File.Exists(System.IO.Path.Combine(root, itemPath + ".png"))))
                 return new Texture2D(1, 1) { name = itemPath } as T;
             if (reportFailure) Log.Error("Could not load texture " + itemPath);
             return null;

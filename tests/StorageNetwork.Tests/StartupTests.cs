@@ -1,7 +1,6 @@
 using System.Linq;
-using System.Runtime.CompilerServices;
 using HarmonyLib;
-using StorageNetwork;
+using Verse;
 using Xunit;
 
 namespace StorageNetwork.Tests
@@ -9,14 +8,21 @@ namespace StorageNetwork.Tests
     public class StartupTests
     {
         [Fact]
-        public void ModStartAppliesEveryPatchToItsTarget()
+        public void ModLoadsWithEveryDefKeyAndTextureAndAppliesEveryPatch()
         {
-            // The game runs [StaticConstructorOnStartup] classes after the defs load; PatchAll
-            // throws if any patch misses its target.
-            RuntimeHelpers.RunClassConstructor(typeof(StorageNetworkMod).TypeHandle);
-            var owners = Harmony.GetAllPatchedMethods()
-                .SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList();
-            Assert.Contains("SytaFen.StorageNetwork", owners);
+            ModLoad.Ensure();
+
+            Assert.Empty(PlayDataLoader.Problems);
+            Assert.DoesNotContain(Log.Lines, l => l.StartsWith("ERROR") || l.StartsWith("WARNING"));
+            Assert.Contains("[StorageNetwork] Harmony patches applied.", Log.Lines);
+            Assert.NotNull(SN_DefOf.SN_TradeBeacon);
+            Assert.NotNull(VerseTextures.UI_RefreshStorage);
+            Assert.Equal("Network #3: 1 terminals, 2 servers", "StorageNetwork_NetDescribe".Translate(3, 1, 2).Resolve());
+            // Server sizes hold more stacks as they grow.
+            float Capacity(ThingDef d) => d.GetStatValueAbstract(SN_DefOf.SN_StorageCapacity);
+            Assert.True(Capacity(SN_DefOf.SN_Server_Small) < Capacity(SN_DefOf.SN_Server_Large));
+            Assert.True(Capacity(SN_DefOf.SN_Server_Large) < Capacity(SN_DefOf.SN_Server_XLarge));
+
             int patchClasses = typeof(StorageNetworkMod).Assembly.GetTypes()
                 .Count(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0);
             int patched = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains("SytaFen.StorageNetwork"));
