@@ -463,15 +463,21 @@ namespace RimWorld
 
     public abstract class WorkGiver_ConstructDeliverResources
     {
-        /// <summary>Hauls the first spawned stack of a def in the site's cost list to the site.</summary>
+        /// <summary>Hauls the closest reachable stack of a material the site still needs to the site.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual Job JobOnThing(Pawn pawn, Thing t, bool forced = false)
         {
-            var needed = t.def.costList.Select(c => c.thingDef).ToList();
-            var resource = pawn.Map.listerThings.AllThings.FirstOrDefault(x => x.def.category == ThingCategory.Item && needed.Contains(x.def));
-            return resource == null ? null : new Job { def = JobDefOf.HaulToContainer, targetA = resource, targetC = t };
+            foreach (ThingDefCountClass cost in ((t as Frame)?.entityToBuild ?? t.def).costList)
+            {
+                Thing resource = GenClosest.ClosestThingReachable(pawn.Position, pawn.Map, ThingRequest.ForDef(cost.thingDef),
+                    PathEndMode.ClosestTouch, TraverseParms.For(pawn), 9999f, x => !x.IsForbidden(pawn));
+                if (resource != null) return new Job { def = JobDefOf.HaulToContainer, targetA = resource, targetC = t, count = cost.count };
+            }
+            return null;
         }
     }
+
+    public class Frame : Building, IConstructible { public ThingDef entityToBuild; }
 
     public class WorkGiver_ConstructDeliverResourcesToFrames : WorkGiver_ConstructDeliverResources
     {

@@ -32,6 +32,10 @@ namespace Verse
             foreach (string folder in contentFolders)
             {
                 ContentFinderRoots.Folders.Add(Path.Combine(folder, "Textures"));
+                string assemblies = Path.Combine(folder, "Assemblies");
+                if (Directory.Exists(assemblies))
+                    foreach (string dll in Directory.GetFiles(assemblies, "*.dll"))
+                        Assembly.Load(AssemblyName.GetAssemblyName(dll));
                 string defs = Path.Combine(folder, "Defs");
                 if (Directory.Exists(defs))
                     foreach (string file in Directory.GetFiles(defs, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))

@@ -25,6 +25,7 @@ namespace Verse
         private static readonly Stack<Vector2> offsets = new Stack<Vector2>();
 
         public static void ClickAt(Vector2 p) => pendingClick = p;
+        public static string PendingTyped;
         public static void BeginFrame() { Drawn.Clear(); offsets.Clear(); }
         internal static Rect ToScreen(Rect r)
         {
@@ -138,6 +139,7 @@ namespace Verse
         /// <summary>Fires onFilterChange when the filter text differs from the one last drawn.</summary>
         public void OnGUI(Rect rect, Action onFilterChange = null)
         {
+            if (UIRecord.PendingTyped != null) { filter.Text = UIRecord.PendingTyped; UIRecord.PendingTyped = null; }
             UIRecord.Add("Search", rect, filter.Text);
             if (filter.Text == shownText) return;
             shownText = filter.Text;

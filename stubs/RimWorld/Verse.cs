@@ -351,7 +351,17 @@ namespace Verse
 
     public static class Scribe_Deep
     {
-        public static void Look<T>(ref T target, string label, params object[] ctorArgs) => Scribe_Values.Look(ref target, label);
+        /// <summary>Loading makes a new object for the new owner and copies the saved one's contents into it.</summary>
+        public static void Look<T>(ref T target, string label, params object[] ctorArgs)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving) { SaveStore.Current[label] = target; return; }
+            if (Scribe.mode != LoadSaveMode.LoadingVars) return;
+            if (!SaveStore.Current.TryGetValue(label, out var saved) || saved == null) { target = default; return; }
+            var copy = (T)Activator.CreateInstance(saved.GetType(), ctorArgs);
+            if (copy is ThingOwner owner) foreach (var t in ((ThingOwner)saved).ToList()) owner.TryAdd(t, false);
+            else if (copy is StorageSettings settings) settings.CopyFrom((StorageSettings)saved);
+            target = copy;
+        }
     }
 
     public static class Scribe_References
@@ -706,7 +716,14 @@ namespace Verse
         }
 
         public override void Tick() { foreach (var c in comps) c.CompTick(); }
-        public override void TickRare() { foreach (var c in comps) c.CompTickRare(); }
+
+        /// <summary>Ticks the comps, and the things this one holds, as their holder's tick does in the game.</summary>
+        public override void TickRare()
+        {
+            foreach (var c in comps) c.CompTickRare();
+            if (this is IThingHolder holder && holder.GetDirectlyHeldThings() is ThingOwner held)
+                foreach (var t in held.ToList()) t.TickRare();
+        }
 
         public override string GetInspectString() =>
             string.Join("\n", comps.OfType<CompPower>().Select(c => c.CompInspectStringExtra()).Where(s => !string.IsNullOrEmpty(s)));

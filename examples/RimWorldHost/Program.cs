@@ -1,0 +1,337 @@
+// The RimWorld mod's stand-in host: does the game's part (load the mod folder, make a map with a
+// colonist, tick, haul, run the game's searches and windows) and prints what the player would see.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using RimWorld;
+using RimWorld.Planet;
+using UnityEngine;
+using Verse;
+using Verse.AI;
+
+static class Program
+{
+    static Map map;
+    static Pawn colonist;
+    static Thing selected;
+    static List<Gizmo> gizmos = new List<Gizmo>();
+    static readonly Dictionary<object, Dictionary<string, object>> save = new Dictionary<object, Dictionary<string, object>>();
+
+    static void Main()
+    {
+        string modFolder = FindModFolder();
+        Directory.SetCurrentDirectory(modFolder);
+        PlayDataLoader.LoadAllPlayData(Path.Combine(modFolder, "stubs", "RimWorld", "Core"), modFolder);
+        Current.Game = new Game();
+        foreach (Type t in ModTypes(typeof(GameComponent))) Current.Game.components.Add((GameComponent)Activator.CreateInstance(t, Current.Game));
+        map = new Map(30, 30);
+        foreach (Type t in ModTypes(typeof(MapComponent))) map.components.Add((MapComponent)Activator.CreateInstance(t, map));
+        Current.Game.Maps.Add(map);
+        Current.Game.CurrentMap = map;
+        colonist = (Pawn)Make("Human", 1, new IntVec3(2, 0, 2));
+        colonist.Name = "Alice";
+        colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
+        colonist.drugs.CurrentPolicy.entries.Add(new DrugPolicyEntry { drug = DefDatabase<ThingDef>.GetNamed("Beer"), allowedForJoy = true });
+        Console.WriteLine("Map 30x30 with colonist Alice at (2, 0, 2). Type 'help'.");
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0 || a[0].StartsWith("#")) continue;
+            try { Run(a); }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+        }
+    }
+
+    static void Run(string[] a)
+    {
+        int I(int i) => int.Parse(a[i]);
+        IntVec3 Cell(int i) => new IntVec3(I(i), 0, I(i + 1));
+        switch (a[0])
+        {
+            case "help":
+                Console.WriteLine(string.Join("\n", new[] {
+                    "place <def> <x> <z>         build a building (SN_Cable, SN_Server_Small, SN_StorageTerminal, ...)",
+                    "item <def> <count> <x> <z>  put an item stack on the ground",
+                    "remove <x> <z>              deconstruct the building on a cell",
+                    "tick [n]                    advance n ticks (colonists haul every 60)",
+                    "select <x> <z>              print the inspect string and gizmos of the thing on a cell",
+                    "gizmo <n>                   press gizmo n of the selection",
+                    "window                      print what the top window draws",
+                    "click <text>                click the drawn item whose text contains <text>, then redraw",
+                    "type <text>                 type into the window's search field, then redraw",
+                    "close                       close the top window",
+                    "networks                    print the map's storage networks",
+                    "overlay <def>               pick a build designator and draw the network overlay",
+                    "power <x> <z> on|off        switch a building's power",
+                    "temp <celsius>              set the map's temperature",
+                    "rot <x> <z>                 print the rot progress of things on a cell or in a server",
+                    "find <def>|food|medicine|drug|joy|dye   run the colonist's search and start a job on it",
+                    "counts <def>                resource counter, availability, bills, recipes, build stuff list",
+                    "frame <def> <x> <z>         place a frame and deliver its materials",
+                    "trade                       what a trader and a caravan see, and the beacon's rule",
+                    "save | load                 save the game and load it back",
+                    "god                         toggle god mode" }));
+                break;
+            case "place":
+                Thing b = Make(a[1], 1, Cell(2));
+                Console.WriteLine($"placed {b.def.label} at {b.Position}");
+                break;
+            case "item":
+                Thing item = Make(a[1], I(2), Cell(3));
+                Console.WriteLine(item.Spawned ? $"placed {item.LabelCap} at {item.Position}" : $"{item.LabelCap} was taken in by a building");
+                break;
+            case "remove":
+                Building target = Cell(1).GetThingList(map).OfType<Building>().FirstOrDefault();
+                AcceptanceReport r = target.DeconstructibleBy(Faction.OfPlayer);
+                if (!r.Accepted) { Console.WriteLine("refused: " + r.Reason); break; }
+                target.Destroy(DestroyMode.Deconstruct);
+                Console.WriteLine($"removed {target.def.label}");
+                break;
+            case "tick":
+                for (int i = 0, n = a.Length > 1 ? I(1) : 1; i < n; i++) Tick();
+                Console.WriteLine($"tick {Find.TickManager.TicksGame}");
+                break;
+            case "select":
+                selected = Cell(1).GetThingList(map).OrderBy(t => t is Building ? 0 : 1).First();
+                Console.WriteLine(selected.LabelCap + "\n" + selected.GetInspectString());
+                gizmos = selected.GetGizmos().ToList();
+                for (int i = 0; i < gizmos.Count; i++) Console.WriteLine($"  gizmo {i}: {(gizmos[i] as Command)?.defaultLabel}");
+                break;
+            case "gizmo":
+                ((Command_Action)gizmos[I(1)]).action();
+                if (Find.WindowStack.Windows.Count > 0) Draw();
+                break;
+            case "window": Draw(); break;
+            case "click":
+                string text = string.Join(" ", a.Skip(1));
+                DrawnItem hit = UIRecord.Drawn.FirstOrDefault(d => d.Kind == "Button" && (d.Text ?? "").Contains(text))
+                    ?? UIRecord.Drawn.FirstOrDefault(d => (d.Text ?? "").Contains(text));
+                if (hit == null) { Console.WriteLine("nothing drawn with that text"); break; }
+                UIRecord.ClickAt(hit.Rect.center);
+                Draw();
+                break;
+            case "type": UIRecord.PendingTyped = string.Join(" ", a.Skip(1)); Draw(); Draw(); break;
+            case "close": Find.WindowStack.Windows.Last().Close(); Console.WriteLine("closed"); break;
+            case "networks":
+                foreach (var net in StorageNetwork.StorageNetworkManager.For(map).Networks) Console.WriteLine(net.DescribeShort());
+                break;
+            case "overlay":
+                Find.DesignatorManager.SelectedDesignator = new Designator_Build(DefDatabase<ThingDef>.GetNamed(a[1]));
+                var layer = new StorageNetwork.SectionLayer_StorageNetworkOverlay(new Section { map = map, CellRect = new CellRect(0, 0, 30, 30) });
+                layer.Regenerate();
+                layer.DrawLayer();
+                Console.WriteLine($"overlay: {layer.Planes.Count} cable planes, drawn={layer.Drawn}; cable atlas {StorageNetwork.StorageNetworkGraphics.CableOverlay.path}");
+                break;
+            case "power":
+                ((ThingWithComps)Cell(1).GetThingList(map).OfType<Building>().First()).GetComp<CompPowerTrader>().PowerOn = a[3] == "on";
+                Console.WriteLine("power " + a[3]);
+                break;
+            case "temp": map.temperature = float.Parse(a[1]); Console.WriteLine($"temperature {map.temperature} C"); break;
+            case "rot":
+                foreach (Thing t in Cell(1).GetThingList(map).SelectMany(t => t is IThingHolder h ? h.GetDirectlyHeldThings().ToList() : new List<Thing> { t }))
+                    if ((t as ThingWithComps)?.GetComp<CompRottable>() is CompRottable rot) Console.WriteLine($"{t.LabelCap}: rot {rot.RotProgress}");
+                break;
+            case "find": Find_(a[1]); break;
+            case "counts": Counts(DefDatabase<ThingDef>.GetNamed(a[1])); break;
+            case "frame":
+                var frame = (Frame)ThingMaker.MakeThing(new ThingDef { defName = "Frame_" + a[1], thingClass = typeof(Frame), category = ThingCategory.Building });
+                frame.entityToBuild = DefDatabase<ThingDef>.GetNamed(a[1]);
+                frame.SetFaction(Faction.OfPlayer);
+                GenSpawn.Spawn(frame, Cell(2), map);
+                Job job = new WorkGiver_ConstructDeliverResourcesToFrames().JobOnThing(colonist, frame);
+                if (job == null) { Console.WriteLine("no materials to deliver"); break; }
+                StartJob(job);
+                break;
+            case "trade": Trade(); break;
+            case "save": Save(); break;
+            case "load": Load(); break;
+            case "god": DebugSettings.godMode = !DebugSettings.godMode; Console.WriteLine("god mode " + DebugSettings.godMode); break;
+            default: Console.WriteLine("unknown command; type 'help'"); break;
+        }
+    }
+
+    static Thing Make(string defName, int count, IntVec3 cell)
+    {
+        Thing t = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName));
+        t.stackCount = count;
+        if (t.def.category != ThingCategory.Item) t.SetFaction(Faction.OfPlayer);
+        return GenSpawn.Spawn(t, cell, map);
+    }
+
+    static IEnumerable<Type> ModTypes(Type baseType) => typeof(StorageNetwork.StorageNetworkMod).Assembly.GetTypes().Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract);
+
+    static void Tick()
+    {
+        int now = ++Find.TickManager.TicksGame;
+        foreach (Thing t in map.listerThings.AllThings.ToList())
+        {
+            if (!t.Spawned) continue;
+            t.Tick();
+            if (now % 250 == t.thingIDNumber % 250) t.TickRare();
+        }
+        foreach (MapComponent c in map.components) c.MapComponentTick();
+        map.itemAvailability.Tick();
+        if (now % 60 == 0) Haul();
+    }
+
+    /// <summary>The colonist carries the first loose item to the best storage the game finds for it.</summary>
+    static void Haul()
+    {
+        foreach (Thing t in map.listerThings.AllThings.Where(t => t.def.category == ThingCategory.Item).ToList())
+        {
+            if (t.Position.GetThingList(map).Any(x => x is Building_Storage)) continue;
+            if (!StoreUtility.TryFindBestBetterStorageFor(t, colonist, map, StoragePriority.Unstored, Faction.OfPlayer, out IntVec3 cell, out IHaulDestination dest)) continue;
+            colonist.jobs.StartJob(JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("HaulToCell"), t, cell));
+            t.DeSpawn();
+            colonist.Position = cell;
+            Console.WriteLine($"{colonist.LabelShort} hauls {t.LabelCap} to {((Thing)dest).def.label} at {cell}");
+            if (!GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Direct)) GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Near);
+            return;
+        }
+    }
+
+    static void Draw()
+    {
+        if (Find.WindowStack.Windows.Count == 0) { Console.WriteLine("no window open"); return; }
+        Window w = Find.WindowStack.Windows.Last();
+        UIRecord.BeginFrame();
+        w.DoWindowContents(new Rect(0f, 0f, w.InitialSize.x - 36f, w.InitialSize.y - 36f));
+        if (!w.IsOpen || Find.WindowStack.Windows.Last() != w) { Draw(); return; }
+        Console.WriteLine($"[{w.GetType().Name}]");
+        foreach (DrawnItem d in UIRecord.Drawn.Where(d => !string.IsNullOrEmpty(d.Text))) Console.WriteLine($"  {d.Kind}: {d.Text}");
+        foreach (string m in UIRecord.Messages) Console.WriteLine("message: " + m);
+        UIRecord.Messages.Clear();
+    }
+
+    static void StartJob(Job job)
+    {
+        colonist.jobs.StartJob(job);
+        Thing t = job.targetA.Thing;
+        Console.WriteLine($"{colonist.LabelShort} starts {job.def.defName} on {t?.LabelCap} " + (t != null && t.Spawned ? $"lying at {t.Position}" : "(not on the map)"));
+    }
+
+    static void Find_(string what)
+    {
+        Thing found;
+        switch (what)
+        {
+            case "food":
+                FoodUtility.TryFindBestFoodSourceFor(colonist, colonist, false, out found, out _);
+                break;
+            case "medicine":
+                colonist.injuries = 2;
+                found = HealthAIUtility.FindBestMedicine(colonist, colonist);
+                break;
+            case "drug":
+                found = new JoyGiver_TakeDrug().BestIngestItem(colonist, null);
+                break;
+            case "joy":
+                var set = new List<Thing>();
+                new JoyGiver { def = new JoyGiverDef { thingDefs = { DefDatabase<ThingDef>.GetNamed("Beer") } } }.GetSearchSet(colonist, set);
+                found = set.FirstOrDefault();
+                break;
+            case "dye":
+                found = PaintUtility.FindNearbyDyes(colonist, false).FirstOrDefault();
+                break;
+            default:
+                found = GenClosest.ClosestThingReachable(colonist.Position, map, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed(what)),
+                    PathEndMode.ClosestTouch, TraverseParms.For(colonist));
+                break;
+        }
+        if (found == null) { Console.WriteLine("found nothing"); return; }
+        Console.WriteLine($"found {found.LabelCap} " + (found.Spawned ? $"at {found.Position}" : "held in " + found.ParentHolder));
+        StartJob(JobMaker.MakeJob(JobDefOf.Ingest, found));
+    }
+
+    static void Counts(ThingDef def)
+    {
+        map.resourceCounter.UpdateResourceCounts();
+        Console.WriteLine($"resource counter: {def.label} {map.resourceCounter.GetCount(def)}");
+        Console.WriteLine($"available anywhere (50): {map.itemAvailability.ThingsAvailableAnywhere(def, 50, colonist)}");
+        var server = map.listerThings.AllThings.OfType<StorageNetwork.Building_StorageServer>().FirstOrDefault(s => s.GetTotalByDef(def) > 0);
+        if (server != null)
+            Console.WriteLine($"bill counter in {server.def.label}: {new RecipeWorkerCounter().CountValidThings(server.InnerContainer, new Bill_Production(), def)}");
+        var recipe = new RecipeDef { defName = "Make_" + def.defName };
+        var ing = new IngredientCount { count = 10 };
+        ing.filter.SetAllow(def, true);
+        recipe.ingredients.Add(ing);
+        Console.WriteLine("recipe missing ingredients: " + string.Join(", ", recipe.PotentiallyMissingIngredients(colonist, map).Select(d => d.label)));
+        var designator = new Designator_Build(DefDatabase<ThingDef>.GetNamed("SN_Cable"));
+        designator.ProcessInput(null);
+        Console.WriteLine("build menu stuff: " + string.Join(", ", designator.stuffOptions.Select(d => d.label)));
+    }
+
+    static void Trade()
+    {
+        var trader = (Pawn)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Human"));
+        trader.Name = "Trader";
+        GenSpawn.Spawn(trader, new IntVec3(1, 0, 1), map);
+        Console.WriteLine("trader buys: " + string.Join(", ", trader.trader.ColonyThingsWillingToBuy(colonist).Select(t => t.LabelCap)));
+        Console.WriteLine("orbital trade: " + string.Join(", ", TradeUtility.AllLaunchableThingsForTrade(map).Select(t => t.LabelCap)));
+        foreach (Thing t in map.listerThings.AllThings.OfType<StorageNetwork.Building_StorageServer>().SelectMany(s => s.InnerContainer))
+            Console.WriteLine($"  {t.LabelCap} sellable: {TradeDeal.InSellablePosition(t, out string reason)} {reason}");
+        Console.WriteLine("caravan items: " + string.Join(", ", CaravanFormingUtility.AllReachableColonyItems(map).Select(t => t.LabelCap)));
+        trader.Destroy();
+    }
+
+    static void Save()
+    {
+        save.Clear();
+        Scribe.mode = LoadSaveMode.Saving;
+        map.ExposeData();
+        foreach (IExposable x in map.listerThings.AllThings.Cast<IExposable>().Concat(Current.Game.components))
+        {
+            SaveStore.Current = save[x] = new Dictionary<string, object>();
+            x.ExposeData();
+        }
+        Scribe.mode = LoadSaveMode.Inactive;
+        Console.WriteLine($"saved {save.Count} objects");
+    }
+
+    /// <summary>Rebuilds the map from the save: new things of the saved defs and positions, their data read back.</summary>
+    static void Load()
+    {
+        var things = save.Keys.OfType<Thing>().ToList();
+        var newMap = new Map(30, 30);
+        foreach (Type t in ModTypes(typeof(MapComponent))) newMap.components.Add((MapComponent)Activator.CreateInstance(t, newMap));
+        foreach (Thing old in things)
+        {
+            Thing t = (Thing)Activator.CreateInstance(old.def.thingClass);
+            t.def = old.def;
+            t.stackCount = old.stackCount;
+            t.SetFaction(old.Faction);
+            if (t is ThingWithComps) { t.PostMake(); }
+            Scribe.mode = LoadSaveMode.LoadingVars;
+            SaveStore.Current = save[old];
+            t.ExposeData();
+            Scribe.mode = LoadSaveMode.PostLoadInit;
+            t.ExposeData();
+            Scribe.mode = LoadSaveMode.Inactive;
+            t.Position = old.Position;
+            t.SpawnSetup(newMap, true);
+            if (old == colonist) colonist = (Pawn)t;
+        }
+        foreach (GameComponent c in Current.Game.components)
+        {
+            SaveStore.Current = save[c];
+            Scribe.mode = LoadSaveMode.LoadingVars; c.ExposeData();
+            Scribe.mode = LoadSaveMode.PostLoadInit; c.ExposeData();
+        }
+        Scribe.mode = LoadSaveMode.Inactive;
+        Current.Game.Maps.Clear();
+        Current.Game.Maps.Add(newMap);
+        Current.Game.CurrentMap = map = newMap;
+        colonist.Name = "Alice";
+        colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
+        Console.WriteLine($"loaded {things.Count} things");
+    }
+
+    static string FindModFolder()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "About", "About.xml"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+}
