@@ -59,7 +59,7 @@ static class Program
                     "select <x> <z>              print the inspect string and gizmos of the thing on a cell",
                     "gizmo <n>                   press gizmo n of the selection",
                     "window                      print what the top window draws",
-                    "click <text>                click the drawn item whose text contains <text>, then redraw",
+                    "click <text>[#n]            click the (n-th) drawn item with that text (exact first), then redraw",
                     "type <text>                 type into the window's search field, then redraw",
                     "close                       close the top window",
                     "networks                    print the map's storage networks",
@@ -106,8 +106,10 @@ static class Program
             case "window": Draw(); break;
             case "click":
                 string text = string.Join(" ", a.Skip(1));
-                DrawnItem hit = UIRecord.Drawn.FirstOrDefault(d => d.Kind == "Button" && (d.Text ?? "").Contains(text))
-                    ?? UIRecord.Drawn.FirstOrDefault(d => (d.Text ?? "").Contains(text));
+                int nth = text.Contains('#') ? int.Parse(text.Substring(text.LastIndexOf('#') + 1)) : 1;
+                if (text.Contains('#')) text = text.Substring(0, text.LastIndexOf('#')).Trim();
+                var matches = UIRecord.Drawn.Where(d => d.Text == text).Concat(UIRecord.Drawn.Where(d => d.Text != text && (d.Text ?? "").Contains(text))).ToList();
+                DrawnItem hit = matches.Skip(nth - 1).FirstOrDefault();
                 if (hit == null) { Console.WriteLine("nothing drawn with that text"); break; }
                 UIRecord.ClickAt(hit.Rect.center);
                 Draw();

@@ -105,8 +105,8 @@ namespace Verse
 
         public static void CheckboxLabeled(Rect rect, string label, ref bool checkOn)
         {
-            UIRecord.Add("Checkbox", rect, label + ": " + (checkOn ? "on" : "off"));
             if (UIRecord.Clicked(rect)) checkOn = !checkOn;
+            UIRecord.Add("Checkbox", rect, label + ": " + (checkOn ? "on" : "off"));
         }
 
         public static void TextFieldNumeric<T>(Rect rect, ref T val, ref string buffer, float min = 0f, float max = 1e9f) where T : struct
