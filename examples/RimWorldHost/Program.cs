@@ -112,9 +112,10 @@ static class Program
                 DrawnItem hit = matches.Skip(nth - 1).FirstOrDefault();
                 if (hit == null) { Console.WriteLine("nothing drawn with that text"); break; }
                 UIRecord.ClickAt(hit.Rect.center);
-                Draw();
+                Draw(false);
+                if (Find.WindowStack.Windows.Count > 0) Draw();
                 break;
-            case "type": UIRecord.PendingTyped = string.Join(" ", a.Skip(1)); Draw(); Draw(); break;
+            case "type": UIRecord.PendingTyped = string.Join(" ", a.Skip(1)); Draw(false); Draw(); break;
             case "close": Find.WindowStack.Windows.Last().Close(); Console.WriteLine("closed"); break;
             case "networks":
                 foreach (var net in StorageNetwork.StorageNetworkManager.For(map).Networks) Console.WriteLine(net.DescribeShort());
@@ -190,16 +191,18 @@ static class Program
             colonist.Position = cell;
             Console.WriteLine($"{colonist.LabelShort} hauls {t.LabelCap} to {((Thing)dest).def.label} at {cell}");
             if (!GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Direct)) GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Near);
+            colonist.jobs.EndCurrentJob(JobCondition.Succeeded);
             return;
         }
     }
 
-    static void Draw()
+    static void Draw(bool print = true)
     {
         if (Find.WindowStack.Windows.Count == 0) { Console.WriteLine("no window open"); return; }
         Window w = Find.WindowStack.Windows.Last();
         UIRecord.BeginFrame();
         w.DoWindowContents(new Rect(0f, 0f, w.InitialSize.x - 36f, w.InitialSize.y - 36f));
+        if (!print) return;
         if (!w.IsOpen || Find.WindowStack.Windows.Last() != w) { Draw(); return; }
         Console.WriteLine($"[{w.GetType().Name}]");
         foreach (DrawnItem d in UIRecord.Drawn.Where(d => !string.IsNullOrEmpty(d.Text))) Console.WriteLine($"  {d.Kind}: {d.Text}");

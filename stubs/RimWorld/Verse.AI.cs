@@ -121,7 +121,7 @@ namespace Verse.AI
         }
     }
 
-    public class Pawn_JobTracker
+    public partial class Pawn_JobTracker
     {
         private readonly Pawn pawn;
         public Job curJob;
@@ -135,12 +135,22 @@ namespace Verse.AI
             bool? keepCarryingThingOverride = null, bool continueSleeping = false, bool addToJobsThisTick = true,
             bool preToilReservationsCanFail = false)
         {
-            if (curJob != null) pawn.Map?.physicalInteractionReservationManager.ReleaseClaimedBy(pawn, curJob);
+            if (curJob != null) EndCurrentJob(JobCondition.InterruptForced);
             curJob = newJob;
             startedJobs.Add(newJob);
             var t = newJob.targetA.Thing;
             if (t != null && t.Spawned && !pawn.Map.reservationManager.Reserve(pawn, newJob, t) && !preToilReservationsCanFail)
                 Log.Error($"{pawn.LabelShort} failed to reserve {t}");
+        }
+    }
+
+    public partial class Pawn_JobTracker
+    {
+        public void EndCurrentJob(JobCondition condition)
+        {
+            pawn.Map?.physicalInteractionReservationManager.ReleaseClaimedBy(pawn, curJob);
+            pawn.Map?.reservationManager.ReleaseAllClaimedBy(pawn);
+            curJob = null;
         }
     }
 
