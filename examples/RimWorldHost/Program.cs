@@ -91,7 +91,7 @@ static class Program
                 break;
             case "tick":
                 for (int i = 0, n = a.Length > 1 ? I(1) : 1; i < n; i++) Tick();
-                Console.WriteLine($"tick {Find.TickManager.TicksGame}");
+                Console.WriteLine($"tick {Find.TickManager.TicksGame}, {map.temperature:0.0} C");
                 break;
             case "select":
                 selected = Cell(1).GetThingList(map).OrderBy(t => t is Building ? 0 : 1).First();
