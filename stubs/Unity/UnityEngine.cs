@@ -161,7 +161,7 @@ namespace UnityEngine
                 map[c] = cc;
             }
             copy.transform = (Transform)map[transform];
-            copy.transform.children.Clear();
+            copy.transform.children = new List<Transform>();
             copy.transform.parent = null;
             foreach (Transform child in transform.children)
                 child.gameObject.CloneTree(map).transform.SetParent(copy.transform, false);
@@ -219,7 +219,7 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable<Transform>
     {
-        internal readonly List<Transform> children = new List<Transform>();
+        internal List<Transform> children = new List<Transform>();
         public Transform parent { get; internal set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }

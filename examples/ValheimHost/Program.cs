@@ -1,0 +1,255 @@
+// The Valheim plugin's stand-in host: does the game's and BepInEx's part (a world with a player, chests,
+// a workbench, recipes and pieces; the plugin added as the chain loader adds it; frames that advance
+// time and call Update) and prints what the player would see.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+static class Program
+{
+    static readonly Dictionary<string, Container> chests = new Dictionary<string, Container>();
+    static readonly List<GameObject> roots = new List<GameObject>();
+    static InventoryGui gui;
+    static Player player;
+
+    static void Main()
+    {
+        Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+        // BepInEx's chain loader adds the plugin when the game starts, before a world loads.
+        Root("BepInEx_Manager").AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
+        MakeWorld();
+        Frame();
+        Console.WriteLine("World 'Midgard': player at (0,0,0); chests a (3,0,0), b (6,0,0), c (10,0,0), far (40,0,0); workbench at (1,0,1). Type 'help'.");
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0 || a[0].StartsWith("#")) continue;
+            try { Run(a); }
+            catch (Exception e) { Console.WriteLine("error: " + e); }
+        }
+    }
+
+    static GameObject Root(string name) { var go = new GameObject(name); roots.Add(go); return go; }
+
+    static ItemDrop Item(string prefab, string token, string name, int maxStack)
+    {
+        var go = Root(prefab);
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = "$" + token;
+        drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+        drop.m_itemData.m_dropPrefab = go;
+        Localization.instance.m_translations[token] = name;
+        ObjectDB.instance.m_items.Add(go);
+        return drop;
+    }
+
+    static ItemDrop.ItemData Stack(string prefab, int n)
+    {
+        var data = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_stack = n;
+        return data;
+    }
+
+    static void MakeWorld()
+    {
+        Root("ZNet").AddComponent<ZNet>().m_worldName = "Midgard";
+        ZRoutedRpc.instance = new ZRoutedRpc();
+        Localization.instance = new Localization();
+        Root("ObjectDB").AddComponent<ObjectDB>();
+        Item("Wood", "item_wood", "Wood", 50);
+        Item("Stone", "item_stone", "Stone", 50);
+        Item("Resin", "item_resin", "Resin", 100);
+        Item("Flint", "item_flint", "Flint", 50);
+        Item("Raspberry", "item_raspberries", "Raspberries", 50).m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+        ItemDrop club = Item("Club", "item_club", "Club", 1);
+        var workbench = Root("piece_workbench").AddComponent<CraftingStation>();
+        workbench.m_name = "$piece_workbench";
+        workbench.transform.position = new Vector3(1f, 0f, 1f);
+        ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_Club", m_item = club, m_craftingStation = workbench,
+            m_resources = new[] { Req("Wood", 6), Req("Resin", 2) } });
+        var fire = Root("fire_pit").AddComponent<Piece>();
+        fire.m_name = "$piece_firepit";
+        fire.m_resources = new[] { Req("Stone", 5), Req("Wood", 2) };
+
+        var p = Root("Player");
+        player = p.AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.m_currentStation = workbench;
+        player.GetInventory().AddItem(Stack("Wood", 2));
+
+        foreach (var (name, x) in new[] { ("a", 3f), ("b", 6f), ("c", 10f), ("far", 40f) })
+        {
+            var go = Root("piece_chest_wood");
+            go.transform.position = new Vector3(x, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            var c = go.AddComponent<Container>();
+            c.m_name = "$piece_chest_wood";
+            chests[name] = c;
+        }
+        chests["a"].GetInventory().AddItem(Stack("Wood", 30));
+        chests["b"].GetInventory().AddItem(Stack("Resin", 10));
+        chests["b"].GetInventory().AddItem(Stack("Stone", 20));
+
+        gui = MakeInventoryGui();
+    }
+
+    static Piece.Requirement Req(string prefab, int n) => new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>(), m_amount = n };
+
+    /// <summary>The inventory window with the templates the panel clones: a button, a slot element, fonts and sprites.</summary>
+    static InventoryGui MakeInventoryGui()
+    {
+        var font = new TMP_FontAsset { name = "Valheim-AveriaSansLibre" };
+        Resources.Loaded.Add(font);
+        foreach (string s in new[] { "button", "text_field", "InputField", "woodpanel_trophys", "checkbox_marker", "item_background" })
+            Resources.Loaded.Add(new Sprite { name = s });
+        var go = Root("InventoryGui");
+        go.AddComponent<RectTransform>();
+        var g = go.AddComponent<InventoryGui>();
+        var playerPanel = new GameObject("Player", typeof(RectTransform));
+        playerPanel.transform.SetParent(go.transform, false);
+        g.m_player = (RectTransform)playerPanel.transform;
+        var containerPanel = new GameObject("Container", typeof(RectTransform));
+        containerPanel.transform.SetParent(go.transform, false);
+        g.m_container = (RectTransform)containerPanel.transform;
+        var grid = new GameObject("PlayerGrid", typeof(RectTransform));
+        grid.transform.SetParent(playerPanel.transform, false);
+        g.m_playerGrid = grid.AddComponent<InventoryGrid>();
+        var element = new GameObject("element", typeof(RectTransform));
+        ((RectTransform)element.transform).sizeDelta = new Vector2(64f, 64f);
+        element.AddComponent<Image>();
+        foreach (string child in new[] { "icon", "amount", "binding", "selected" })
+        {
+            var c = new GameObject(child, typeof(RectTransform));
+            c.transform.SetParent(element.transform, false);
+            if (child == "icon" || child == "selected") c.AddComponent<Image>();
+            else c.AddComponent<TextMeshProUGUI>().font = font;
+        }
+        g.m_playerGrid.m_elementPrefab = element;
+        var take = new GameObject("TakeAll", typeof(RectTransform));
+        take.transform.SetParent(go.transform, false);
+        take.AddComponent<Image>().sprite = Resources.Loaded.OfType<Sprite>().First(s => s.name == "button");
+        g.m_takeAllButton = take.AddComponent<Button>();
+        var label = new GameObject("Text", typeof(RectTransform));
+        label.transform.SetParent(take.transform, false);
+        label.AddComponent<TextMeshProUGUI>().font = font;
+        var slider = new GameObject("Slider", typeof(RectTransform));
+        slider.transform.SetParent(go.transform, false);
+        slider.AddComponent<Slider>();
+        return g;
+    }
+
+    static void Frame()
+    {
+        Time.Advance(1f / 30f);
+        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            if (mb.isActiveAndEnabled) mb.CallMessage("Update");
+        Input.PressedThisFrame.Clear();
+        ZInput.Pressed.Clear();
+    }
+
+    static void Run(string[] a)
+    {
+        switch (a[0])
+        {
+            case "help":
+                Console.WriteLine(string.Join("\n", new[] {
+                    "chests                      print every chest's contents",
+                    "open <chest>                open a chest (a, b, c, far) and print the panel",
+                    "panel                       print the panel",
+                    "click <text>[#n]            click the (n-th) button or toggle showing that text",
+                    "type <text>                 focus the first input field (or the one after 'field <n>') and type",
+                    "field <n>                   choose which input field 'type' writes into",
+                    "key <name>                  press a key or game button (Escape, Map, Inventory)",
+                    "close                       close the chest",
+                    "hover <chest>               print the chest's hover text",
+                    "put <chest> <item> <n>      put items into a chest",
+                    "craft <recipe>              craft at the workbench (Recipe_Club)",
+                    "build <piece>               build a piece (fire_pit)",
+                    "frames [n]                  advance n frames" }));
+                break;
+            case "chests":
+                foreach (var kv in chests)
+                    Console.WriteLine($"{kv.Key}: " + string.Join(", ", kv.Value.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                Console.WriteLine("player: " + string.Join(", ", player.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                break;
+            case "open": gui.Show(chests[a[1]]); Frame(); Frame(); PrintPanel(); break;
+            case "panel": Frame(); PrintPanel(); break;
+            case "close": gui.Hide(); Frame(); Console.WriteLine("closed"); break;
+            case "hover": Console.WriteLine(chests[a[1]].GetHoverText()); break;
+            case "put":
+                chests[a[1]].GetInventory().AddItem(Stack(a[2], int.Parse(a[3])));
+                Console.WriteLine($"{a[1]}: " + string.Join(", ", chests[a[1]].GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                break;
+            case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;
+            case "click": Click(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
+            case "field": fieldIndex = int.Parse(a[1]); break;
+            case "type": Type_(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
+            case "key":
+                if (Enum.TryParse(a[1], out KeyCode k)) Input.PressedThisFrame.Add(k);
+                ZInput.Pressed.Add(a[1]);
+                Console.WriteLine($"{a[1]}: the game sees {(ZInput.GetButtonDown(a[1]) ? "a press" : "nothing")}");
+                Frame();
+                PrintPanel();
+                break;
+            case "craft":
+                Recipe r = ObjectDB.instance.m_recipes.First(x => x.name == a[1]);
+                if (!player.HaveRequirementItems(r, false, 1)) { Console.WriteLine("missing materials"); break; }
+                player.ConsumeResources(r.m_resources, 1);
+                player.GetInventory().AddItem(r.m_item.m_itemData.Clone());
+                Console.WriteLine("crafted " + r.m_item.name);
+                break;
+            case "build":
+                Piece piece = roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]);
+                if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild)) { Console.WriteLine("missing materials"); break; }
+                player.ConsumeResources(piece.m_resources, 1);
+                Console.WriteLine("built " + piece.name);
+                break;
+            default: Console.WriteLine("unknown command; type 'help'"); break;
+        }
+    }
+
+    static int fieldIndex;
+
+    static GameObject Panel() => gui.m_player.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == "StorageNetworkPanel");
+
+    static void PrintPanel()
+    {
+        var panel = Panel();
+        if (panel == null || !panel.activeInHierarchy) { Console.WriteLine("(no panel)"); return; }
+        int field = 0;
+        foreach (var c in panel.GetComponentsInChildren<Component>(false))
+        {
+            if (c is TMP_InputField input) Console.WriteLine($"  [field {field++}] '{input.text}'" + (input.isFocused ? " (focused)" : ""));
+            else if (c is TMP_Text t && !string.IsNullOrWhiteSpace(t.text) && t.GetComponentInParent<TMP_InputField>() == null)
+                Console.WriteLine((t.GetComponentInParent<Button>() != null ? "  [" + t.text + "]" : "  " + t.text).Replace("\n", " | "));
+            else if (c is Slider s) Console.WriteLine($"  <slider {s.value:0}>");
+        }
+    }
+
+    static void Click(string text)
+    {
+        int nth = 1;
+        if (text.Contains('#')) { nth = int.Parse(text.Substring(text.LastIndexOf('#') + 1)); text = text.Substring(0, text.LastIndexOf('#')).Trim(); }
+        var texts = Panel().GetComponentsInChildren<TMP_Text>(false).Where(t => t.GetComponentInParent<Button>() != null || t.GetComponentInParent<UnityEngine.EventSystems.IPointerClickHandler>() != null).ToList();
+        var hit = texts.Where(t => t.text == text).Concat(texts.Where(t => t.text != text && t.text.Contains(text))).Skip(nth - 1).FirstOrDefault();
+        if (hit == null) { Console.WriteLine("nothing to click with that text"); return; }
+        var handler = hit.GetComponentInParent<UnityEngine.EventSystems.IPointerClickHandler>();
+        handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+    }
+
+    static void Type_(string text)
+    {
+        var input = Panel().GetComponentsInChildren<TMP_InputField>(false).ElementAt(fieldIndex);
+        input.ActivateInputField();
+        input.text = text;
+        Frame();
+        Console.WriteLine($"typed into field {fieldIndex}");
+    }
+}
