@@ -169,6 +169,7 @@ static class Program
                     "key <name>                  press a key or game button (Escape, Map, Inventory)",
                     "close                       close the chest",
                     "hover <chest>               print the chest's hover text",
+                    "flashes                     print which chests flash, with their glow and beam colours",
                     "put <chest> <item> <n>      put items into a chest",
                     "craft <recipe>              craft at the workbench (Recipe_Club)",
                     "build <piece>               build a piece (fire_pit)",
@@ -183,6 +184,15 @@ static class Program
             case "panel": Frame(); PrintPanel(); break;
             case "close": gui.Hide(); Frame(); Console.WriteLine("closed"); break;
             case "hover": Console.WriteLine(chests[a[1]].GetHoverText()); break;
+            case "flashes":
+                foreach (var kv in chests)
+                {
+                    var light = kv.Value.GetComponentsInChildren<Light>(false).FirstOrDefault();
+                    var beam = kv.Value.GetComponentsInChildren<LineRenderer>(false).FirstOrDefault();
+                    if (light != null || beam != null)
+                        Console.WriteLine($"{kv.Key} flashes: glow {(light != null ? light.color.ToString() : "off")}, beam {(beam != null ? beam.startColor.ToString() : "off")}");
+                }
+                break;
             case "put":
                 chests[a[1]].GetInventory().AddItem(Stack(a[2], int.Parse(a[3])));
                 Console.WriteLine($"{a[1]}: " + string.Join(", ", chests[a[1]].GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
