@@ -11,27 +11,40 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-static class Program
+public static class Program
 {
-    static readonly Dictionary<string, Container> chests = new Dictionary<string, Container>();
+    public static readonly Dictionary<string, Container> chests = new Dictionary<string, Container>();
     static readonly List<GameObject> roots = new List<GameObject>();
     static InventoryGui gui;
-    static Player player;
+    public static Player player;
+    static GameObject manager;
+
+    /// <summary>Starts the game once (BepInEx adds the plugin before any world loads), then loads a fresh world.</summary>
+    public static void Start(string configPath)
+    {
+        if (manager == null)
+        {
+            Paths.ConfigPath = configPath;
+            manager = new GameObject("BepInEx_Manager");
+            manager.AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
+        }
+        foreach (GameObject old in roots) UnityEngine.Object.Destroy(old);
+        roots.Clear();
+        chests.Clear();
+        fieldIndex = 0;
+        MakeWorld();
+        Frame();
+    }
 
     static void Main()
     {
-        Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
-        // BepInEx's chain loader adds the plugin when the game starts, before a world loads.
-        Root("BepInEx_Manager").AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
-        MakeWorld();
-        Frame();
+        Start(Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
         Console.WriteLine("World 'Midgard': player at (0,0,0); chests a (3,0,0), b (6,0,0), c (10,0,0), far (40,0,0); workbench at (1,0,1). Type 'help'.");
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (a.Length == 0 || a[0].StartsWith("#")) continue;
-            try { Run(a); }
+            if (line.Trim().Length == 0 || line.Trim().StartsWith("#")) continue;
+            try { Run(line); }
             catch (Exception e) { Console.WriteLine("error: " + e); }
         }
     }
@@ -154,8 +167,9 @@ static class Program
         ZInput.Pressed.Clear();
     }
 
-    static void Run(string[] a)
+    public static void Run(string line)
     {
+        string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (a[0])
         {
             case "help":
@@ -231,16 +245,25 @@ static class Program
 
     static void PrintPanel()
     {
+        List<string> lines = PanelLines();
+        Console.WriteLine(lines.Count == 0 ? "(no panel)" : string.Join("\n", lines.Select(l => "  " + l)));
+    }
+
+    /// <summary>What the open panel shows: texts, [buttons], [field n] inputs and sliders.</summary>
+    public static List<string> PanelLines()
+    {
+        var lines = new List<string>();
         var panel = Panel();
-        if (panel == null || !panel.activeInHierarchy) { Console.WriteLine("(no panel)"); return; }
+        if (panel == null || !panel.activeInHierarchy) return lines;
         int field = 0;
         foreach (var c in panel.GetComponentsInChildren<Component>(false))
         {
-            if (c is TMP_InputField input) Console.WriteLine($"  [field {field++}] '{input.text}'" + (input.isFocused ? " (focused)" : ""));
+            if (c is TMP_InputField input) lines.Add($"[field {field++}] '{input.text}'" + (input.isFocused ? " (focused)" : ""));
             else if (c is TMP_Text t && !string.IsNullOrWhiteSpace(t.text) && t.GetComponentInParent<TMP_InputField>() == null)
-                Console.WriteLine((t.GetComponentInParent<Button>() != null ? "  [" + t.text + "]" : "  " + t.text).Replace("\n", " | "));
-            else if (c is Slider s) Console.WriteLine($"  <slider {s.value:0}>");
+                lines.Add((t.GetComponentInParent<Button>() != null ? "[" + t.text + "]" : t.text).Replace("\n", " | "));
+            else if (c is Slider s) lines.Add($"<slider {s.value:0}>");
         }
+        return lines;
     }
 
     static void Click(string text)

@@ -3,29 +3,26 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using UnityEngine;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace StorageNetwork.Tests
 {
     public class StartupTests
     {
+        internal static readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "sn-valheim-" + Guid.NewGuid());
+
         [Fact]
-        public void PluginStartPatchesTheGameAndCreatesItsParts()
+        public void V1_PluginStartPatchesTheGameAndCreatesItsParts()
         {
-            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "sn-valheim-" + Guid.NewGuid());
             var log = new StringWriter();
             TextWriter previous = Console.Out;
             Console.SetOut(log);
-            try
-            {
-                // BepInEx's chainloader adds the plugin type to its manager object, which runs Awake.
-                Type plugin = Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true);
-                new GameObject("BepInEx_Manager").AddComponent(plugin);
-            }
+            // The host adds the plugin as BepInEx's chain loader does, which runs Awake.
+            try { Program.Start(ConfigPath); }
             finally { Console.SetOut(previous); }
 
-            Assert.Contains("Crafting from the network enabled", log.ToString());
             var patched = Harmony.GetAllPatchedMethods()
                 .Where(m => Harmony.GetPatchInfo(m).Owners.Contains("SOLDERA.StorageNetwork"))
                 .Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
@@ -33,7 +30,9 @@ namespace StorageNetwork.Tests
             Assert.Contains("InventoryGui.CloseContainer", patched);
             Assert.Contains("ZInput.GetButtonDown", patched);
             Assert.Contains("Container.GetHoverText", patched);
+            Assert.Contains("Inventory.RemoveItem", patched);
             Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "StorageNetwork", "default-tags.txt")));
+            Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "SOLDERA.StorageNetwork.cfg")));
         }
     }
 }

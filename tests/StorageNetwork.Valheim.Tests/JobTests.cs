@@ -1,0 +1,124 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Xunit;
+
+namespace StorageNetwork.Tests
+{
+    /// <summary>One test per job of the Valheim host (V2–V9), each in a fresh world.</summary>
+    public class JobTests
+    {
+        public JobTests() { Program.Start(StartupTests.ConfigPath); }
+
+        static string Contents(string chest) => string.Join(", ", Program.chests[chest].GetInventory().GetAllItems()
+            .Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}"));
+
+        static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
+
+        static void Storage(string chest, string tags)
+        {
+            Run("open " + chest, "click Storage");
+            if (tags != null) Run("type " + tags, "click Apply");
+            Run("close");
+        }
+
+        [Fact]
+        public void V2_PanelSetsRoleTagsAndLockAndHoverDescribesTheChest()
+        {
+            Run("open a");
+            Assert.Contains("[Storage]", Program.PanelLines());
+            Run("click Storage", "type Wood", "click Revert");
+            Assert.Contains("[field 0] ''", Program.PanelLines());
+            Run("type Wood, Stone", "click Apply", "close");
+            Assert.Equal("$piece_chest_wood\n[E] Open\nStorage: Wood, Stone", Program.chests["a"].GetHoverText());
+        }
+
+        [Fact]
+        public void V3_ClosingAnInputChestSortsByTagRangeAndOverflow()
+        {
+            Storage("b", "Material");
+            Storage("a", "Overflow");
+            Storage("far", "Stone");
+            Run("open c", "click Input", "put c Wood 5", "put c Stone 3", "put c Raspberry 4", "close");
+            Assert.Equal("", Contents("c"));
+            Assert.Equal("Resin x10, Stone x23, Wood x5", Contents("b"));
+            Assert.Equal("Wood x30, Raspberry x4", Contents("a"));
+            Assert.Equal("", Contents("far"));
+        }
+
+        [Fact]
+        public void V4_OverviewListsNetworkItemsAndFlashesTheirChests()
+        {
+            Storage("b", null);
+            Run("open c", "click Input", "click Overview");
+            var lines = Program.PanelLines();
+            Assert.Contains("10", lines);
+            Assert.Contains("20", lines);
+            Run("click 20");
+            Assert.Contains("1 chest is flashing until opened.", Program.PanelLines());
+            Run("click Stop");
+            Assert.DoesNotContain("[Stop]", Program.PanelLines());
+        }
+
+        [Fact]
+        public void V5_ItemTagRulesReachTheWorldFileAndResetToDefaults()
+        {
+            Storage("b", null);
+            Run("open c", "click Input", "click Item tags", "type Resin", "click Resin", "field 1", "type Special", "click Save");
+            string file = Path.Combine(Paths.ConfigPath, "StorageNetwork", "worlds", "Midgard.itemtags.txt");
+            Assert.Contains("Resin=Special", File.ReadAllLines(file));
+            Run("click Reset to defaults");
+            Assert.DoesNotContain(File.ReadAllLines(file), l => l.StartsWith("Resin="));
+        }
+
+        [Fact]
+        public void V6_RangeChangesAndSaves()
+        {
+            Storage("a", null);
+            Run("open c", "click Input", "click Range", "click -", "click Save range");
+            Assert.Contains("Current range: 19 m", Program.PanelLines());
+            Run("click Use default (20 m)");
+            Assert.Contains(Program.PanelLines(), l => l.StartsWith("Current range: 20 m"));
+            for (int i = 0; i < 14; i++) Run("click -");
+            Assert.Contains(Program.PanelLines(), l => l.Contains("would leave"));
+        }
+
+        [Fact]
+        public void V7_CraftingAndBuildingTakeMaterialsFromChestsInRange()
+        {
+            Storage("a", null);
+            Storage("b", null);
+            Run("open c", "click Input", "close", "craft Recipe_Club");
+            Assert.Equal("Wood x26", Contents("a"));
+            Assert.Equal("Resin x8, Stone x20", Contents("b"));
+            Run("build fire_pit");
+            Assert.Equal("Resin x8, Stone x15", Contents("b"));
+            Assert.Equal("Wood x24", Contents("a"));
+        }
+
+        [Fact]
+        public void V8_HotkeysAreBlockedWhileTypingAndEscapeUnfocuses()
+        {
+            Storage("a", null);
+            Run("open c", "click Input", "click Overview", "type wo");
+            ZInput.Pressed.Add("Map");
+            Assert.False(ZInput.GetButtonDown("Map"));
+            Run("key Escape");
+            Assert.DoesNotContain(Program.PanelLines(), l => l.EndsWith("(focused)"));
+            ZInput.Pressed.Add("Map");
+            Assert.True(ZInput.GetButtonDown("Map"));
+            ZInput.Pressed.Clear();
+        }
+
+        [Fact]
+        public void V9_FlashShowsTheConfiguredColourAndStopsAfterTheTimeout()
+        {
+            Storage("b", null);
+            Run("open c", "click Input", "click Overview", "click 20", "close");
+            var light = Program.chests["b"].GetComponentsInChildren<UnityEngine.Light>(false).Single();
+            Assert.Equal(new UnityEngine.Color(1f, 0.69f, 0.29f), light.color);
+            Run("frames 1900");
+            Assert.Empty(Program.chests["b"].GetComponentsInChildren<UnityEngine.Light>(false));
+        }
+    }
+}
