@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Verse;
 
 namespace StorageNetwork.Tests
@@ -11,8 +12,12 @@ namespace StorageNetwork.Tests
         private static readonly Lazy<bool> loaded = new Lazy<bool>(() =>
         {
             PlayDataLoader.LoadAllPlayData(Path.Combine(ModFolder, "stubs", "RimWorld", "Core"), ModFolder);
+            LoadLog = Log.Lines.ToArray();
             return true;
         });
+
+        /// <summary>What the game logged while loading, before any test ran.</summary>
+        public static string[] LoadLog { get; private set; }
 
         public static void Ensure() { _ = loaded.Value; }
 

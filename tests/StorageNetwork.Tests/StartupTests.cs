@@ -13,8 +13,8 @@ namespace StorageNetwork.Tests
             ModLoad.Ensure();
 
             Assert.Empty(PlayDataLoader.Problems);
-            Assert.DoesNotContain(Log.Lines, l => l.StartsWith("ERROR") || l.StartsWith("WARNING"));
-            Assert.Contains("[StorageNetwork] Harmony patches applied.", Log.Lines);
+            Assert.DoesNotContain(ModLoad.LoadLog, l => l.StartsWith("ERROR") || l.StartsWith("WARNING"));
+            Assert.Contains("[StorageNetwork] Harmony patches applied.", ModLoad.LoadLog);
             Assert.NotNull(SN_DefOf.SN_TradeBeacon);
             Assert.NotNull(VerseTextures.UI_RefreshStorage);
             Assert.Equal("Network #3: 1 terminals, 2 servers", "StorageNetwork_NetDescribe".Translate(3, 1, 2).Resolve());
