@@ -358,6 +358,9 @@ namespace StorageNetwork
             int total = 0;
             foreach (Container chest in chests)
             {
+                // Chests another player has open are skipped here as TakeFromNetwork skips them,
+                // so a craft is never allowed on items it then can't take.
+                if (ChestConfig.IsInUseByOthers(chest)) continue;
                 total += CountIn(chest.GetInventory(), name, quality);
             }
             CountCache[key] = total;

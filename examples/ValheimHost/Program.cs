@@ -184,6 +184,7 @@ public static class Program
                     "close                       close the chest",
                     "hover <chest>               print the chest's hover text",
                     "flashes                     print which chests flash, with their glow and beam colours",
+                    "inuse <chest> on|off        another player opens or closes a chest",
                     "put <chest> <item> <n>      put items into a chest",
                     "craft <recipe>              craft at the workbench (Recipe_Club)",
                     "build <piece>               build a piece (fire_pit)",
@@ -198,6 +199,11 @@ public static class Program
             case "panel": Frame(); PrintPanel(); break;
             case "close": gui.Hide(); Frame(); Console.WriteLine("closed"); break;
             case "hover": Console.WriteLine(chests[a[1]].GetHoverText()); break;
+            case "inuse":
+                // Another player opening or closing the chest, as the game marks it in the chest's ZDO.
+                chests[a[1]].GetComponent<ZNetView>().GetZDO().Set("InUse".GetStableHashCode(), a[2] == "on" ? 1 : 0);
+                Console.WriteLine($"{a[1]} {(a[2] == "on" ? "is open for another player" : "is closed")}");
+                break;
             case "flashes":
                 foreach (var kv in chests)
                 {

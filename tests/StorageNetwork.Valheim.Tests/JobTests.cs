@@ -97,6 +97,17 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
+        public void CraftingDoesNotCountAChestAnotherPlayerHasOpen()
+        {
+            Storage("a", null);
+            Storage("b", null);
+            Run("open c", "click Input", "close", "inuse a on", "craft Recipe_Club");
+            Assert.Equal("Wood x30", Contents("a"));
+            Assert.Equal("Resin x10, Stone x20", Contents("b"));
+            Assert.DoesNotContain(Program.player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "Club");
+        }
+
+        [Fact]
         public void V8_HotkeysAreBlockedWhileTypingAndEscapeUnfocuses()
         {
             Storage("a", null);
