@@ -177,7 +177,7 @@ public static class Program
                     "chests                      print every chest's contents",
                     "open <chest>                open a chest (a, b, c, far) and print the panel",
                     "panel                       print the panel",
-                    "click <text>[#n]            click the (n-th) button or toggle showing that text",
+                    "click <text>[#n]            click the (n-th) button showing that text; 'click lock' the lock icon",
                     "type <text>                 focus the first input field (or the one after 'field <n>') and type",
                     "field <n>                   choose which input field 'type' writes into",
                     "key <name>                  press a key or game button (Escape, Map, Inventory)",
@@ -188,6 +188,7 @@ public static class Program
                     "put <chest> <item> <n>      put items into a chest",
                     "craft <recipe>              craft at the workbench (Recipe_Club)",
                     "build <piece>               build a piece (fire_pit)",
+                    "requirements <recipe|piece> the amounts the crafting or build panel shows",
                     "frames [n]                  advance n frames" }));
                 break;
             case "chests":
@@ -235,6 +236,22 @@ public static class Program
                 player.GetInventory().AddItem(r.m_item.m_itemData.Clone());
                 Console.WriteLine("crafted " + r.m_item.name);
                 break;
+            case "requirements":
+                // What the crafting or build panel shows for each material: the game fills each slot through SetupRequirement.
+                Piece.Requirement[] reqs = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.name == a[1])?.m_resources
+                    ?? roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]).m_resources;
+                MethodInfo setup = typeof(InventoryGui).GetMethod("SetupRequirement", BindingFlags.NonPublic | BindingFlags.Static);
+                foreach (Piece.Requirement req in reqs)
+                {
+                    var element = new GameObject("requirement", typeof(RectTransform));
+                    var amount = new GameObject("res_amount", typeof(RectTransform));
+                    amount.transform.SetParent(element.transform, false);
+                    var text = amount.AddComponent<TextMeshProUGUI>();
+                    setup.Invoke(null, new object[] { element.transform, req, player, true, 1 });
+                    Console.WriteLine($"{req.m_resItem.name}: {text.text}");
+                    UnityEngine.Object.Destroy(element);
+                }
+                break;
             case "build":
                 Piece piece = roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]);
                 if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild)) { Console.WriteLine("missing materials"); break; }
@@ -268,6 +285,7 @@ public static class Program
             else if (c is TMP_Text t && !string.IsNullOrWhiteSpace(t.text) && t.GetComponentInParent<TMP_InputField>() == null)
                 lines.Add((t.GetComponentInParent<Button>() != null ? "[" + t.text + "]" : t.text).Replace("\n", " | "));
             else if (c is Slider s) lines.Add($"<slider {s.value:0}>");
+            else if (c is Button b && b.gameObject.name == "SN_IconButton") lines.Add("[lock]");
         }
         return lines;
     }
@@ -276,6 +294,12 @@ public static class Program
     {
         int nth = 1;
         if (text.Contains('#')) { nth = int.Parse(text.Substring(text.LastIndexOf('#') + 1)); text = text.Substring(0, text.LastIndexOf('#')).Trim(); }
+        if (text == "lock")
+        {
+            Panel().GetComponentsInChildren<Button>(false).First(b => b.gameObject.name == "SN_IconButton")
+                .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            return;
+        }
         var texts = Panel().GetComponentsInChildren<TMP_Text>(false).Where(t => t.GetComponentInParent<Button>() != null || t.GetComponentInParent<UnityEngine.EventSystems.IPointerClickHandler>() != null).ToList();
         var hit = texts.Where(t => t.text == text).Concat(texts.Where(t => t.text != text && t.text.Contains(text))).Skip(nth - 1).FirstOrDefault();
         if (hit == null) { Console.WriteLine("nothing to click with that text"); return; }

@@ -29,7 +29,9 @@ namespace StorageNetwork.Tests
             Assert.Contains("[Storage]", Program.PanelLines());
             Run("click Storage", "type Wood", "click Revert");
             Assert.Contains("[field 0] ''", Program.PanelLines());
-            Run("type Wood, Stone", "click Apply", "close");
+            Run("type Wood, Stone", "click Apply", "click lock", "close");
+            Assert.Equal("$piece_chest_wood\n[E] Open\nStorage: Wood, Stone (type locked)", Program.chests["a"].GetHoverText());
+            Run("open a", "click lock", "close");
             Assert.Equal("$piece_chest_wood\n[E] Open\nStorage: Wood, Stone", Program.chests["a"].GetHoverText());
         }
 
@@ -88,7 +90,14 @@ namespace StorageNetwork.Tests
         {
             Storage("a", null);
             Storage("b", null);
-            Run("open c", "click Input", "close", "craft Recipe_Club");
+            Run("open c", "click Input", "close");
+            var shown = new StringWriter();
+            TextWriter previous = System.Console.Out;
+            System.Console.SetOut(shown);
+            try { Run("requirements Recipe_Club"); }
+            finally { System.Console.SetOut(previous); }
+            Assert.Contains("Wood: 6<size=80%> / 32</size>", shown.ToString());
+            Run("craft Recipe_Club");
             Assert.Equal("Wood x26", Contents("a"));
             Assert.Equal("Resin x8, Stone x20", Contents("b"));
             Run("build fire_pit");
