@@ -82,7 +82,14 @@ namespace StorageNetwork.Tests
             Run("click Use default (20 m)");
             Assert.Contains(Program.PanelLines(), l => l.StartsWith("Current range: 20 m"));
             for (int i = 0; i < 14; i++) Run("click -");
-            Assert.Contains(Program.PanelLines(), l => l.Contains("would leave"));
+            Assert.Contains("1 storage chest would leave the network.", Program.PanelLines());
+            Run("click Save range");
+            Assert.Contains("Lower the range?", Program.PanelLines());
+            Run("click Make these chests flash");
+            Assert.NotEmpty(Program.chests["a"].GetComponentsInChildren<UnityEngine.Light>(false));
+            Run("click Lower range");
+            Assert.Contains(Program.PanelLines(), l => l.StartsWith("Current range: 6 m"));
+            Run("close", "frames 1900");
         }
 
         [Fact]
