@@ -1,0 +1,63 @@
+using System.Linq;
+using Xunit;
+
+namespace StorageNetwork.Tests
+{
+    /// <summary>The rules the sort and the panel rest on: tag lists, tag resolution, ranges and target choice.</summary>
+    public class RuleTests
+    {
+        public RuleTests() { Program.Start(StartupTests.ConfigPath); }
+
+        [Fact]
+        public void TagListsAreSanitisedDeduplicatedAndJoined()
+        {
+            Assert.Equal("abc", TagDatabase.Sanitize(" a,b|c\n"));
+            Assert.Equal(new[] { "Wood", "Fuel" }, TagDatabase.ParseList("Wood, wood ,,Fuel;"));
+            Assert.Equal("Wood,Fuel", TagDatabase.JoinList(new[] { "Wood", "WOOD", " ", "Fuel" }));
+        }
+
+        [Fact]
+        public void AUserRuleReplacesTheDefaultTagsAndAnEmptyRuleUntagsTheItem()
+        {
+            Assert.Contains("Material", SortService.ResolveTags("Wood").Defaults);
+            GlobalItemTags.Set("Wood", TagDatabase.ParseList("Special"));
+            Program.Run("frames 2");
+            var tags = SortService.ResolveTags("Wood");
+            Assert.Equal(new[] { "Special" }, tags.User);
+            GlobalItemTags.Set("Wood", new System.Collections.Generic.List<string>());
+            Program.Run("frames 2");
+            Assert.Empty(SortService.ResolveTags("Wood").User);
+            GlobalItemTags.Set("Wood", null);
+        }
+
+        [Fact]
+        public void RangesAreClampedAndZeroMeansTheDefault()
+        {
+            var c = Program.chests["c"];
+            ChestConfig.SetRange(c, 150f);
+            Assert.Equal(100f, ChestConfig.GetRange(c));
+            ChestConfig.SetRange(c, 0.5f);
+            Assert.Equal(2f, ChestConfig.GetRange(c));
+            ChestConfig.SetRange(c, 0f);
+            Assert.False(ChestConfig.HasCustomRange(c));
+            Assert.Equal(20f, ChestConfig.GetRange(c));
+        }
+
+        [Fact]
+        public void TargetsAreStorageChestsInRangeNearestFirstSkippingOnesInUse()
+        {
+            foreach (string name in new[] { "a", "b", "far" }) ChestConfig.SetRole(Program.chests[name], ChestRole.Storage);
+            ChestConfig.SetRole(Program.chests["c"], ChestRole.Input);
+            var targets = SortService.FindTargets(Program.chests["c"]).Select(t => t.Container).ToList();
+            Assert.Equal(new[] { Program.chests["b"], Program.chests["a"] }, targets);
+
+            ChestConfig.SetTags(Program.chests["a"], new[] { "Stone" });
+            Program.Run("inuse a on");
+            Program.chests["c"].GetInventory().AddItem(Program.chests["b"].GetInventory().GetAllItems()
+                .First(i => i.m_dropPrefab.name == "Stone").Clone());
+            SortService.SortInput(Program.chests["c"], false);
+            Assert.Single(Program.chests["a"].GetInventory().GetAllItems());
+            Assert.Single(Program.chests["c"].GetInventory().GetAllItems());
+        }
+    }
+}
