@@ -28,7 +28,9 @@ public static class Program
             manager = new GameObject("BepInEx_Manager");
             manager.AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
         }
+        // Leaving a world passes through the main menu for a frame before the next world loads.
         foreach (GameObject old in roots) UnityEngine.Object.Destroy(old);
+        if (roots.Count > 0) Frame();
         roots.Clear();
         chests.Clear();
         fieldIndex = 0;
@@ -189,6 +191,7 @@ public static class Program
                     "craft <recipe>              craft at the workbench (Recipe_Club)",
                     "build <piece>               build a piece (fire_pit)",
                     "requirements <recipe|piece> the amounts the crafting or build panel shows",
+                    "reload                      leave the world and load it again (chest settings start fresh)",
                     "frames [n]                  advance n frames" }));
                 break;
             case "chests":
@@ -218,6 +221,7 @@ public static class Program
                 chests[a[1]].GetInventory().AddItem(Stack(a[2], int.Parse(a[3])));
                 Console.WriteLine($"{a[1]}: " + string.Join(", ", chests[a[1]].GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
                 break;
+            case "reload": Start(Paths.ConfigPath); Console.WriteLine("left the world and loaded it again"); break;
             case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;
             case "click": Click(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
             case "field": fieldIndex = int.Parse(a[1]); break;

@@ -31,6 +31,19 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
+        public void TheWorldTagsFileIsReadBackWhenTheWorldLoadsAgain()
+        {
+            GlobalItemTags.Set("Flint", TagDatabase.ParseList("Tools"));
+            Program.Run("frames 2");
+            string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "StorageNetwork", "worlds", "Midgard.itemtags.txt");
+            System.IO.File.WriteAllText(file, System.IO.File.ReadAllText(file).Replace("Flint=Tools", "Flint=Knapped"));
+            Program.Start(StartupTests.ConfigPath);
+            Program.Run("frames 2");
+            Assert.Equal(new[] { "Knapped" }, SortService.ResolveTags("Flint").User);
+            GlobalItemTags.Set("Flint", null);
+        }
+
+        [Fact]
         public void RangesAreClampedAndZeroMeansTheDefault()
         {
             var c = Program.chests["c"];
