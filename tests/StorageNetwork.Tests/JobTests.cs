@@ -86,8 +86,17 @@ namespace StorageNetwork.Tests
             ((Command_Action)terminal.GetGizmos().First()).action();
             var window = Find.WindowStack.Windows.OfType<Window_StorageTerminal>().Single();
             World.Draw(window);
-            Assert.Contains(UIRecord.Drawn, d => d.Text == "Steel");
-            Assert.Contains(UIRecord.Drawn, d => d.Text == "Dye");
+            List<string> Names() => UIRecord.Drawn.Where(d => d.Text == "Steel" || d.Text == "Dye").Select(d => d.Text).ToList();
+            Assert.Equal(new[] { "Steel", "Dye" }, Names());
+            World.Click(window, "Sort: quantity   ↓");
+            World.Click(Find.WindowStack.Windows.OfType<FloatMenu>().Single(), "Sort: name");
+            World.Draw(window);
+            Assert.Equal(new[] { "Steel", "Dye" }, Names());
+            // Picking the current mode again flips it to ascending.
+            World.Click(window, "Sort: name   ↓");
+            World.Click(Find.WindowStack.Windows.OfType<FloatMenu>().Single(), "Sort: name");
+            World.Draw(window);
+            Assert.Equal(new[] { "Dye", "Steel" }, Names());
 
             UIRecord.PendingTyped = "dy";
             World.Draw(window);
@@ -95,7 +104,7 @@ namespace StorageNetwork.Tests
             Assert.DoesNotContain(UIRecord.Drawn, d => d.Text == "Steel");
             UIRecord.PendingTyped = "";
             World.Click(window, "☆");
-            Assert.True(SN_FavoritesComponent.Instance.IsFavorite(World.Def("Steel")));
+            Assert.True(SN_FavoritesComponent.Instance.IsFavorite(World.Def("Dye")));
 
             World.Click(window, "Steel");
             World.Click(window, "Stack (75)");
