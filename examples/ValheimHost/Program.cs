@@ -191,6 +191,7 @@ public static class Program
                     "craft <recipe>              craft at the workbench (Recipe_Club)",
                     "build <piece>               build a piece (fire_pit)",
                     "requirements <recipe|piece> the amounts the crafting or build panel shows",
+                    "config <Entry> <value>      change a config entry (CraftFromNetwork, BuildFromNetwork, ShowNetworkAmounts, FlashTimeout, ...)",
                     "reload                      leave the world and load it again (chest settings start fresh)",
                     "frames [n]                  advance n frames" }));
                 break;
@@ -220,6 +221,13 @@ public static class Program
             case "put":
                 chests[a[1]].GetInventory().AddItem(Stack(a[2], int.Parse(a[3])));
                 Console.WriteLine($"{a[1]}: " + string.Join(", ", chests[a[1]].GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                break;
+            case "config":
+                // A config entry changed while the game runs, as a configuration manager does.
+                var entry = (BepInEx.Configuration.ConfigEntryBase)Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true)
+                    .GetField(a[1], BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                entry.BoxedValue = Convert.ChangeType(a[2], entry.BoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+                Console.WriteLine($"{entry.Section}.{entry.Key} = {entry.BoxedValue}");
                 break;
             case "reload": Start(Paths.ConfigPath); Console.WriteLine("left the world and loaded it again"); break;
             case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;

@@ -44,6 +44,38 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
+        public void CraftingAndBuildingFromTheNetworkFollowTheirConfigEntries()
+        {
+            foreach (string name in new[] { "a", "b" }) ChestConfig.SetRole(Program.chests[name], ChestRole.Storage);
+            ChestConfig.SetRole(Program.chests["c"], ChestRole.Input);
+            try
+            {
+                Program.Run("config CraftFromNetwork false");
+                Program.Run("craft Recipe_Club");
+                Assert.Equal(30, Program.chests["a"].GetInventory().CountItems("$item_wood"));
+                Program.Run("config BuildFromNetwork false");
+                Program.Run("build fire_pit");
+                Assert.Equal(20, Program.chests["b"].GetInventory().CountItems("$item_stone"));
+                Program.Run("config BuildFromNetwork true");
+                Program.Run("build fire_pit");
+                Assert.Equal(15, Program.chests["b"].GetInventory().CountItems("$item_stone"));
+                Program.Run("config ShowNetworkAmounts false");
+                var shown = new System.IO.StringWriter();
+                System.IO.TextWriter previous = System.Console.Out;
+                System.Console.SetOut(shown);
+                try { Program.Run("requirements Recipe_Club"); }
+                finally { System.Console.SetOut(previous); }
+                Assert.Contains("Wood: 6" + System.Environment.NewLine, shown.ToString());
+            }
+            finally
+            {
+                Program.Run("config CraftFromNetwork true");
+                Program.Run("config BuildFromNetwork true");
+                Program.Run("config ShowNetworkAmounts true");
+            }
+        }
+
+        [Fact]
         public void RangesAreClampedAndZeroMeansTheDefault()
         {
             var c = Program.chests["c"];
