@@ -25,14 +25,9 @@ static class Program
         PlayDataLoader.LoadAllPlayData(Path.Combine(modFolder, "stubs", "RimWorld", "Core"), modFolder);
         Current.Game = new Game();
         foreach (Type t in ModTypes(typeof(GameComponent))) Current.Game.components.Add((GameComponent)Activator.CreateInstance(t, Current.Game));
-        map = new Map(30, 30);
-        foreach (Type t in ModTypes(typeof(MapComponent))) map.components.Add((MapComponent)Activator.CreateInstance(t, map));
-        Current.Game.Maps.Add(map);
-        Current.Game.CurrentMap = map;
+        UseMap(NewMap());
         colonist = (Pawn)Make("Human", 1, new IntVec3(2, 0, 2));
-        colonist.Name = "Alice";
-        colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
-        colonist.drugs.CurrentPolicy.entries.Add(new DrugPolicyEntry { drug = DefDatabase<ThingDef>.GetNamed("Beer"), allowedForJoy = true });
+        SetUpColonist();
         Console.WriteLine("Map 30x30 with colonist Alice at (2, 0, 2). Type 'help'.");
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -153,6 +148,40 @@ static class Program
             case "god": DebugSettings.godMode = !DebugSettings.godMode; Console.WriteLine("god mode " + DebugSettings.godMode); break;
             default: Console.WriteLine("unknown command; type 'help'"); break;
         }
+    }
+
+    /// <summary>A map with the mod's map components, as the game adds every MapComponent class to a new map.</summary>
+    static Map NewMap()
+    {
+        var m = new Map(30, 30);
+        foreach (Type t in ModTypes(typeof(MapComponent))) m.components.Add((MapComponent)Activator.CreateInstance(t, m));
+        return m;
+    }
+
+    static void UseMap(Map m)
+    {
+        Current.Game.Maps.Clear();
+        Current.Game.Maps.Add(m);
+        Current.Game.CurrentMap = map = m;
+    }
+
+    /// <summary>Alice, whose drug policy allows beer for joy.</summary>
+    static void SetUpColonist()
+    {
+        colonist.Name = "Alice";
+        colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
+        colonist.drugs.CurrentPolicy.entries.Add(new DrugPolicyEntry { drug = DefDatabase<ThingDef>.GetNamed("Beer"), allowedForJoy = true });
+    }
+
+    /// <summary>Reads an object's saved values back, in the game's two load passes.</summary>
+    static void ReadBack(IExposable x, Dictionary<string, object> saved)
+    {
+        SaveStore.Current = saved;
+        Scribe.mode = LoadSaveMode.LoadingVars;
+        x.ExposeData();
+        Scribe.mode = LoadSaveMode.PostLoadInit;
+        x.ExposeData();
+        Scribe.mode = LoadSaveMode.Inactive;
     }
 
     static Thing Make(string defName, int count, IntVec3 cell)
@@ -299,37 +328,20 @@ static class Program
     static void Load()
     {
         var things = save.Keys.OfType<Thing>().ToList();
-        var newMap = new Map(30, 30);
-        foreach (Type t in ModTypes(typeof(MapComponent))) newMap.components.Add((MapComponent)Activator.CreateInstance(t, newMap));
+        var newMap = NewMap();
         foreach (Thing old in things)
         {
-            Thing t = (Thing)Activator.CreateInstance(old.def.thingClass);
-            t.def = old.def;
+            Thing t = ThingMaker.MakeThing(old.def, old.Stuff);
             t.stackCount = old.stackCount;
             t.SetFaction(old.Faction);
-            if (t is ThingWithComps) { t.PostMake(); }
-            Scribe.mode = LoadSaveMode.LoadingVars;
-            SaveStore.Current = save[old];
-            t.ExposeData();
-            Scribe.mode = LoadSaveMode.PostLoadInit;
-            t.ExposeData();
-            Scribe.mode = LoadSaveMode.Inactive;
+            ReadBack(t, save[old]);
             t.Position = old.Position;
             t.SpawnSetup(newMap, true);
             if (old == colonist) colonist = (Pawn)t;
         }
-        foreach (GameComponent c in Current.Game.components)
-        {
-            SaveStore.Current = save[c];
-            Scribe.mode = LoadSaveMode.LoadingVars; c.ExposeData();
-            Scribe.mode = LoadSaveMode.PostLoadInit; c.ExposeData();
-        }
-        Scribe.mode = LoadSaveMode.Inactive;
-        Current.Game.Maps.Clear();
-        Current.Game.Maps.Add(newMap);
-        Current.Game.CurrentMap = map = newMap;
-        colonist.Name = "Alice";
-        colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
+        foreach (GameComponent c in Current.Game.components) ReadBack(c, save[c]);
+        UseMap(newMap);
+        SetUpColonist();
         Console.WriteLine($"loaded {things.Count} things");
     }
 
