@@ -197,8 +197,8 @@ public static class Program
                 break;
             case "chests":
                 foreach (var kv in chests)
-                    Console.WriteLine($"{kv.Key}: " + string.Join(", ", kv.Value.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
-                Console.WriteLine("player: " + string.Join(", ", player.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                    Console.WriteLine($"{kv.Key}: " + Contents(kv.Value.GetInventory()));
+                Console.WriteLine("player: " + Contents(player.GetInventory()));
                 break;
             case "open": gui.Show(chests[a[1]]); Frame(); Frame(); PrintPanel(); break;
             case "panel": Frame(); PrintPanel(); break;
@@ -220,7 +220,7 @@ public static class Program
                 break;
             case "put":
                 chests[a[1]].GetInventory().AddItem(Stack(a[2], int.Parse(a[3])));
-                Console.WriteLine($"{a[1]}: " + string.Join(", ", chests[a[1]].GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}")));
+                Console.WriteLine($"{a[1]}: " + Contents(chests[a[1]].GetInventory()));
                 break;
             case "config":
                 // A config entry changed while the game runs, as a configuration manager does.
@@ -275,6 +275,10 @@ public static class Program
     }
 
     static int fieldIndex;
+
+    /// <summary>An inventory as the player reads it: "Wood x30, Stone x20".</summary>
+    public static string Contents(Inventory inventory)
+        => string.Join(", ", inventory.GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}"));
 
     static GameObject Panel() => gui.m_player.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == "StorageNetworkPanel");
 

@@ -10,8 +10,7 @@ namespace StorageNetwork.Tests
     {
         public JobTests() { Program.Start(StartupTests.ConfigPath); }
 
-        static string Contents(string chest) => string.Join(", ", Program.chests[chest].GetInventory().GetAllItems()
-            .Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}"));
+        static string Contents(string chest) => Program.Contents(Program.chests[chest].GetInventory());
 
         static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
 
