@@ -115,20 +115,22 @@ namespace StorageNetwork
 
         /// <summary>
         /// The chests an item goes to, in order: the matching chests nearest first, or else the
-        /// overflow chests. A chest tag matches one of the item's tags or its prefab name.
+        /// overflow chests (then <paramref name="overflow"/> is set). A chest tag matches one of
+        /// the item's tags or its prefab name.
         /// </summary>
-        private static List<Target> ChestsFor(List<Target> targets, string prefab)
+        private static List<Target> ChestsFor(List<Target> targets, string prefab, out bool overflow)
         {
             HashSet<string> tags = TagDatabase.NewSet();
             tags.UnionWith(ResolveTags(prefab).Effective);
             tags.Add(prefab);
             List<Target> matching = targets.Where(t => t.Tags.Any(tags.Contains)).ToList();
-            if (matching.Count > 0)
+            overflow = matching.Count == 0;
+            if (!overflow)
             {
                 return matching;
             }
-            string overflow = Plugin.OverflowTag.Value;
-            return targets.Where(t => t.Tags.Contains(overflow, StringComparer.OrdinalIgnoreCase)).ToList();
+            string overflowTag = Plugin.OverflowTag.Value;
+            return targets.Where(t => t.Tags.Contains(overflowTag, StringComparer.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>Where an item put into the Input chest would go.</summary>
@@ -138,13 +140,12 @@ namespace StorageNetwork
             {
                 return "";
             }
-            List<Target> targets = FindTargets(input);
-            List<Target> chests = ChestsFor(targets, prefab);
+            bool overflow;
+            List<Target> chests = ChestsFor(FindTargets(input), prefab, out overflow);
             if (chests.Count == 0)
             {
                 return "No storage chest in range takes this item; it stays in the input chest.";
             }
-            bool overflow = !targets.Any(t => t.Tags.Any(ResolveTags(prefab).Effective.Concat(new[] { prefab }).Contains));
             return (overflow ? "Matches no tags; goes to the overflow chest " : "Goes to ") + chests[0].Label();
         }
 
@@ -164,7 +165,8 @@ namespace StorageNetwork
             int moved = 0;
             foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
             {
-                foreach (Target target in ChestsFor(targets, TagDatabase.PrefabName(item)))
+                bool overflow;
+                foreach (Target target in ChestsFor(targets, TagDatabase.PrefabName(item), out overflow))
                 {
                     Inventory to = target.Container.GetInventory();
                     if (to == null || ChestConfig.IsInUseByOthers(target.Container) || (!preview && !ChestConfig.EnsureOwner(target.Container)))
