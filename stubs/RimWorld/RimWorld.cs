@@ -92,12 +92,6 @@ namespace RimWorld
         public bool Allows(Thing t) => Allows(t.def);
         public void SetAllow(ThingDef def, bool allow) { if (allow) allowedDefs.Add(def); else allowedDefs.Remove(def); }
         public void SetAllow(ThingCategoryDef cat, bool allow) { foreach (var d in cat.DescendantThingDefs) SetAllow(d, allow); }
-        public void SetAllowAll(ThingFilter parentFilter)
-        {
-            allowedDefs.Clear();
-            foreach (var d in parentFilter != null ? parentFilter.AllowedThingDefs : DefDatabase<ThingDef>.AllDefs.Where(d => d.category == ThingCategory.Item))
-                allowedDefs.Add(d);
-        }
         public void CopyAllowancesFrom(ThingFilter other) { allowedDefs.Clear(); allowedDefs.UnionWith(other.allowedDefs); }
         // The XML loader fills these lists, then ResolveReferences turns them into allowed defs.
         public List<string> thingDefs = new List<string>();
@@ -209,18 +203,15 @@ namespace RimWorld
     {
         private bool powerOnInt = true;
         public bool PowerOn { get => powerOnInt; set => powerOnInt = value; }
-        public float PowerOutput => -props.basePowerConsumption;
         public override string CompInspectStringExtra() => $"Power needed: {props.basePowerConsumption:0} W" + (PowerOn ? "" : " (off)");
     }
 
     public class CompHeatPusher : ThingComp
     {
-        public float pushedHeat;
         public virtual bool ShouldPushHeatNow => parent.Spawned;
         public override void CompTickRare()
         {
             if (!ShouldPushHeatNow) return;
-            pushedHeat += props.heatPerSecond * 4.1666665f;
             parent.Map.temperature += props.heatPerSecond * 0.01f;
         }
     }

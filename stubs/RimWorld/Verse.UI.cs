@@ -91,7 +91,6 @@ namespace Verse
         public static void DrawBoxSolid(Rect rect, Color color) { }
         public static void DrawAtlas(Rect rect, Texture2D atlas) { }
         public static void DrawLineHorizontal(float x, float y, float length, Color color) { }
-        public static void DrawHighlightIfMouseover(Rect rect) { }
         public static void ThingIcon(Rect rect, ThingDef thingDef, ThingDef stuffDef = null, object thingStyleDef = null, float scale = 1f, Color? color = null, int? graphicIndexOverride = null)
             => UIRecord.Add("Icon", rect, thingDef?.label);
 

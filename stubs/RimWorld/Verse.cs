@@ -134,7 +134,6 @@ namespace Verse
     public static class DefDatabase<T> where T : Def
     {
         private static readonly List<T> defs = new List<T>();
-        public static List<T> AllDefsListForReading => defs;
         public static IEnumerable<T> AllDefs => defs;
         public static void Add(T def) { defs.RemoveAll(d => d.defName == def.defName); defs.Add(def); }
         public static T GetNamedSilentFail(string name) => defs.FirstOrDefault(d => d.defName == name);
@@ -578,7 +577,7 @@ namespace Verse
         }
     }
 
-    public class Thing : IExposable, ISelectable
+    public class Thing : IExposable
     {
         public ThingDef def;
         public int thingIDNumber = nextID++;
@@ -680,8 +679,6 @@ namespace Verse
         public virtual bool PreventPlayerSellingThingsNearby(ref string reason) => false;
         public virtual void Notify_ReceivedThing(Thing newItem) { }
     }
-
-    public interface ISelectable { }
 
     public class ThingComp
     {
@@ -816,7 +813,6 @@ namespace Verse
     {
         protected IThingHolder owner;
         public int maxStacks = 999999;
-        protected bool dontTickContents;
         public IThingHolder Owner => owner;
         public abstract int Count { get; }
         public abstract Thing this[int index] { get; set; }
@@ -991,7 +987,6 @@ namespace Verse
         public SoundDef soundClose;
         private WindowResizer resizer;
         public virtual Vector2 InitialSize => new Vector2(500f, 500f);
-        protected virtual float Margin => 18f;
         public abstract void DoWindowContents(Rect inRect);
         public virtual void PreOpen() { windowRect = new Rect(0f, 0f, InitialSize.x, InitialSize.y); }
         public virtual void PostOpen() { }
@@ -1018,7 +1013,6 @@ namespace Verse
             window.PostClose();
             return true;
         }
-        public bool IsOpen<T>() => Windows.OfType<T>().Any();
     }
 }
 
