@@ -22,8 +22,8 @@ namespace Verse
         private static readonly List<ThingFilter> filters = new List<ThingFilter>();
         private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
-        private static IEnumerable<Type> AllTypes => AppDomain.CurrentDomain.GetAssemblies()
-            .Where(a => !a.IsDynamic).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } });
+        /// <summary>Every type of the loaded assemblies, listed once the mods' assemblies are in.</summary>
+        private static List<Type> types;
 
         /// <summary>Loads each content folder (the game's Core first, then the mods) as the game does at start-up.</summary>
         public static void LoadAllPlayData(params string[] contentFolders)
@@ -31,11 +31,17 @@ namespace Verse
             ContentFinderRoots.Folders.Clear();
             foreach (string folder in contentFolders)
             {
-                ContentFinderRoots.Folders.Add(Path.Combine(folder, "Textures"));
                 string assemblies = Path.Combine(folder, "Assemblies");
                 if (Directory.Exists(assemblies))
                     foreach (string dll in Directory.GetFiles(assemblies, "*.dll"))
                         Assembly.Load(AssemblyName.GetAssemblyName(dll));
+            }
+            types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+                .ToList();
+            foreach (string folder in contentFolders)
+            {
+                ContentFinderRoots.Folders.Add(Path.Combine(folder, "Textures"));
                 string defs = Path.Combine(folder, "Defs");
                 if (Directory.Exists(defs))
                     foreach (string file in Directory.GetFiles(defs, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))
@@ -60,14 +66,14 @@ namespace Verse
             foreach (ThingFilter filter in filters) filter.ResolveReferences();
             filters.Clear();
 
-            foreach (Type type in AllTypes.Where(t => t.IsDefined(typeof(DefOf), false)))
+            foreach (Type type in types.Where(t => t.IsDefined(typeof(DefOf), false)))
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
                 {
                     object def = NamedDef(field.FieldType, field.Name);
                     if (def == null) Problem($"{type.Name}.{field.Name}: no {field.FieldType.Name} of that name");
                     field.SetValue(null, def);
                 }
-            foreach (Type type in AllTypes.Where(t => t.IsDefined(typeof(StaticConstructorOnStartup), false)))
+            foreach (Type type in types.Where(t => t.IsDefined(typeof(StaticConstructorOnStartup), false)))
                 RuntimeHelpers.RunClassConstructor(type.TypeHandle);
         }
 
@@ -85,7 +91,7 @@ namespace Verse
         }
 
         private static Type FindType(string name)
-            => AllTypes.FirstOrDefault(t => t.FullName == name) ?? AllTypes.FirstOrDefault(t => t.Name == name && !t.IsNested);
+            => types.FirstOrDefault(t => t.FullName == name) ?? types.FirstOrDefault(t => t.Name == name && !t.IsNested);
 
         private static object Read(XElement el, Type type)
         {
