@@ -861,14 +861,12 @@ namespace Verse
     public class ThingOwner<T> : ThingOwner where T : Thing
     {
         private readonly List<T> innerList = new List<T>();
-        private readonly bool oneStackOnly;
 
         public ThingOwner() { }
         public ThingOwner(IThingHolder owner) { this.owner = owner; }
         public ThingOwner(IThingHolder owner, bool oneStackOnly, LookMode contentsLookMode = LookMode.Deep, bool removeContentsIfDestroyed = true)
         {
             this.owner = owner;
-            this.oneStackOnly = oneStackOnly;
             if (oneStackOnly) maxStacks = 1;
         }
 
