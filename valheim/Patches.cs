@@ -33,14 +33,11 @@ namespace StorageNetwork
         [HarmonyPatch(typeof(InventoryGui), "CloseContainer")]
         private static class CloseContainer
         {
-            // A prefix, since the game forgets the container once it is closed.
+            // A prefix, since the game forgets the container once it is closed. SortInput leaves
+            // any chest that is not an Input chest alone.
             private static void Prefix(InventoryGui __instance)
             {
-                Container c = CurrentContainer(__instance);
-                if (c != null && ChestConfig.GetRole(c) == ChestRole.Input)
-                {
-                    SortService.SortInput(c, preview: false);
-                }
+                SortService.SortInput(CurrentContainer(__instance), preview: false);
             }
         }
 
