@@ -182,6 +182,7 @@ public static class Program
                     "click <text>[#n]            click the (n-th) button showing that text; 'click lock' the lock icon",
                     "type <text>                 focus the first input field (or the one after 'field <n>') and type",
                     "field <n>                   choose which input field 'type' writes into",
+                    "slider <value>              drag the panel's slider to a value",
                     "key <name>                  press a key or game button (Escape, Map, Inventory)",
                     "close                       close the chest",
                     "hover <chest>               print the chest's hover text",
@@ -233,6 +234,7 @@ public static class Program
             case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;
             case "click": Click(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
             case "field": fieldIndex = int.Parse(a[1]); break;
+            case "slider": Panel().GetComponentsInChildren<Slider>(false).First().value = float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture); Frame(); PrintPanel(); break;
             case "type": Type_(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
             case "key":
                 if (Enum.TryParse(a[1], out KeyCode k)) Input.PressedThisFrame.Add(k);

@@ -82,7 +82,7 @@ namespace StorageNetwork.Tests
             Assert.Contains("Current range: 19 m", Program.PanelLines());
             Run("click Use default (20 m)");
             Assert.Contains(Program.PanelLines(), l => l.StartsWith("Current range: 20 m"));
-            for (int i = 0; i < 14; i++) Run("click -");
+            Run("slider 6.4");
             Assert.Contains("1 storage chest would leave the network.", Program.PanelLines());
             Run("click Save range");
             Assert.Contains("Lower the range?", Program.PanelLines());
