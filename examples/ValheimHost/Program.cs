@@ -60,6 +60,9 @@ public static class Program
         drop.m_itemData.m_shared.m_name = "$" + token;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
         drop.m_itemData.m_dropPrefab = go;
+        Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 1f);
+        icon.name = prefab;
+        drop.m_itemData.m_shared.m_icons = new[] { icon };
         Localization.instance.m_translations[token] = name;
         ObjectDB.instance.m_items.Add(go);
         return drop;
@@ -290,7 +293,7 @@ public static class Program
         Console.WriteLine(lines.Count == 0 ? "(no panel)" : string.Join("\n", lines.Select(l => "  " + l)));
     }
 
-    /// <summary>What the open panel shows: texts, [buttons], [field n] inputs and sliders.</summary>
+    /// <summary>What the open panel shows: texts, [buttons], [field n] inputs, sliders and <item> icons.</summary>
     public static List<string> PanelLines()
     {
         var lines = new List<string>();
@@ -303,6 +306,7 @@ public static class Program
             else if (c is TMP_Text t && !string.IsNullOrWhiteSpace(t.text) && t.GetComponentInParent<TMP_InputField>() == null)
                 lines.Add((t.GetComponentInParent<Button>() != null ? "[" + t.text + "]" : t.text).Replace("\n", " | "));
             else if (c is Slider s) lines.Add($"<slider {s.value:0}>");
+            else if (c is Image icon && icon.enabled && icon.sprite != null && c.name == "icon") lines.Add($"<{icon.sprite.name}>");
             else if (c is Button b && b.gameObject.name == "SN_IconButton") lines.Add("[lock]");
         }
         return lines;

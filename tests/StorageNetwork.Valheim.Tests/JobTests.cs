@@ -54,10 +54,13 @@ namespace StorageNetwork.Tests
         {
             Storage("b", null);
             Run("open c", "click Input", "click Overview");
-            var lines = Program.PanelLines();
-            Assert.Contains("10", lines);
-            Assert.Contains("20", lines);
-            Run("click 20");
+            string Icons() => string.Join(" ", Program.PanelLines().Where(l => l.StartsWith("<")));
+            Assert.Equal("<Resin> <Stone>", Icons());
+            Run("click By name");
+            Assert.Equal("<Stone> <Resin>", Icons());
+            Run("type res");
+            Assert.Equal("<Resin>", Icons());
+            Run("type ", "click 20");
             Assert.Contains("1 chest is flashing until opened.", Program.PanelLines());
             Run("click Stop");
             Assert.DoesNotContain("[Stop]", Program.PanelLines());
