@@ -151,8 +151,8 @@ namespace StorageNetwork
 
         /// <summary>
         /// Moves each item of the Input chest into its chests as far as they have room. Locked
-        /// chests, chests another player has open, and ones that can't be owned are skipped. With preview set nothing
-        /// moves. Returns the number of items moved (or that would move).
+        /// chests, chests another player has open, and ones that can't be owned are skipped. With
+        /// preview set nothing moves. Returns the number of items moved (or that would move).
         /// </summary>
         internal static int SortInput(Container input, bool preview)
         {
