@@ -10,33 +10,53 @@ using UnityEngine;
 using Verse;
 using Verse.AI;
 
-static class Program
+public static class Program
 {
-    static Map map;
-    static Pawn colonist;
+    public static Map map;
+    public static Pawn colonist, dog;
     static Thing selected;
     static List<Gizmo> gizmos = new List<Gizmo>();
-    static readonly Dictionary<object, Dictionary<string, object>> save = new Dictionary<object, Dictionary<string, object>>();
+    static readonly List<Dictionary<string, object>> savedThings = new List<Dictionary<string, object>>();
+    static readonly Dictionary<Type, Dictionary<string, object>> savedComponents = new Dictionary<Type, Dictionary<string, object>>();
+    static bool loaded;
 
     static void Main()
     {
-        string modFolder = FindModFolder();
-        Directory.SetCurrentDirectory(modFolder);
-        PlayDataLoader.LoadAllPlayData(Path.Combine(modFolder, "stubs", "RimWorld", "Core"), modFolder);
+        Start();
+        Console.WriteLine("Map 30x30 with colonist Alice at (2, 0, 2) and her husky Rex at (3, 0, 2). Type 'help'.");
+        string line;
+        while ((line = Console.ReadLine()) != null) Run(line);
+    }
+
+    /// <summary>Loads the mod folder once, as the game does at start-up, then starts a new game on a fresh map.</summary>
+    public static void Start()
+    {
+        if (!loaded)
+        {
+            string modFolder = FindModFolder();
+            Directory.SetCurrentDirectory(modFolder);
+            PlayDataLoader.LoadAllPlayData(Path.Combine(modFolder, "stubs", "RimWorld", "Core"), modFolder);
+            loaded = true;
+        }
         Current.Game = new Game();
         foreach (Type t in ModTypes(typeof(GameComponent))) Current.Game.components.Add((GameComponent)Activator.CreateInstance(t, Current.Game));
+        Find.WindowStack.Windows.Clear();
+        savedThings.Clear();
         UseMap(NewMap());
         colonist = (Pawn)Make("Human", 1, new IntVec3(2, 0, 2));
+        dog = (Pawn)Make("Husky", 1, new IntVec3(3, 0, 2));
+        dog.Name = "Rex";
         SetUpColonist();
-        Console.WriteLine("Map 30x30 with colonist Alice at (2, 0, 2). Type 'help'.");
-        string line;
-        while ((line = Console.ReadLine()) != null)
-        {
-            string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (a.Length == 0 || a[0].StartsWith("#")) continue;
-            try { Run(a); }
-            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
-        }
+    }
+
+    /// <summary>One typed command; the game draws a frame before it reads the next input.</summary>
+    public static void Run(string line)
+    {
+        string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (a.Length == 0 || a[0].StartsWith("#")) return;
+        Time.Advance(1f / 60f);
+        try { Run(a); }
+        catch (Exception e) { Console.WriteLine("error: " + e.Message); }
     }
 
     static void Run(string[] a)
@@ -62,7 +82,9 @@ static class Program
                     "power <x> <z> on|off        switch a building's power",
                     "temp <celsius>              set the map's temperature",
                     "rot <x> <z>                 print the rot progress of things on a cell or in a server",
-                    "find <def>|food|medicine|drug|joy|dye   run the colonist's search and start a job on it",
+                    "find <def>|food|medicine|drug|joy|dye [Rex]   run the colonist's (or the husky's) search and start a job on it",
+                    "surgery <care>              pick medicine for a medical bill on Alice (care: NoMeds, HerbalOrWorse, NormalOrWorse, Best)",
+                    "allow <def|category> on|off the storage tab: allow or disallow in the selected building's filter",
                     "counts <def>                resource counter, availability, bills, recipes, build stuff list",
                     "frame <def> <x> <z>         place a frame and deliver its materials",
                     "trade                       what a trader and a caravan see, and the beacon's rule",
@@ -79,6 +101,7 @@ static class Program
                 break;
             case "remove":
                 Building target = Cell(1).GetThingList(map).OfType<Building>().FirstOrDefault();
+                if (target == null) { Console.WriteLine("no building there"); break; }
                 AcceptanceReport r = target.DeconstructibleBy(Faction.OfPlayer);
                 if (!r.Accepted) { Console.WriteLine("refused: " + r.Reason); break; }
                 target.Destroy(DestroyMode.Deconstruct);
@@ -89,12 +112,14 @@ static class Program
                 Console.WriteLine($"tick {Find.TickManager.TicksGame}, {map.temperature:0.0} C");
                 break;
             case "select":
-                selected = Cell(1).GetThingList(map).OrderBy(t => t is Building ? 0 : 1).First();
+                selected = Cell(1).GetThingList(map).OrderBy(t => t is Building ? 0 : 1).FirstOrDefault();
+                if (selected == null) { Console.WriteLine("nothing there"); break; }
                 Console.WriteLine(selected.LabelCap + "\n" + selected.GetInspectString());
                 gizmos = selected.GetGizmos().ToList();
                 for (int i = 0; i < gizmos.Count; i++) Console.WriteLine($"  gizmo {i}: {(gizmos[i] as Command)?.defaultLabel}");
                 break;
             case "gizmo":
+                if (I(1) < 0 || I(1) >= gizmos.Count) { Console.WriteLine($"no gizmo {a[1]}; 'select' lists them"); break; }
                 ((Command_Action)gizmos[I(1)]).action();
                 if (Find.WindowStack.Windows.Count > 0) Draw();
                 break;
@@ -131,7 +156,16 @@ static class Program
                 foreach (Thing t in Cell(1).GetThingList(map).SelectMany(t => t is IThingHolder h ? h.GetDirectlyHeldThings().ToList() : new List<Thing> { t }))
                     if ((t as ThingWithComps)?.GetComp<CompRottable>() is CompRottable rot) Console.WriteLine($"{t.LabelCap}: rot {rot.RotProgress}");
                 break;
-            case "find": Find_(a[1]); break;
+            case "find": Find_(a[1], a.Length > 2 && a[2] == dog.Name ? dog : colonist); break;
+            case "surgery": Surgery((MedicalCareCategory)Enum.Parse(typeof(MedicalCareCategory), a[1])); break;
+            case "allow":
+                StorageSettings settings = (selected as IStoreSettingsParent)?.GetStoreSettings();
+                if (settings == null || selected.def.inspectorTabs?.Contains(typeof(ITab_Storage)) != true) { Console.WriteLine("the selection has no storage tab"); break; }
+                bool allow = a[2] == "on";
+                if (DefDatabase<ThingCategoryDef>.GetNamedSilentFail(a[1]) is ThingCategoryDef cat) settings.filter.SetAllow(cat, allow);
+                else settings.filter.SetAllow(DefDatabase<ThingDef>.GetNamed(a[1]), allow);
+                Console.WriteLine($"{selected.LabelCap} {(allow ? "allows" : "disallows")} {a[1]}");
+                break;
             case "counts": Counts(DefDatabase<ThingDef>.GetNamed(a[1])); break;
             case "frame":
                 var frame = (Frame)ThingMaker.MakeThing(new ThingDef { defName = "Frame_" + a[1], thingClass = typeof(Frame), category = ThingCategory.Building });
@@ -169,6 +203,7 @@ static class Program
     static void SetUpColonist()
     {
         colonist.Name = "Alice";
+        colonist.playerSettings = new Pawn_PlayerSettings();
         colonist.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
         colonist.drugs.CurrentPolicy.entries.Add(new DrugPolicyEntry { drug = DefDatabase<ThingDef>.GetNamed("Beer"), allowedForJoy = true });
     }
@@ -197,6 +232,7 @@ static class Program
     static void Tick()
     {
         int now = ++Find.TickManager.TicksGame;
+        Time.Advance(1f / 60f);
         foreach (Thing t in map.listerThings.AllThings.ToList())
         {
             if (!t.Spawned) continue;
@@ -218,8 +254,10 @@ static class Program
             colonist.jobs.StartJob(JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("HaulToCell"), t, cell));
             t.DeSpawn();
             colonist.Position = cell;
-            Console.WriteLine($"{colonist.LabelShort} hauls {t.LabelCap} to {((Thing)dest).def.label} at {cell}");
+            string label = t.LabelCap;
             if (!GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Direct)) GenPlace.TryPlaceThing(t, cell, map, ThingPlaceMode.Near);
+            Console.WriteLine($"{colonist.LabelShort} hauls {label} to {((Thing)dest).def.label} at {cell}; it ends " +
+                (t.Spawned ? $"on the ground at {t.Position}" : t.ParentHolder is Thing holder ? $"in the {holder.def.label} at {holder.Position}" : "merged into a stored stack"));
             colonist.jobs.EndCurrentJob(JobCondition.Succeeded);
             return;
         }
@@ -239,44 +277,76 @@ static class Program
         UIRecord.Messages.Clear();
     }
 
-    static void StartJob(Job job)
+    static void StartJob(Job job, Pawn pawn = null, TargetIndex item = TargetIndex.A)
     {
-        colonist.jobs.StartJob(job);
-        Thing t = job.targetA.Thing;
-        Console.WriteLine($"{colonist.LabelShort} starts {job.def.defName} on {t?.LabelCap} " + (t != null && t.Spawned ? $"lying at {t.Position}" : "(not on the map)"));
+        pawn = pawn ?? colonist;
+        pawn.jobs.StartJob(job);
+        Thing t = job.GetTarget(item).Thing;
+        Console.WriteLine($"{pawn.LabelShort} starts {job.def.defName} on {t?.LabelCap} " + (t != null && t.Spawned ? $"lying at {t.Position}" : "(not on the map)")
+            + (job.count > 0 ? $", count {job.count}" : ""));
     }
 
-    static void Find_(string what)
+    /// <summary>The pawn's search, then the job its job giver makes on the result, with the count that giver sets.</summary>
+    static void Find_(string what, Pawn seeker)
     {
         Thing found;
+        Job job;
         switch (what)
         {
             case "food":
-                FoodUtility.TryFindBestFoodSourceFor(colonist, colonist, false, out found, out _);
+                FoodUtility.TryFindBestFoodSourceFor(seeker, seeker, false, out found, out _);
+                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
+                if (job != null) job.count = FoodUtility.WillIngestStackCountOf(seeker, found.def, FoodUtility.NutritionForEater(seeker, found));
                 break;
             case "medicine":
-                colonist.injuries = 2;
-                found = HealthAIUtility.FindBestMedicine(colonist, colonist);
+                seeker.injuries = 2;
+                found = HealthAIUtility.FindBestMedicine(seeker, seeker);
+                job = found == null ? null : JobMaker.MakeJob(JobDefOf.TendPatient, seeker, found);
+                if (job != null) job.count = Medicine.GetMedicineCountToFullyHeal(seeker);
                 break;
             case "drug":
-                found = new JoyGiver_TakeDrug().BestIngestItem(colonist, null);
+                found = new JoyGiver_TakeDrug().BestIngestItem(seeker, null);
+                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             case "joy":
                 var set = new List<Thing>();
-                new JoyGiver { def = new JoyGiverDef { thingDefs = { DefDatabase<ThingDef>.GetNamed("Beer") } } }.GetSearchSet(colonist, set);
+                new JoyGiver { def = new JoyGiverDef { thingDefs = { DefDatabase<ThingDef>.GetNamed("Beer") } } }.GetSearchSet(seeker, set);
                 found = set.FirstOrDefault();
+                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             case "dye":
-                found = PaintUtility.FindNearbyDyes(colonist, false).FirstOrDefault();
+                found = PaintUtility.FindNearbyDyes(seeker, false).FirstOrDefault();
+                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             default:
-                found = GenClosest.ClosestThingReachable(colonist.Position, map, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed(what)),
-                    PathEndMode.ClosestTouch, TraverseParms.For(colonist));
+                found = GenClosest.ClosestThingReachable(seeker.Position, map, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed(what)),
+                    PathEndMode.ClosestTouch, TraverseParms.For(seeker));
+                job = found == null ? null : JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("HaulToCell"), found, seeker.Position);
+                if (job != null) job.count = found.stackCount;
                 break;
         }
         if (found == null) { Console.WriteLine("found nothing"); return; }
+        if (job.count <= 0) job.count = 1;
         Console.WriteLine($"found {found.LabelCap} " + (found.Spawned ? $"at {found.Position}" : "held in " + found.ParentHolder));
-        StartJob(JobMaker.MakeJob(JobDefOf.Ingest, found));
+        StartJob(job, seeker, job.def == JobDefOf.TendPatient ? TargetIndex.B : TargetIndex.A);
+    }
+
+    /// <summary>The doctor's ingredient choice for a medical bill on Alice, over the medicine on the map and in the network.</summary>
+    static void Surgery(MedicalCareCategory care)
+    {
+        colonist.playerSettings.medCare = care;
+        var recipe = new RecipeDef { defName = "SurgeryOnAlice" };
+        var ing = new IngredientCount { count = 1 };
+        ing.filter.SetAllow(DefDatabase<ThingCategoryDef>.GetNamed("Medicine"), true);
+        recipe.ingredients.Add(ing);
+        var bill = new Bill_Medical { recipe = recipe, billStack = new BillStack { billGiver = colonist } };
+        var candidates = map.listerThings.AllThings.Where(t => t.def.IsMedicine)
+            .Concat(map.listerThings.AllThings.OfType<StorageNetwork.Building_StorageServer>().SelectMany(s => s.InnerContainer).Where(t => t.def.IsMedicine)).ToList();
+        var chosen = new List<ThingCount>();
+        bool ok = (bool)typeof(WorkGiver_DoBill).GetMethod("TryFindBestBillIngredientsInSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .Invoke(null, new object[] { candidates, bill, chosen, colonist.Position, false, new List<IngredientCount>() });
+        Console.WriteLine($"care {care}; candidates in order: " + string.Join(", ", candidates.Select(t => $"{t.LabelCap} ({(t.Spawned ? "ground" : "network")})")));
+        Console.WriteLine(ok ? "chosen: " + string.Join(", ", chosen.Select(c => $"{c.Count} of {c.Thing.LabelCap}")) : "no medicine allowed");
     }
 
     static void Counts(ThingDef def)
@@ -310,36 +380,43 @@ static class Program
         trader.Destroy();
     }
 
+    /// <summary>Saves the map's things and the game's components as they are now.</summary>
     static void Save()
     {
-        save.Clear();
+        savedThings.Clear();
+        savedComponents.Clear();
         Scribe.mode = LoadSaveMode.Saving;
         map.ExposeData();
-        foreach (IExposable x in map.listerThings.AllThings.Cast<IExposable>().Concat(Current.Game.components))
+        foreach (Thing t in map.listerThings.AllThings)
         {
-            SaveStore.Current = save[x] = new Dictionary<string, object>();
-            x.ExposeData();
+            savedThings.Add(SaveStore.Current = new Dictionary<string, object>());
+            t.ExposeData();
+        }
+        foreach (GameComponent c in Current.Game.components)
+        {
+            SaveStore.Current = savedComponents[c.GetType()] = new Dictionary<string, object>();
+            c.ExposeData();
         }
         Scribe.mode = LoadSaveMode.Inactive;
-        Console.WriteLine($"saved {save.Count} objects");
+        Console.WriteLine($"saved {savedThings.Count + savedComponents.Count} objects");
     }
 
-    /// <summary>Rebuilds the map from the save: new things of the saved defs and positions, their data read back.</summary>
+    /// <summary>Rebuilds the map from the save alone: new things of the saved defs, their data read back, then spawned.</summary>
     static void Load()
     {
-        var things = save.Keys.OfType<Thing>().ToList();
+        if (savedThings.Count == 0) { Console.WriteLine("nothing saved yet"); return; }
         var newMap = NewMap();
-        foreach (Thing old in things)
+        SaveStore.Loaded.Clear();
+        var things = savedThings.Select(d => (saved: d, thing: ThingMaker.MakeThing((ThingDef)d["def"], (ThingDef)d["stuff"]))).ToList();
+        foreach (var (saved, thing) in things) SaveStore.Loaded[(int)saved["id"]] = thing;
+        foreach (var (saved, thing) in things) ReadBack(thing, saved);
+        foreach (var (_, t) in things)
         {
-            Thing t = ThingMaker.MakeThing(old.def, old.Stuff);
-            t.stackCount = old.stackCount;
-            t.SetFaction(old.Faction);
-            ReadBack(t, save[old]);
-            t.Position = old.Position;
             t.SpawnSetup(newMap, true);
-            if (old == colonist) colonist = (Pawn)t;
+            if (t.thingIDNumber == colonist.thingIDNumber) colonist = (Pawn)t;
+            if (t.thingIDNumber == dog.thingIDNumber) dog = (Pawn)t;
         }
-        foreach (GameComponent c in Current.Game.components) ReadBack(c, save[c]);
+        foreach (GameComponent c in Current.Game.components) ReadBack(c, savedComponents[c.GetType()]);
         UseMap(newMap);
         SetUpColonist();
         Console.WriteLine($"loaded {things.Count} things");

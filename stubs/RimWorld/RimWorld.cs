@@ -17,22 +17,26 @@ namespace Verse
         public bool Humanlike = true;
     }
 
-    public class Pawn : ThingWithComps
+    public class Pawn : ThingWithComps, IBillGiver
     {
         public string Name = "pawn";
-        public RaceProperties RaceProps = new RaceProperties();
+        public RaceProperties RaceProps => def.race;
         public Pawn_JobTracker jobs;
         public Pawn_DrugPolicyTracker drugs;
         public Pawn_StoryTracker story;
         public Pawn_PlayerSettings playerSettings;
         public Pawn_TraderTracker trader;
         public bool InMentalState;
-        public MedicalCareCategory medicalCare = MedicalCareCategory.Best;
         public int injuries;
         public Pawn() { jobs = new Pawn_JobTracker(this); trader = new Pawn_TraderTracker(this); }
         public Job CurJob => jobs?.curJob;
         public bool IsColonist => Faction == Faction.OfPlayer && RaceProps.Humanlike;
         public override string LabelShort => Name;
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Values.Look(ref Name, "name");
+        }
     }
 }
 
@@ -307,7 +311,7 @@ namespace RimWorld
         public int DegreeOfTrait(TraitDef tDef) => tDef != null && degrees.TryGetValue(tDef, out int d) ? d : 0;
     }
     public class Pawn_StoryTracker { public TraitSet traits = new TraitSet(); }
-    public class Pawn_PlayerSettings { }
+    public class Pawn_PlayerSettings { public MedicalCareCategory medCare = MedicalCareCategory.Best; }
 
     public class DrugPolicyEntry { public ThingDef drug; public bool allowedForJoy; }
     public class DrugPolicy
@@ -345,10 +349,11 @@ namespace RimWorld
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Thing FindBestMedicine(Pawn healer, Pawn patient, bool onlyUseInventory = false)
         {
-            if (onlyUseInventory || patient.medicalCare <= MedicalCareCategory.NoMeds) return null;
+            var care = WorkGiver_DoBill.GetMedicalCareCategory(patient);
+            if (onlyUseInventory || care <= MedicalCareCategory.NoMeds) return null;
             return GenClosest.ClosestThingReachable(patient.Position, patient.Map, ThingRequest.ForGroup(ThingRequestGroup.Medicine),
                 PathEndMode.ClosestTouch, TraverseParms.For(healer), 9999f,
-                t => MedicalCareUtility.AllowsMedicine(patient.medicalCare, t.def) && !t.IsForbidden(healer));
+                t => MedicalCareUtility.AllowsMedicine(care, t.def) && !t.IsForbidden(healer));
         }
     }
 
@@ -418,6 +423,7 @@ namespace RimWorld
     }
 
     public class Bill_Medical : Bill { }
+    public class ITab_Storage { }
 
     public class RecipeWorkerCounter
     {
@@ -433,7 +439,7 @@ namespace RimWorld
 
     public class WorkGiver_DoBill
     {
-        public static MedicalCareCategory GetMedicalCareCategory(Thing billGiver) => (billGiver as Pawn)?.medicalCare ?? MedicalCareCategory.Best;
+        public static MedicalCareCategory GetMedicalCareCategory(Thing billGiver) => (billGiver as Pawn)?.playerSettings?.medCare ?? MedicalCareCategory.Best;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool TryFindBestBillIngredientsInSet(List<Thing> availableThings, Bill bill, List<ThingCount> chosen, IntVec3 rootCell, bool alreadySorted, List<IngredientCount> missingIngredients)

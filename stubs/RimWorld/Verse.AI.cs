@@ -343,7 +343,7 @@ namespace Verse
             bool ignoreEntirelyForbiddenRegions = false, bool lookInHaulSources = false)
         {
             var processor = new RegionProcessorClosestThingReachable(root, thingReq, traverseParams, maxDistance,
-                t => t.Spawned && map.reachability.CanReach(root, t, peMode, traverseParams) && (validator == null || validator(t)),
+                t => t.SpawnedParentOrMe is Thing at && map.reachability.CanReach(root, at, peMode, traverseParams) && (validator == null || validator(t)),
                 lookInHaulSources);
             var region = root.GetRegion(map);
             if (region != null) processor.RegionProcessor(region);

@@ -192,6 +192,8 @@ namespace Verse
         public GraphicData graphicData;
         public BuildingProperties building;
         public IngestibleProperties ingestible;
+        public RaceProperties race;
+        public List<Type> inspectorTabs;
         public List<CompProperties> comps = new List<CompProperties>();
         public List<StatModifier> statBases = new List<StatModifier>();
         public List<ThingCategoryDef> thingCategories;
@@ -350,22 +352,33 @@ namespace Verse
 
     public static class Scribe_Deep
     {
-        /// <summary>Loading makes a new object for the new owner and copies the saved one's contents into it.</summary>
+        /// <summary>Saving keeps a copy of the object as it is now; loading makes another copy for the new owner.</summary>
         public static void Look<T>(ref T target, string label, params object[] ctorArgs)
         {
-            if (Scribe.mode == LoadSaveMode.Saving) { SaveStore.Current[label] = target; return; }
+            if (Scribe.mode == LoadSaveMode.Saving) { SaveStore.Current[label] = target == null ? null : Copy(target, new object[0]); return; }
             if (Scribe.mode != LoadSaveMode.LoadingVars) return;
             if (!SaveStore.Current.TryGetValue(label, out var saved) || saved == null) { target = default; return; }
-            var copy = (T)Activator.CreateInstance(saved.GetType(), ctorArgs);
-            if (copy is ThingOwner owner) foreach (var t in ((ThingOwner)saved).ToList()) owner.TryAdd(t, false);
-            else if (copy is StorageSettings settings) settings.CopyFrom((StorageSettings)saved);
-            target = copy;
+            target = (T)Copy(saved, ctorArgs);
+        }
+
+        private static object Copy(object from, object[] ctorArgs)
+        {
+            var copy = Activator.CreateInstance(from.GetType(), ctorArgs);
+            if (copy is ThingOwner owner) foreach (var t in ((ThingOwner)from).ToList()) owner.TryAdd(SaveStore.Copy(t), false);
+            else if (copy is StorageSettings settings) settings.CopyFrom((StorageSettings)from);
+            return copy;
         }
     }
 
+    /// <summary>A reference is saved as the thing's ID and loaded as the loaded thing of that ID.</summary>
     public static class Scribe_References
     {
-        public static void Look<T>(ref T refee, string label, bool saveDestroyedThings = false) => Scribe_Values.Look(ref refee, label);
+        public static void Look<T>(ref T refee, string label, bool saveDestroyedThings = false) where T : Thing
+        {
+            if (Scribe.mode == LoadSaveMode.Saving) SaveStore.Current[label] = refee?.thingIDNumber;
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+                refee = SaveStore.Current.TryGetValue(label, out var id) && id != null && SaveStore.Loaded.TryGetValue((int)id, out var t) ? (T)t : null;
+        }
     }
 
     public static class Scribe_Collections
@@ -381,6 +394,17 @@ namespace Verse
     public static class SaveStore
     {
         public static Dictionary<string, object> Current = new Dictionary<string, object>();
+        /// <summary>While loading: the loaded things by the ID they were saved under.</summary>
+        public static readonly Dictionary<int, Thing> Loaded = new Dictionary<int, Thing>();
+
+        /// <summary>A new thing of the same def, stuff, stack count and hit points.</summary>
+        public static Thing Copy(Thing t)
+        {
+            Thing copy = ThingMaker.MakeThing(t.def, t.Stuff);
+            copy.stackCount = t.stackCount;
+            copy.HitPoints = t.HitPoints;
+            return copy;
+        }
     }
 
     // ---------------------------------------------------------------- game
@@ -602,6 +626,7 @@ namespace Verse
         public Map MapHeld => Spawned ? Map : (ParentHolder as Thing)?.MapHeld;
         public IntVec3 PositionHeld => Spawned ? Position : (ParentHolder as Thing)?.PositionHeld ?? IntVec3.Invalid;
         public bool SpawnedOrAnyParentSpawned => MapHeld != null;
+        public Thing SpawnedParentOrMe => Spawned ? this : (ParentHolder as Thing)?.SpawnedParentOrMe;
         public virtual string LabelNoCount => def.label;
         public virtual string Label => stackCount > 1 ? $"{def.label} x{stackCount}" : def.label;
         public string LabelCap => def.LabelCap + (stackCount > 1 ? " x" + stackCount : "");
@@ -639,7 +664,16 @@ namespace Verse
 
         public virtual void Tick() { }
         public virtual void TickRare() { }
-        public virtual void ExposeData() { }
+        public virtual void ExposeData()
+        {
+            Scribe_Values.Look(ref def, "def");
+            Scribe_Values.Look(ref stuffInt, "stuff");
+            Scribe_Values.Look(ref thingIDNumber, "id");
+            Scribe_Values.Look(ref stackCount, "stackCount", 1);
+            Scribe_Values.Look(ref HitPoints, "health", 100);
+            Scribe_Values.Look(ref positionInt, "pos", IntVec3.Invalid);
+            Scribe_Values.Look(ref factionInt, "faction");
+        }
         public virtual string GetInspectString() => "";
         public virtual IEnumerable<Gizmo> GetGizmos() { yield break; }
         public virtual void PreApplyDamage(ref DamageInfo dinfo, out bool absorbed) { absorbed = false; }

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
@@ -11,34 +13,36 @@ namespace StorageNetwork.Tests
     /// <summary>One test per job of the RimWorld host (R2–R12).</summary>
     public class JobTests
     {
-        [Fact]
-        public void R2_NetworkFormsSplitsAndDescribesItself()
+        public JobTests() { ModLoad.Ensure(); Program.Start(); }
+
+        /// <summary>Runs typed commands in the RimWorld host and returns what it printed.</summary>
+        static string Host(params string[] lines)
         {
-            var w = new World();
-            var (terminal, server) = w.Network();
-            var manager = StorageNetworkManager.For(w.Map);
-            Assert.Single(manager.Networks);
-            Assert.Contains("Network #1: 1 terminals, 1 servers", terminal.GetInspectString());
-            Assert.Equal(2, terminal.GetGizmos().Count());
+            TextWriter was = Console.Out;
+            var printed = new StringWriter();
+            Console.SetOut(printed);
+            try { foreach (string l in lines) Program.Run(l); }
+            finally { Console.SetOut(was); }
+            return printed.ToString();
+        }
 
-            Find.DesignatorManager.SelectedDesignator = new Designator_Build(SN_DefOf.SN_Cable);
-            var layer = new SectionLayer_StorageNetworkOverlay(new Section { map = w.Map, CellRect = new CellRect(0, 0, 20, 20) });
-            layer.Regenerate();
-            layer.DrawLayer();
-            Assert.Equal(3, layer.Planes.Count);
-            Assert.True(layer.Drawn);
-
-            new IntVec3(6, 0, 5).GetThingList(w.Map).First().Destroy();
-            w.Tick();
-            Assert.Equal(2, manager.Networks.Count);
-            Assert.Null(manager.GetNetworkOf(terminal)?.Servers.FirstOrDefault());
+        [Fact]
+        public void R2_NetworkFormsSplitsAndTheInspectTextFollows()
+        {
+            string o = Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "place SN_Cable 8 5",
+                "place SN_FoodServer 9 5", "tick", "select 7 5");
+            Assert.Contains("Network #1: 1 terminals, 2 servers", o);
+            Assert.Contains("overlay: 8 cable planes, drawn=True", Host("overlay SN_Cable"));
+            o = Host("remove 8 5", "tick", "select 7 5");
+            Assert.Contains("Network #1: 1 terminals, 1 servers", o);
+            Assert.Contains("gizmo 1: Terminal settings", Host("select 5 5"));
         }
 
         [Fact]
         public void R3_HaulingThroughTheTerminalStoresUpToCapacityAndFilter()
         {
             var w = new World();
-            var (terminal, server) = w.Network("SN_Server_Food");
+            var (terminal, server) = w.Network("SN_FoodServer");
             Thing meal = w.Make("MealSimple", 5, 12, 12);
             Assert.True(StoreUtility.TryFindBestBetterStorageFor(meal, w.Colonist, w.Map, StoragePriority.Unstored, Faction.OfPlayer, out IntVec3 cell, out IHaulDestination dest));
             Assert.Same(terminal, dest);
@@ -54,26 +58,16 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R4_ServerOverheatsRefusesDeconstructionAndKeepsFoodFresh()
+        public void R4_ServerReportsPowerOverheatsRefusesDeconstructionAndKeepsFoodFresh()
         {
-            var w = new World();
-            var (terminal, server) = w.Network("SN_Server_Food");
-            w.Make("MealSimple", 5, 5, 5);
-            Thing groundMeal = w.Make("MealSimple", 5, 12, 12);
-            server.TickRare();
-            groundMeal.TickRare();
-            var stored = server.InnerContainer[0];
-            Assert.Equal(0f, ((ThingWithComps)stored).GetComp<CompRottable>().RotProgress);
-            Assert.True(((ThingWithComps)groundMeal).GetComp<CompRottable>().RotProgress > 0f);
-            Assert.Contains("Capacity: 1 / 40 stacks (5 items)", server.GetInspectString());
-
-            Assert.False(server.DeconstructibleBy(Faction.OfPlayer).Accepted);
-
-            w.Map.temperature = 120f;
-            server.TickRare();
-            Assert.True(server.IsOverheated);
-            Assert.False(server.IsPowered);
-            Assert.False(server.GetComp<CompHeatPusherPowered_Server>().ShouldPushHeatNow);
+            Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_FoodServer 7 5", "tick",
+                "item MealSimple 5 5 5", "tick 250");
+            Assert.Contains("Simple meal x5: rot 0", Host("rot 7 5"));
+            Assert.Contains("Capacity: 1 / 40 stacks (5 items)\nPowered", Host("select 7 5").Replace("\r", ""));
+            Assert.Contains("refused: The server still holds 1 stacks", Host("remove 7 5"));
+            Assert.Contains("No power: stored items are unavailable", Host("power 7 5 off", "select 7 5"));
+            Assert.DoesNotContain("rot 0", Host("tick 250", "rot 7 5"));
+            Assert.Contains("Overheated: shut down", Host("power 7 5 on", "temp 120", "tick 250", "select 7 5"));
         }
 
         [Fact]
@@ -118,48 +112,32 @@ namespace StorageNetwork.Tests
         [Fact]
         public void R6_SettingsWindowChangesPriorityFiltersAndAnimals()
         {
-            var w = new World();
-            var (terminal, _) = w.Network();
-            ((Command_Action)terminal.GetGizmos().ElementAt(1)).action();
-            var window = Find.WindowStack.Windows.OfType<Window_TerminalSettings>().Single();
-            World.Click(window, "Priority: Important");
-            World.Click(Find.WindowStack.Windows.OfType<FloatMenu>().Single(), "Critical");
-            Assert.Equal(StoragePriority.Critical, terminal.GetStoreSettings().Priority);
-            World.Click(window, "Animals may use this terminal: off");
-            Assert.True(terminal.allowAnimals);
-            World.Click(window, "Foods: on");
-            Assert.False(terminal.GetStoreSettings().filter.Allows(World.Def("MealSimple")));
-            Assert.True(terminal.GetStoreSettings().filter.Allows(World.Def("Steel")));
+            Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Dye 10 5 5");
+            Assert.Contains("found nothing", Host("find Dye Rex"));
+            string o = Host("select 5 5", "gizmo 1", "click Priority: Important", "click Critical", "click Animals may use", "click Foods: on");
+            Assert.Contains("Button: Priority: Critical", o);
+            Assert.Contains("Checkbox: Foods: off", o);
+            Assert.Contains("Rex starts HaulToCell on Dye x10", Host("close", "find Dye Rex"));
         }
 
         [Fact]
-        public void R7_ColonistFindsNetworkItemsAndTheyAreWithdrawnWhenTheJobStarts()
+        public void R7_ColonistFindsTheNearestNetworkItemsAndJobsWithdrawTheirCount()
         {
-            var w = new World();
-            var (terminal, server) = w.Network();
+            Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Steel 28 28 28");
             foreach (var (def, n) in new[] { ("Steel", 50), ("MealSimple", 5), ("MedicineIndustrial", 4), ("Beer", 3), ("Dye", 10) })
-                w.Make(def, n, 5, 5);
-            Pawn p = w.Colonist;
-            p.drugs = new Pawn_DrugPolicyTracker { CurrentPolicy = new DrugPolicy() };
-            p.drugs.CurrentPolicy.entries.Add(new DrugPolicyEntry { drug = World.Def("Beer"), allowedForJoy = true });
-
-            Thing steel = GenClosest.ClosestThingReachable(p.Position, w.Map, ThingRequest.ForDef(World.Def("Steel")), PathEndMode.Touch, TraverseParms.For(p));
-            Assert.Same(server, steel.ParentHolder);
-            p.jobs.StartJob(JobMaker.MakeJob(JobDefOf.HaulToContainer, steel));
-            Assert.True(p.CurJob.targetA.Thing.Spawned);
-            Assert.Equal(0, server.GetTotalByDef(World.Def("Steel")));
-
-            FoodUtility.TryFindBestFoodSourceFor(p, p, false, out Thing food, out _);
-            Assert.Equal("MealSimple", food.def.defName);
-            p.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Ingest, food));
-            Assert.True(p.CurJob.targetA.Thing.Spawned);
-            p.injuries = 2;
-            Assert.Equal("MedicineIndustrial", HealthAIUtility.FindBestMedicine(p, p).def.defName);
-            Assert.Equal("Beer", new JoyGiver_TakeDrug().BestIngestItem(p, null).def.defName);
-            var joy = new List<Thing>();
-            new JoyGiver { def = new JoyGiverDef { thingDefs = { World.Def("Beer") } } }.GetSearchSet(p, joy);
-            Assert.NotEmpty(joy);
-            Assert.Single(PaintUtility.FindNearbyDyes(p, false));
+                Host($"item {def} {n} 5 5");
+            var server = Program.map.listerThings.AllThings.OfType<Building_StorageServer>().Single();
+            int Held(string def) => server.GetTotalByDef(World.Def(def));
+            Assert.Contains("found Steel x50 held in", Host("find Steel"));
+            Assert.Contains("Alice starts Ingest on Simple meal lying at (4, 0, 5), count 1", Host("find food"));
+            Assert.Equal(4, Held("MealSimple"));
+            Assert.Contains("count 2", Host("find medicine"));
+            Assert.Equal(2, Held("MedicineIndustrial"));
+            Assert.Contains("found Beer", Host("find drug"));
+            Assert.Contains("found Beer", Host("find joy"));
+            Assert.Contains("found Dye x10 held in", Host("find dye"));
+            Assert.Contains("care Best; candidates in order: Medicine x2 (ground), Medicine x2 (network)", Host("item MedicineHerbal 5 5 5", "surgery Best"));
+            Assert.Contains("chosen: 1 of Herbal medicine x5", Host("surgery HerbalOrWorse"));
         }
 
         [Fact]
@@ -219,43 +197,24 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R11_SaveAndLoadKeepSettingsContentsAndFavourites()
+        public void R11_LoadRestoresWhatWasSavedAndReleasesReservations()
         {
-            var w = new World();
-            var (terminal, server) = w.Network();
-            w.Make("Steel", 50, 5, 5);
-            terminal.allowAnimals = true;
-            terminal.GetStoreSettings().Priority = StoragePriority.Critical;
+            Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Steel 75 5 5", "item Steel 9 5 5",
+                "select 5 5", "gizmo 1", "click Priority: Important", "click Critical", "click Animals may use", "close");
             SN_FavoritesComponent.Instance.Toggle(World.Def("Steel"));
-            Thing taken = StorageNetworkMod.SpawnFromTerminalForPawn(terminal, World.Def("Steel"), null, 5, w.Colonist, JobDefOf.HaulToContainer);
-            Assert.Same(w.Colonist, w.Map.physicalInteractionReservationManager.FirstReserverOf(taken));
-
-            Scribe.mode = LoadSaveMode.Saving;
-            w.Map.ExposeData();
-            Assert.Null(w.Map.physicalInteractionReservationManager.FirstReserverOf(taken));
-            var saved = new Dictionary<object, Dictionary<string, object>>();
-            foreach (IExposable x in new IExposable[] { terminal, server, SN_FavoritesComponent.Instance })
-            {
-                SaveStore.Current = saved[x] = new Dictionary<string, object>();
-                x.ExposeData();
-            }
-            var game = new World();
-            var loaded = new List<IExposable> { ThingMaker.MakeThing(terminal.def), ThingMaker.MakeThing(server.def), SN_FavoritesComponent.Instance };
-            var keys = saved.Keys.ToList();
-            for (int i = 0; i < 3; i++)
-            {
-                SaveStore.Current = saved[keys[i]];
-                Scribe.mode = LoadSaveMode.LoadingVars; loaded[i].ExposeData();
-                Scribe.mode = LoadSaveMode.PostLoadInit; loaded[i].ExposeData();
-            }
-            Scribe.mode = LoadSaveMode.Inactive;
-            var t2 = (Building_StorageTerminal)loaded[0];
-            var s2 = (Building_StorageServer)loaded[1];
-            Assert.True(t2.allowAnimals);
-            Assert.Equal(StoragePriority.Critical, t2.GetStoreSettings().Priority);
-            Assert.Equal(45, s2.GetTotalCount());
-            Assert.Same(s2, s2.InnerContainer[0].ParentHolder);
+            Host("find Steel");
+            Thing taken = Program.colonist.CurJob.targetA.Thing;
+            Assert.Same(Program.colonist, Program.map.physicalInteractionReservationManager.FirstReserverOf(taken));
+            Host("save");
+            Assert.Null(Program.map.physicalInteractionReservationManager.FirstReserverOf(taken));
+            Host("item Steel 20 5 5", "select 5 5", "gizmo 1", "click Priority: Critical", "click Low", "close");
+            SN_FavoritesComponent.Instance.Toggle(World.Def("Steel"));
+            string o = Host("load", "tick", "select 5 5", "gizmo 1");
+            Assert.Contains("Network contents: 1 stacks, 9 items", o);
+            Assert.Contains("Button: Priority: Critical", o);
+            Assert.Contains("Checkbox: Animals may use this terminal: on", o);
             Assert.True(SN_FavoritesComponent.Instance.IsFavorite(World.Def("Steel")));
+            Assert.Equal(75, Program.map.listerThings.ThingsOfDef(World.Def("Steel")).Single().stackCount);
         }
 
         [Fact]

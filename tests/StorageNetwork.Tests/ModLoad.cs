@@ -11,7 +11,7 @@ namespace StorageNetwork.Tests
         public static readonly string ModFolder = FindModFolder();
         private static readonly Lazy<bool> loaded = new Lazy<bool>(() =>
         {
-            PlayDataLoader.LoadAllPlayData(Path.Combine(ModFolder, "stubs", "RimWorld", "Core"), ModFolder);
+            Program.Start();
             LoadLog = Log.Lines.ToArray();
             return true;
         });

@@ -58,9 +58,8 @@ namespace StorageNetwork.Tests
         public void TerminalAccessFollowsFactionAnimalsAndTheNetworkFilters()
         {
             var w = new World();
-            var (terminal, server) = w.Network("SN_Server_Food");
-            Pawn dog = (Pawn)ThingMaker.MakeThing(World.Def("Human"));
-            dog.RaceProps = new RaceProperties { Animal = true };
+            var (terminal, server) = w.Network("SN_FoodServer");
+            Pawn dog = (Pawn)ThingMaker.MakeThing(World.Def("Husky"));
             dog.SetFaction(Faction.OfPlayer);
             Assert.False(StorageNetworkMod.CanPawnUseTerminal(terminal, dog));
             terminal.allowAnimals = true;
