@@ -150,9 +150,9 @@ namespace StorageNetwork
         }
 
         /// <summary>
-        /// Moves each item of the Input chest into its chests as far as they have room. Locked
-        /// chests, chests another player has open, and ones that can't be owned are skipped. With
-        /// preview set nothing moves. Returns the number of items moved (or that would move).
+        /// Moves each item of the Input chest into its chests as far as they have room. Chests
+        /// another player has open, or that can't be owned, are skipped. With preview set nothing
+        /// moves. Returns the number of items moved (or that would move).
         /// </summary>
         internal static int SortInput(Container input, bool preview)
         {
@@ -169,7 +169,7 @@ namespace StorageNetwork
                 foreach (Target target in ChestsFor(targets, TagDatabase.PrefabName(item), out overflow))
                 {
                     Inventory to = target.Container.GetInventory();
-                    if (to == null || ChestConfig.IsLocked(target.Container) || ChestConfig.IsInUseByOthers(target.Container) || (!preview && !ChestConfig.EnsureOwner(target.Container)))
+                    if (to == null || ChestConfig.IsInUseByOthers(target.Container) || (!preview && !ChestConfig.EnsureOwner(target.Container)))
                     {
                         continue;
                     }

@@ -35,7 +35,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V3_ClosingAnInputChestSortsByTagRangeAndOverflowSkippingLockedChests()
+        public void V3_ClosingAnInputChestSortsByTagRangeAndOverflow()
         {
             Storage("b", "Material");
             Storage("a", "Overflow");
@@ -45,8 +45,6 @@ namespace StorageNetwork.Tests
             Assert.Equal("Resin x10, Stone x23, Wood x5", Contents("b"));
             Assert.Equal("Wood x30, Raspberry x4", Contents("a"));
             Assert.Equal("", Contents("far"));
-            Run("open b", "click lock", "close", "open c", "put c Stone 2", "click Sort now", "close");
-            Assert.Equal("Stone x2", Contents("c"));
         }
 
         [Fact]
