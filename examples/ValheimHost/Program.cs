@@ -96,21 +96,44 @@ public static class Program
         fire.m_name = "$piece_firepit";
         fire.m_resources = new[] { Req("Stone", 5), Req("Wood", 2) };
 
+        // The game's prefab list: a creature, a bush, a rock and a tree, each dropping one of the items above.
+        var scene = Root("ZNetScene").AddComponent<ZNetScene>();
+        var greyling = new GameObject("Greyling");
+        greyling.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("Resin") });
+        var bush = new GameObject("RaspberryBush");
+        bush.AddComponent<Pickable>().m_itemPrefab = ObjectDB.instance.GetItemPrefab("Raspberry");
+        var rock = new GameObject("rock1");
+        rock.AddComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Stone") });
+        var tree = new GameObject("Beech1");
+        tree.AddComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Wood") });
+        foreach (var prefab in new[] { greyling, bush, rock, tree }) { prefab.transform.SetParent(scene.transform, false); scene.m_prefabs.Add(prefab); }
+
         var p = Root("Player");
         player = p.AddComponent<Player>();
         Player.m_localPlayer = player;
         player.m_currentStation = workbench;
         player.GetInventory().AddItem(Stack("Wood", 2));
 
-        foreach (var (name, x) in new[] { ("a", 3f), ("b", 6f), ("c", 10f), ("far", 40f) })
+        // A cart carries its chest as a child; a tombstone is a chest of its own.
+        var cart = Root("Cart");
+        cart.AddComponent<Vagon>();
+        cart.transform.position = new Vector3(8f, 0f, 0f);
+        foreach (var (name, x) in new[] { ("a", 3f), ("b", 6f), ("c", 10f), ("far", 40f), ("cart", 8f), ("tomb", 5f) })
         {
-            var go = Root("piece_chest_wood");
+            var go = name == "cart" ? new GameObject("Container") : Root(name == "tomb" ? "Player_tombstone" : "piece_chest_wood");
+            if (name == "cart") go.transform.SetParent(cart.transform, false);
             go.transform.position = new Vector3(x, 0f, 0f);
             go.AddComponent<ZNetView>();
+            if (name == "tomb") go.AddComponent<TombStone>();
             var c = go.AddComponent<Container>();
-            c.m_name = "$piece_chest_wood";
+            c.m_name = name == "tomb" ? "$piece_tombstone" : name == "cart" ? "$tool_cart" : "$piece_chest_wood";
+            var model = new GameObject("model");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<MeshRenderer>().bounds = new Bounds { center = go.transform.position + Vector3.up * 0.5f, size = Vector3.one };
             chests[name] = c;
         }
+        chests["cart"].GetInventory().AddItem(Stack("Flint", 4));
+        chests["tomb"].GetInventory().AddItem(Stack("Stone", 7));
         chests["a"].GetInventory().AddItem(Stack("Wood", 30));
         chests["b"].GetInventory().AddItem(Stack("Resin", 10));
         chests["b"].GetInventory().AddItem(Stack("Stone", 20));
@@ -133,6 +156,12 @@ public static class Program
         var playerPanel = new GameObject("Player", typeof(RectTransform));
         playerPanel.transform.SetParent(go.transform, false);
         g.m_player = (RectTransform)playerPanel.transform;
+        g.m_player.sizeDelta = new Vector2(600f, 400f);
+        // The inventory window's own background, which the panel copies.
+        var bkg = new GameObject("Bkg", typeof(RectTransform));
+        bkg.transform.SetParent(playerPanel.transform, false);
+        ((RectTransform)bkg.transform).sizeDelta = new Vector2(600f, 400f);
+        bkg.AddComponent<Image>().sprite = new Sprite { name = "woodpanel_playerinventory" };
         var containerPanel = new GameObject("Container", typeof(RectTransform));
         containerPanel.transform.SetParent(go.transform, false);
         g.m_container = (RectTransform)containerPanel.transform;
@@ -172,9 +201,16 @@ public static class Program
         ZInput.Pressed.Clear();
     }
 
+    /// <summary>One typed command, then a frame (commands that show the panel run their own frames first).</summary>
     public static void Run(string line)
     {
         string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        Command(a);
+        if (!new[] { "open", "panel", "close", "click", "slider", "type", "key", "reload", "frames", "point" }.Contains(a[0])) Frame();
+    }
+
+    static void Command(string[] a)
+    {
         switch (a[0])
         {
             case "help":
@@ -189,12 +225,15 @@ public static class Program
                     "key <name>                  press a key or game button (Escape, Map, Inventory)",
                     "close                       close the chest",
                     "hover <chest>               print the chest's hover text",
-                    "flashes                     print which chests flash, with their glow and beam colours",
+                    "point <n>                   point the mouse at the n-th item slot of the Overview (its hover line)",
+                    "hold <key> on|off           keep a key held (LeftControl for Ctrl+Click in the Overview)",
+                    "legacy <chest> <table>      write an older version's per-chest tag table (Wood=Fuel;Stone=Mined) into a chest",
+                    "flashes                     print which chests flash: their light, beam and renderers' emission colours",
                     "inuse <chest> on|off        another player opens or closes a chest",
                     "put <chest> <item> <n>      put items into a chest",
-                    "craft <recipe>              craft at the workbench (Recipe_Club)",
-                    "build <piece>               build a piece (fire_pit)",
-                    "requirements <recipe|piece> the amounts the crafting or build panel shows",
+                    "craft <recipe>              open the inventory at the workbench and craft (Recipe_Club)",
+                    "build <piece>               close the inventory and build a piece (fire_pit)",
+                    "requirements <recipe|piece> the amounts the crafting panel (inventory open) or build menu (closed) shows",
                     "config <Entry> <value>      change a config entry (CraftFromNetwork, BuildFromNetwork, ShowNetworkAmounts, FlashTimeout, ...)",
                     "reload                      leave the world and load it again (chest settings start fresh)",
                     "frames [n]                  advance n frames" }));
@@ -218,8 +257,10 @@ public static class Program
                 {
                     var light = kv.Value.GetComponentsInChildren<Light>(false).FirstOrDefault();
                     var beam = kv.Value.GetComponentsInChildren<LineRenderer>(false).FirstOrDefault();
-                    if (light != null || beam != null)
-                        Console.WriteLine($"{kv.Key} flashes: glow {(light != null ? light.color.ToString() : "off")}, beam {(beam != null ? beam.startColor.ToString() : "off")}");
+                    Color emission = kv.Value.GetComponentInChildren<MeshRenderer>().PropertyColor(Shader.PropertyToID("_EmissionColor"));
+                    if (light != null || beam != null || emission != Color.clear)
+                        Console.WriteLine($"{kv.Key} flashes: light {(light != null ? light.color.ToString() : "off")}, beam {(beam != null ? beam.startColor.ToString() : "off")}, "
+                            + $"emission {(emission != Color.clear ? emission.ToString() : "off")}");
                 }
                 break;
             case "put":
@@ -230,13 +271,16 @@ public static class Program
                 // A config entry changed while the game runs, as a configuration manager does.
                 var entry = (BepInEx.Configuration.ConfigEntryBase)Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true)
                     .GetField(a[1], BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                entry.BoxedValue = Convert.ChangeType(a[2], entry.BoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+                entry.BoxedValue = Convert.ChangeType(string.Join(" ", a.Skip(2)), entry.BoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
                 Console.WriteLine($"{entry.Section}.{entry.Key} = {entry.BoxedValue}");
                 break;
             case "reload": Start(Paths.ConfigPath); Console.WriteLine("left the world and loaded it again"); break;
             case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;
             case "click": Click(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
-            case "field": fieldIndex = int.Parse(a[1]); break;
+            case "field":
+                fieldIndex = int.Parse(a[1]);
+                fieldsChosenFrom = Panel().GetComponentsInChildren<TMP_InputField>(false).ToList();
+                break;
             case "slider": Panel().GetComponentsInChildren<Slider>(false).First().value = float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture); Frame(); PrintPanel(); break;
             case "type": Type_(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
             case "key":
@@ -246,14 +290,34 @@ public static class Program
                 Frame();
                 PrintPanel();
                 break;
+            case "point":
+                var slot = Panel().GetComponentsInChildren<Component>(false).Where(x => x.GetType().Name == "Slot")
+                    .OfType<UnityEngine.EventSystems.IPointerEnterHandler>().ElementAtOrDefault(int.Parse(a[1]));
+                if (slot == null) { Console.WriteLine("no such slot"); break; }
+                slot.OnPointerEnter(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+                Frame();
+                PrintPanel();
+                break;
+            case "hold":
+                KeyCode held = Enum.Parse<KeyCode>(a[1]);
+                if (a[2] == "on") Input.Held.Add(held); else Input.Held.Remove(held);
+                Console.WriteLine($"{a[1]} {(a[2] == "on" ? "held" : "released")}");
+                break;
+            case "legacy":
+                // What an older version of the plugin left in a chest's ZDO.
+                chests[a[1]].GetComponent<ZNetView>().GetZDO().Set("SN_ItemTags".GetStableHashCode(), string.Join(" ", a.Skip(2)));
+                Console.WriteLine($"{a[1]} holds the old tag table '{string.Join(" ", a.Skip(2))}'");
+                break;
             case "craft":
                 Recipe r = ObjectDB.instance.m_recipes.First(x => x.name == a[1]);
+                AtWorkbench(true);
                 if (!player.HaveRequirementItems(r, false, 1)) { Console.WriteLine("missing materials"); break; }
                 player.ConsumeResources(r.m_resources, 1);
                 player.GetInventory().AddItem(r.m_item.m_itemData.Clone());
                 Console.WriteLine("crafted " + r.m_item.name);
                 break;
             case "requirements":
+                AtWorkbench(ObjectDB.instance.m_recipes.Any(x => x.name == a[1]));
                 // What the crafting or build panel shows for each material: the game fills each slot through SetupRequirement.
                 Piece.Requirement[] reqs = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.name == a[1])?.m_resources
                     ?? roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]).m_resources;
@@ -270,6 +334,7 @@ public static class Program
                 }
                 break;
             case "build":
+                AtWorkbench(false);
                 Piece piece = roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]);
                 if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild)) { Console.WriteLine("missing materials"); break; }
                 player.ConsumeResources(piece.m_resources, 1);
@@ -280,6 +345,16 @@ public static class Program
     }
 
     static int fieldIndex;
+    static List<TMP_InputField> fieldsChosenFrom = new List<TMP_InputField>();
+
+    /// <summary>The crafting panel belongs to the inventory window, open at the workbench; the build menu needs it closed.</summary>
+    static void AtWorkbench(bool open)
+    {
+        if (open == InventoryGui.IsVisible()) return;
+        if (open) gui.Show(null); else gui.Hide();
+        Frame();
+        Console.WriteLine(open ? $"inventory open at {player.GetCurrentCraftingStation().m_name}" : "inventory closed");
+    }
 
     /// <summary>An inventory as the player reads it: "Wood x30, Stone x20".</summary>
     public static string Contents(Inventory inventory)
@@ -304,10 +379,12 @@ public static class Program
         {
             if (c is TMP_InputField input) lines.Add($"[field {field++}] '{input.text}'" + (input.isFocused ? " (focused)" : ""));
             else if (c is TMP_Text t && !string.IsNullOrWhiteSpace(t.text) && t.GetComponentInParent<TMP_InputField>() == null)
-                lines.Add((t.GetComponentInParent<Button>() != null ? "[" + t.text + "]" : t.text).Replace("\n", " | "));
+                lines.Add((t.GetComponentInParent<Button>() is Button button ? "[" + t.text + "]" + (t.fontStyle == FontStyles.Bold ? " (active)" : "")
+                    + (button.interactable ? "" : " (disabled)") : t.text).Replace("\n", " | "));
             else if (c is Slider s) lines.Add($"<slider {s.value:0}>");
             else if (c is Image icon && icon.enabled && icon.sprite != null && c.name == "icon") lines.Add($"<{icon.sprite.name}>");
-            else if (c is Button b && b.gameObject.name == "SN_IconButton") lines.Add("[lock]");
+            else if (c is Button b && b.gameObject.name == "SN_IconButton")
+                lines.Add(b.GetComponentsInChildren<Image>(false).Any(i => i.sprite != null && i.sprite.name == "SN_LockClosed") ? "[lock: closed]" : "[lock: open]");
         }
         return lines;
     }
@@ -331,7 +408,9 @@ public static class Program
 
     static void Type_(string text)
     {
-        var input = Panel().GetComponentsInChildren<TMP_InputField>(false).ElementAt(fieldIndex);
+        var fields = Panel().GetComponentsInChildren<TMP_InputField>(false).ToList();
+        if (!fields.SequenceEqual(fieldsChosenFrom) || fieldIndex >= fields.Count) fieldIndex = 0;
+        var input = fields.ElementAt(fieldIndex);
         input.ActivateInputField();
         input.text = text;
         Frame();

@@ -14,6 +14,17 @@ namespace StorageNetwork.Tests
 
         static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
 
+        /// <summary>What the host printed for the commands.</summary>
+        internal static string Shown(params string[] lines)
+        {
+            var shown = new StringWriter();
+            TextWriter previous = System.Console.Out;
+            System.Console.SetOut(shown);
+            try { Run(lines); }
+            finally { System.Console.SetOut(previous); }
+            return shown.ToString();
+        }
+
         static void Storage(string chest, string tags)
         {
             Run("open " + chest, "click Storage");
@@ -28,7 +39,9 @@ namespace StorageNetwork.Tests
             Assert.Contains("[Storage]", Program.PanelLines());
             Run("click Storage", "type Wood", "click Revert");
             Assert.Contains("[field 0] ''", Program.PanelLines());
-            Run("type Wood, Stone", "click Apply", "click lock", "close");
+            Run("type Wood, Stone", "click Apply", "click lock");
+            Assert.Equal(new[] { "[lock: closed]", "[None] (disabled)", "[Input] (disabled)", "[Storage] (active)" }, Program.PanelLines().Skip(1).Take(4));
+            Run("close");
             Assert.Equal("$piece_chest_wood\n[E] Open\nStorage: Wood, Stone (type locked)", Program.chests["a"].GetHoverText());
             Run("open a", "click lock", "close");
             Assert.Equal("$piece_chest_wood\n[E] Open\nStorage: Wood, Stone", Program.chests["a"].GetHoverText());
@@ -95,23 +108,21 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V7_CraftingAndBuildingTakeMaterialsFromChestsInRange()
+        public void V7_CraftingAtTheWorkbenchTakesMaterialsFromChestsInRange()
         {
             Storage("a", null);
             Storage("b", null);
-            Run("open c", "click Input", "close");
-            var shown = new StringWriter();
-            TextWriter previous = System.Console.Out;
-            System.Console.SetOut(shown);
-            try { Run("requirements Recipe_Club"); }
-            finally { System.Console.SetOut(previous); }
-            Assert.Contains("Wood: 6<size=80%> / 32</size>", shown.ToString());
-            Run("craft Recipe_Club");
-            Assert.Equal("Wood x26", Contents("a"));
-            Assert.Equal("Resin x8, Stone x20", Contents("b"));
-            Run("build fire_pit");
-            Assert.Equal("Resin x8, Stone x15", Contents("b"));
-            Assert.Equal("Wood x24", Contents("a"));
+            Run("open c", "click Input", "close", "config CraftFromNetwork true", "config BuildFromNetwork false");
+            try
+            {
+                Assert.Contains("Wood: 6<size=80%> / 32</size>", Shown("requirements Recipe_Club"));
+                Assert.Contains("crafted Club", Shown("craft Recipe_Club"));
+                Assert.Equal("Wood x26", Contents("a"));
+                Assert.Equal("Resin x8, Stone x20", Contents("b"));
+                Assert.Contains("missing materials", Shown("build fire_pit"));
+                Assert.Equal("Resin x8, Stone x20", Contents("b"));
+            }
+            finally { Run("config BuildFromNetwork true"); }
         }
 
         [Fact]
@@ -140,14 +151,25 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V9_FlashShowsTheConfiguredColourAndStopsAfterTheTimeout()
+        public void V9_FlashShowsTheConfiguredColourBeamAndGlowAndStopsAfterTheTimeout()
         {
             Storage("b", null);
             Run("open c", "click Input", "click Overview", "click 20", "close");
             var light = Program.chests["b"].GetComponentsInChildren<UnityEngine.Light>(false).Single();
             Assert.Equal(new UnityEngine.Color(1f, 0.69f, 0.29f), light.color);
+            string Glow() => Shown("flashes").Split(", emission ").Last().Trim();
+            Assert.NotEqual("off", Glow());
             Run("frames 1900");
             Assert.Empty(Program.chests["b"].GetComponentsInChildren<UnityEngine.Light>(false));
+            Assert.Equal("", Shown("flashes"));
+            Run("config FlashGlow false");
+            try
+            {
+                Run("open c", "click 20", "close");
+                Assert.Contains("b flashes: light", Shown("flashes"));
+                Assert.Equal("off", Glow());
+            }
+            finally { Run("config FlashGlow true"); }
         }
     }
 }

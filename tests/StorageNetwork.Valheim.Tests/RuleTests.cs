@@ -103,6 +103,62 @@ namespace StorageNetwork.Tests
             SortService.SortInput(Program.chests["c"], false);
             Assert.Single(Program.chests["a"].GetInventory().GetAllItems());
             Assert.Single(Program.chests["c"].GetInventory().GetAllItems());
+
+            // A tombstone never joins; a chest on a cart joins only while moving containers are allowed.
+            foreach (string name in new[] { "cart", "tomb" }) ChestConfig.SetRole(Program.chests[name], ChestRole.Storage);
+            Assert.DoesNotContain(SortService.FindTargets(Program.chests["c"]), t => t.Container == Program.chests["cart"] || t.Container == Program.chests["tomb"]);
+            Program.Run("config AllowMovingContainers true");
+            try
+            {
+                var joined = SortService.FindTargets(Program.chests["c"]).Select(t => t.Container).ToList();
+                Assert.Contains(Program.chests["cart"], joined);
+                Assert.DoesNotContain(Program.chests["tomb"], joined);
+            }
+            finally { Program.Run("config AllowMovingContainers false"); }
+        }
+
+        [Fact]
+        public void DefaultTagsNameWhereTheWorldDropsEachItemAndItsBiome()
+        {
+            Assert.Contains("MeadowsMobDrop", SortService.ResolveTags("Resin").Defaults);
+            Assert.Contains("Mined", SortService.ResolveTags("Stone").Defaults);
+            Assert.Contains("TreeDrop", SortService.ResolveTags("Wood").Defaults);
+            Assert.Contains("Harvest", SortService.ResolveTags("Raspberry").Defaults);
+            Assert.DoesNotContain("MobDrop", SortService.ResolveTags("Flint").Defaults);
+        }
+
+        [Fact]
+        public void AnOldChestTagTableMovesIntoTheWorldTableWithoutOverwritingARule()
+        {
+            GlobalItemTags.Set("Stone", TagDatabase.ParseList("Kept"));
+            Program.Run("frames 2");
+            Program.Run("legacy b Wood=Fuel;Stone=Mined");
+            Program.Run("open b");
+            Program.Run("close");
+            try
+            {
+                Assert.Equal(new[] { "Fuel" }, SortService.ResolveTags("Wood").User);
+                Assert.Equal(new[] { "Kept" }, SortService.ResolveTags("Stone").User);
+                Assert.Empty(ChestConfig.GetLegacyItemTags(Program.chests["b"]));
+            }
+            finally { GlobalItemTags.Set("Wood", null); GlobalItemTags.Set("Stone", null); }
+        }
+
+        [Fact]
+        public void ThePanelBackdropIsTheConfiguredSpriteElseTheInventorysOwn()
+        {
+            string Backdrop(string sprite)
+            {
+                Program.Run("config BackdropSprite " + sprite);
+                return JobTests.Shown("reload", "open a").Split('\n').First(l => l.Contains("Panel backdrop: ") && !l.Contains("candidate"));
+            }
+            try
+            {
+                Assert.Contains("using sprite 'woodpanel_trophys' from the config", Backdrop("woodpanel_trophys"));
+                Assert.Contains("sprite 'nothing' from the config was not found", Backdrop("nothing"));
+                Assert.Contains("copied 'Bkg' (sprite 'woodpanel_playerinventory')", Backdrop(""));
+            }
+            finally { Program.Run("config BackdropSprite "); }
         }
     }
 }
