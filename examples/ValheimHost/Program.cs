@@ -18,15 +18,20 @@ public static class Program
     static InventoryGui gui;
     public static Player player;
     static GameObject manager;
+    /// <summary>The loopback port this game hosts its world on, or the one it joined; 0 for a game of its own.</summary>
+    static int hostPort, joinPort;
+    static bool withoutPlugin;
 
-    /// <summary>Starts the game once (BepInEx adds the plugin before any world loads), then loads a fresh world.</summary>
-    public static void Start(string configPath)
+    /// <summary>Starts the game once (BepInEx adds the plugin before any world loads), then loads a fresh world,
+    /// or joins the one a server hosts on this machine's port <paramref name="join"/>.</summary>
+    public static void Start(string configPath, int join = 0)
     {
+        joinPort = join;
         if (manager == null)
         {
             Paths.ConfigPath = configPath;
             manager = new GameObject("BepInEx_Manager");
-            manager.AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
+            if (!withoutPlugin) manager.AddComponent(Type.GetType("StorageNetwork.Plugin, StorageNetwork.Valheim", true));
         }
         // Leaving a world passes through the main menu for a frame before the next world loads.
         foreach (GameObject old in roots) UnityEngine.Object.Destroy(old);
@@ -38,13 +43,21 @@ public static class Program
         Frame();
     }
 
-    static void Main()
+    /// <summary>Arguments: a port to host the world on it for clients, and --no-plugin for a game without the mod.</summary>
+    static void Main(string[] args)
     {
+        withoutPlugin = args.Contains("--no-plugin");
+        hostPort = args.Where(x => x.All(char.IsDigit)).Select(int.Parse).FirstOrDefault();
         Start(Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
         Console.WriteLine("World 'Midgard': player at (0,0,0); chests a (3,0,0), b (6,0,0), c (10,0,0), far (40,0,0); workbench at (1,0,1). Type 'help'.");
-        string line;
-        while ((line = Console.ReadLine()) != null)
+        if (hostPort != 0) Console.WriteLine($"accepting clients on port {hostPort}" + (withoutPlugin ? " (without the plugin)" : ""));
+        // While connected, the game keeps running frames as it waits for input, so that calls that arrive are delivered.
+        var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        new System.Threading.Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+        while (!lines.IsCompleted || hostPort != 0)
         {
+            bool networked = hostPort != 0 || joinPort != 0;
+            if (!lines.TryTake(out string line, networked ? 0 : -1)) { if (networked) Frame(); continue; }
             if (line.Trim().Length == 0 || line.Trim().StartsWith("#")) continue;
             try { Run(line); }
             catch (Exception e) { Console.WriteLine("error: " + e); }
@@ -77,7 +90,10 @@ public static class Program
 
     static void MakeWorld()
     {
-        Root("ZNet").AddComponent<ZNet>().m_worldName = "Midgard";
+        var znet = Root("ZNet").AddComponent<ZNet>();
+        znet.m_worldName = "Midgard";
+        if (hostPort != 0) znet.Host(hostPort);
+        if (joinPort != 0) znet.Connect(joinPort);
         ZRoutedRpc.instance = new ZRoutedRpc();
         Localization.instance = new Localization();
         Root("ObjectDB").AddComponent<ObjectDB>();
@@ -192,8 +208,17 @@ public static class Program
         return g;
     }
 
+    static readonly System.Diagnostics.Stopwatch frameClock = System.Diagnostics.Stopwatch.StartNew();
+
     static void Frame()
     {
+        // A connected game's frame also lasts its time, so that what the other side sends can arrive.
+        if (hostPort != 0 || joinPort != 0)
+        {
+            int wait = 33 - (int)frameClock.ElapsedMilliseconds;
+            if (wait > 0) System.Threading.Thread.Sleep(wait);
+            frameClock.Restart();
+        }
         Time.Advance(1f / 30f);
         foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
             if (mb.isActiveAndEnabled) mb.CallMessage("Update");
@@ -206,7 +231,7 @@ public static class Program
     {
         string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         Command(a);
-        if (!new[] { "open", "panel", "close", "click", "slider", "type", "key", "reload", "frames", "point" }.Contains(a[0])) Frame();
+        if (!new[] { "open", "panel", "close", "click", "slider", "type", "key", "reload", "join", "frames", "point" }.Contains(a[0])) Frame();
     }
 
     static void Command(string[] a)
@@ -236,6 +261,7 @@ public static class Program
                     "requirements <recipe|piece> the amounts the crafting panel (inventory open) or build menu (closed) shows",
                     "config <Entry> <value>      change a config entry (CraftFromNetwork, BuildFromNetwork, ShowNetworkAmounts, FlashTimeout, ...)",
                     "reload                      leave the world and load it again (chest settings start fresh)",
+                    "join <port>                 leave the world and join the server that another host runs on this machine's port",
                     "frames [n]                  advance n frames" }));
                 break;
             case "chests":
@@ -274,7 +300,12 @@ public static class Program
                 entry.BoxedValue = Convert.ChangeType(string.Join(" ", a.Skip(2)), entry.BoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
                 Console.WriteLine($"{entry.Section}.{entry.Key} = {entry.BoxedValue}");
                 break;
-            case "reload": Start(Paths.ConfigPath); Console.WriteLine("left the world and loaded it again"); break;
+            case "reload": Start(Paths.ConfigPath, joinPort); Console.WriteLine("left the world and loaded it again"); break;
+            case "join":
+                hostPort = 0;
+                Start(Paths.ConfigPath, int.Parse(a[1]));
+                Console.WriteLine($"left the world and joined the server on port {joinPort}: peers " + string.Join(", ", ZNet.instance.GetPeers().Select(x => x.m_uid)));
+                break;
             case "frames": for (int i = 0, n = a.Length > 1 ? int.Parse(a[1]) : 1; i < n; i++) Frame(); Console.WriteLine($"time {Time.time:0.0}s"); break;
             case "click": Click(string.Join(" ", a.Skip(1))); Frame(); PrintPanel(); break;
             case "field":

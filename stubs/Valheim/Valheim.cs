@@ -1,10 +1,14 @@
 // Plain stand-in for Valheim's game classes: only what the plugin and the host use. Written from the
-// plugin's calls; state lives in lists and dictionaries, nothing is networked or rendered.
+// plugin's calls; state lives in lists and dictionaries, nothing is rendered, and the network is a loopback socket.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -66,20 +70,116 @@ public class ZNetPeer
     public long m_uid;
 }
 
+/// <summary>
+/// The world's network session. A host can accept clients on a loopback port, and a client can join one;
+/// each process has its own peer id. Routed calls cross the sockets as (sender, target, name, bytes) and
+/// are delivered on the receiving process's next frame (<see cref="Update"/>).
+/// </summary>
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public static long LocalId = 1;
+    public static long LocalId = System.Diagnostics.Process.GetCurrentProcess().Id;
     public string m_worldName = "";
     public bool m_isServer = true;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private TcpListener _listener;
+    private readonly Dictionary<long, BinaryWriter> _links = new Dictionary<long, BinaryWriter>();
+    private readonly List<TcpClient> _sockets = new List<TcpClient>();
+    private readonly ConcurrentQueue<Action> _arrived = new ConcurrentQueue<Action>();
     private void Awake() => instance = this;
     public List<ZNetPeer> GetPeers() => m_peers;
     public string GetWorldName() => m_worldName;
     public bool IsServer() => m_isServer;
+
+    /// <summary>Accepts clients on this machine's loopback address.</summary>
+    public void Host(int port)
+    {
+        _listener = new TcpListener(IPAddress.Loopback, port);
+        _listener.Start();
+        new Thread(() =>
+        {
+            try { while (true) Link(_listener.AcceptTcpClient()); }
+            catch (Exception) { }
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>Joins the server on this machine's loopback port; this session is then a client.</summary>
+    public void Connect(int port)
+    {
+        m_isServer = false;
+        Link(new TcpClient(IPAddress.Loopback.ToString(), port));
+    }
+
+    // Both sides first send their peer id; then each message is read on a background thread and
+    // handed to the next frame.
+    private void Link(TcpClient socket)
+    {
+        lock (_sockets) _sockets.Add(socket);
+        var stream = socket.GetStream();
+        var writer = new BinaryWriter(stream);
+        var reader = new BinaryReader(stream);
+        writer.Write(LocalId);
+        writer.Flush();
+        long peer = reader.ReadInt64();
+        _arrived.Enqueue(() => { _links[peer] = writer; m_peers.Add(new ZNetPeer { m_uid = peer }); });
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    long sender = reader.ReadInt64(), target = reader.ReadInt64();
+                    string method = reader.ReadString();
+                    byte[] data = reader.ReadBytes(reader.ReadInt32());
+                    _arrived.Enqueue(() => Arrive(peer, sender, target, method, data));
+                }
+            }
+            catch (Exception)
+            {
+                _arrived.Enqueue(() => { _links.Remove(peer); m_peers.RemoveAll(p => p.m_uid == peer); });
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    private void Update()
+    {
+        while (_arrived.TryDequeue(out Action a)) a();
+    }
+
+    // The server passes on what is meant for other peers; a broadcast is handled here too.
+    private void Arrive(long from, long sender, long target, string method, byte[] data)
+    {
+        if (m_isServer && target != LocalId)
+            foreach (var link in _links.Where(l => l.Key != from && (target == 0 || l.Key == target)).ToList()) Write(link.Value, sender, target, method, data);
+        if (target == 0 || target == LocalId) ZRoutedRpc.instance?.Deliver(sender, method, data);
+    }
+
+    /// <summary>Sends a routed call towards its target: to that peer, to every peer, or through the server.</summary>
+    internal void Send(long target, string method, byte[] data)
+    {
+        foreach (var link in _links.Where(l => !m_isServer || target == 0 || l.Key == target).ToList())
+            Write(link.Value, LocalId, target, method, data);
+    }
+
+    private static void Write(BinaryWriter w, long sender, long target, string method, byte[] data)
+    {
+        try
+        {
+            w.Write(sender); w.Write(target); w.Write(method); w.Write(data.Length); w.Write(data);
+            w.Flush();
+        }
+        catch (IOException) { }
+    }
+
+    private void OnDestroy()
+    {
+        _listener?.Stop();
+        lock (_sockets) foreach (var s in _sockets) s.Close();
+        if (instance == this) instance = null;
+    }
 }
 
-/// <summary>Remote calls by name. Every call is delivered to the handlers registered in this process.</summary>
+/// <summary>Remote calls by name: handled here when meant for this process or for everyone, and sent on through <see cref="ZNet"/>.</summary>
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
@@ -88,8 +188,15 @@ public class ZRoutedRpc
         => _handlers[name] = (sender, pkg) => handler(sender, (T)pkg);
     public void InvokeRoutedRPC(long target, string name, params object[] parameters)
     {
-        if (_handlers.TryGetValue(name, out Action<long, ZPackage> handler))
-            handler(ZNet.LocalId, new ZPackage(((ZPackage)parameters[0]).GetArray()));
+        byte[] data = ((ZPackage)parameters[0]).GetArray();
+        if (target == 0 || target == ZNet.LocalId) Deliver(ZNet.LocalId, name, data);
+        if (target != ZNet.LocalId) ZNet.instance?.Send(target, name, data);
+    }
+
+    /// <summary>A call for a name nothing registered is dropped, as by a process without the mod.</summary>
+    internal void Deliver(long sender, string name, byte[] data)
+    {
+        if (_handlers.TryGetValue(name, out Action<long, ZPackage> handler)) handler(sender, new ZPackage(data));
     }
 }
 
