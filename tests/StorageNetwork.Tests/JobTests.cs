@@ -16,7 +16,7 @@ namespace StorageNetwork.Tests
         public JobTests() { ModLoad.Ensure(); Program.Start(); }
 
         /// <summary>Runs typed commands in the RimWorld host and returns what it printed.</summary>
-        static string Host(params string[] lines)
+        internal static string Host(params string[] lines)
         {
             TextWriter was = Console.Out;
             var printed = new StringWriter();

@@ -10,6 +10,18 @@ namespace StorageNetwork.Tests
     public class RuleTests
     {
         [Fact]
+        public void AServerRefusesWhatItsStorageTabNoLongerAllows()
+        {
+            ModLoad.Ensure();
+            Program.Start();
+            JobTests.Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "select 7 5", "allow Steel off", "item Steel 5 12 12");
+            Assert.DoesNotContain("hauls", JobTests.Host("tick 60"));
+            Assert.Contains("Alice hauls Steel x5 to storage terminal at (5, 0, 5); it ends in the small storage server",
+                JobTests.Host("select 7 5", "allow Resources on", "tick 60"));
+            Assert.Contains("has no storage tab", JobTests.Host("select 5 5", "allow Steel off"));
+        }
+
+        [Fact]
         public void StoringFillsTheHigherPriorityServerAndStopsAtCapacity()
         {
             var w = new World();
