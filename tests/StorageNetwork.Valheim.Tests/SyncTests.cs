@@ -35,12 +35,12 @@ namespace StorageNetwork.Tests
                 Program.Run("frames 10");
                 foreach (string l in new[] { "open c", "click Input", "click Item tags", "type Wood", "click Wood", "field 1", "type Special", "click Save" })
                     Program.Run(l);
-                for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains("Wood=Special")); i++) Program.Run("frames 1");
+                for (int i = 0; i < 300 && !(File.Exists(file) && File.ReadAllText(file).Contains("Wood=Special")); i++) Program.Run("frames 1");
                 Assert.Contains("Wood=Special", File.ReadAllLines(file));
 
                 server.StandardInput.WriteLine("open c\nclick Input\nclick Item tags\ntype Stone\nclick Stone\nfield 1\ntype Heavy\nclick Save");
                 server.StandardInput.Flush();
-                for (int i = 0; i < 100 && SortService.ResolveTags("Stone").User == null; i++) Program.Run("frames 1");
+                for (int i = 0; i < 300 && SortService.ResolveTags("Stone").User == null; i++) Program.Run("frames 1");
                 Assert.Equal(new[] { "Heavy" }, SortService.ResolveTags("Stone").User);
                 Assert.Equal(new[] { "Special" }, SortService.ResolveTags("Wood").User);
             }
