@@ -290,45 +290,45 @@ public static class Program
     static void Find_(string what, Pawn seeker)
     {
         Thing found;
-        Job job;
+        Func<Thing, Job> makeJob = f => Counted(JobMaker.MakeJob(JobDefOf.Ingest, f), 1);
         switch (what)
         {
             case "food":
                 FoodUtility.TryFindBestFoodSourceFor(seeker, seeker, false, out found, out _);
-                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
-                if (job != null) job.count = FoodUtility.WillIngestStackCountOf(seeker, found.def, FoodUtility.NutritionForEater(seeker, found));
+                makeJob = f => Counted(JobMaker.MakeJob(JobDefOf.Ingest, f), FoodUtility.WillIngestStackCountOf(seeker, f.def, FoodUtility.NutritionForEater(seeker, f)));
                 break;
             case "medicine":
                 seeker.injuries = 2;
                 found = HealthAIUtility.FindBestMedicine(seeker, seeker);
-                job = found == null ? null : JobMaker.MakeJob(JobDefOf.TendPatient, seeker, found);
-                if (job != null) job.count = Medicine.GetMedicineCountToFullyHeal(seeker);
+                makeJob = f => Counted(JobMaker.MakeJob(JobDefOf.TendPatient, seeker, f), Medicine.GetMedicineCountToFullyHeal(seeker));
                 break;
             case "drug":
                 found = new JoyGiver_TakeDrug().BestIngestItem(seeker, null);
-                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             case "joy":
                 var set = new List<Thing>();
                 new JoyGiver { def = new JoyGiverDef { thingDefs = { DefDatabase<ThingDef>.GetNamed("Beer") } } }.GetSearchSet(seeker, set);
                 found = set.FirstOrDefault();
-                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             case "dye":
                 found = PaintUtility.FindNearbyDyes(seeker, false).FirstOrDefault();
-                job = found == null ? null : JobMaker.MakeJob(JobDefOf.Ingest, found);
                 break;
             default:
                 found = GenClosest.ClosestThingReachable(seeker.Position, map, ThingRequest.ForDef(DefDatabase<ThingDef>.GetNamed(what)),
                     PathEndMode.ClosestTouch, TraverseParms.For(seeker));
-                job = found == null ? null : JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("HaulToCell"), found, seeker.Position);
-                if (job != null) job.count = found.stackCount;
+                makeJob = f => Counted(JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("HaulToCell"), f, seeker.Position), f.stackCount);
                 break;
         }
         if (found == null) { Console.WriteLine("found nothing"); return; }
-        if (job.count <= 0) job.count = 1;
+        Job job = makeJob(found);
         Console.WriteLine($"found {found.LabelCap} " + (found.Spawned ? $"at {found.Position}" : "held in " + found.ParentHolder));
         StartJob(job, seeker, job.def == JobDefOf.TendPatient ? TargetIndex.B : TargetIndex.A);
+    }
+
+    static Job Counted(Job job, int count)
+    {
+        job.count = count;
+        return job;
     }
 
     /// <summary>The doctor's ingredient choice for a medical bill on Alice, over the medicine on the map and in the network.</summary>

@@ -348,9 +348,10 @@ public static class Program
                 Console.WriteLine("crafted " + r.m_item.name);
                 break;
             case "requirements":
-                AtWorkbench(ObjectDB.instance.m_recipes.Any(x => x.name == a[1]));
                 // What the crafting or build panel shows for each material: the game fills each slot through SetupRequirement.
-                Piece.Requirement[] reqs = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.name == a[1])?.m_resources
+                Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(x => x.name == a[1]);
+                AtWorkbench(recipe != null);
+                Piece.Requirement[] reqs = recipe?.m_resources
                     ?? roots.Select(x => x.GetComponent<Piece>()).First(x => x != null && x.name == a[1]).m_resources;
                 MethodInfo setup = typeof(InventoryGui).GetMethod("SetupRequirement", BindingFlags.NonPublic | BindingFlags.Static);
                 foreach (Piece.Requirement req in reqs)
