@@ -169,10 +169,12 @@ namespace StorageNetwork
             bool desperate,
             ref Thing foodSource,
             ref ThingDef foodDef,
-            bool allowForbidden)
+            bool allowForbidden,
+            ref bool __result)
         {
             long sample = Profiler.StartSample();
-            try { _Postfix(getter, eater, desperate, ref foodSource, ref foodDef, allowForbidden); }
+            // Callers read the returned bool, so a food source found here must also turn it true.
+            try { _Postfix(getter, eater, desperate, ref foodSource, ref foodDef, allowForbidden); __result = foodSource != null; }
             finally { Profiler.EndSample("Patch_TryFindBestFoodSourceFor", sample); }
         }
 
@@ -298,7 +300,7 @@ namespace StorageNetwork
 
             // A stack of the same def and stuff that already lies near the chosen terminal and can
             // be reserved by the getter is used in place of a new withdrawal.
-            Thing existing = TryFindExistingSpawnedFood(getter, bestTerminal, bestItem.def, bestItem.Stuff);
+            Thing existing = TryFindExistingSpawnedFood(getter, bestTerminal, bestItem.def, bestItem.Stuff, desperate);
             if (existing != null)
             {
                 foodSource = existing;
@@ -335,11 +337,11 @@ namespace StorageNetwork
         /// <summary>
         /// Scans the 9x9 square centred on the terminal's position, column by column from the
         /// lowest dx. It returns the first spawned, unforbidden thing of the same def, and of the
-        /// same stuff when the def is made from stuff, that the getter can reserve. The first hit
-        /// in scan order wins, not the nearest one.
+        /// same stuff when the def is made from stuff, that the getter can reserve, and that is
+        /// fresh unless desperate. The first hit in scan order wins, not the nearest one.
         /// </summary>
         static Thing TryFindExistingSpawnedFood(
-            Pawn getter, Building_StorageTerminal terminal, ThingDef def, ThingDef stuff)
+            Pawn getter, Building_StorageTerminal terminal, ThingDef def, ThingDef stuff, bool desperate)
         {
             Map map = terminal.Map;
             IntVec3 pos = terminal.Position;
@@ -361,6 +363,7 @@ namespace StorageNetwork
                         if (t.def != def) continue;
                         if (def.MadeFromStuff && t.Stuff != stuff) continue;
                         if (t.IsForbidden(getter)) continue;
+                        if (!desperate && t.IsNotFresh()) continue;
                         if (!getter.CanReserve(t, 1, -1)) continue;
                         return t;
                     }

@@ -329,12 +329,14 @@ namespace StorageNetwork
 
             if (set.Count == 0) return;
 
-            // Match by def set and extraValidator, take the first hit.
+            // Match by def set and extraValidator, and by vanilla's forbidden, reservation and reach
+            // checks (reach to the building that holds the drug); take the first hit.
             foreach (var item in HaulSourceHelper.EnumerateHaulSourceThings(pawn.Map))
             {
                 if (!set.Contains(item.def)) continue;
                 if (item.def.ingestible == null || item.def.ingestible.drugCategory == DrugCategory.None) continue;
                 if (extraValidator != null && !extraValidator(item)) continue;
+                if (item.IsForbidden(pawn) || !pawn.CanReserve(item) || !pawn.CanReach(item.SpawnedParentOrMe, PathEndMode.Touch, Danger.Deadly)) continue;
                 __result = item;
                 return;
             }

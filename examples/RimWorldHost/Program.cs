@@ -294,7 +294,7 @@ public static class Program
         switch (what)
         {
             case "food":
-                FoodUtility.TryFindBestFoodSourceFor(seeker, seeker, false, out found, out _);
+                if (!FoodUtility.TryFindBestFoodSourceFor(seeker, seeker, false, out found, out _)) found = null;
                 makeJob = f => Counted(JobMaker.MakeJob(JobDefOf.Ingest, f), FoodUtility.WillIngestStackCountOf(seeker, f.def, FoodUtility.NutritionForEater(seeker, f)));
                 break;
             case "medicine":

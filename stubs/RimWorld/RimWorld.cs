@@ -331,8 +331,13 @@ namespace RimWorld
             bool forceScanWholeMap = false, bool ignoreReservations = false, bool calculateWantedStackCount = false,
             bool allowVenerated = false, FoodPreferability minPrefOverride = FoodPreferability.Undefined)
         {
-            foodSource = GenClosest.ClosestThingReachable(getter.Position, getter.Map, ThingRequest.ForGroup(ThingRequestGroup.FoodSourceNotPlantOrTree),
-                PathEndMode.Touch, TraverseParms.For(getter), 9999f, t => WillEat(eater, t, getter) && (allowForbidden || !t.IsForbidden(getter)));
+            Predicate<Thing> validator = t => WillEat(eater, t, getter) && (allowForbidden || !t.IsForbidden(getter)) && (desperate || !t.IsNotFresh());
+            // A humanlike getter scans the food lying on the map; others search region by region.
+            foodSource = getter.RaceProps.Humanlike
+                ? getter.Map.listerThings.AllThings.Where(t => t.def.IsNutritionGivingIngestible && validator(t) && getter.CanReach(t, PathEndMode.ClosestTouch, Danger.Deadly))
+                    .OrderBy(t => (t.Position - getter.Position).LengthHorizontalSquared).FirstOrDefault()
+                : GenClosest.ClosestThingReachable(getter.Position, getter.Map, ThingRequest.ForGroup(ThingRequestGroup.FoodSourceNotPlantOrTree),
+                    PathEndMode.Touch, TraverseParms.For(getter), 9999f, validator);
             foodDef = foodSource?.def;
             return foodSource != null;
         }

@@ -22,6 +22,25 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
+        public void NetworkFoodAndDrugsPassTheChecksVanillaMakes()
+        {
+            ModLoad.Ensure();
+            Program.Start();
+            JobTests.Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item MealSimple 5 5 5", "item Beer 3 5 5", "item MealSimple 1 4 4");
+            var server = Program.map.listerThings.AllThings.OfType<Building_StorageServer>().Single();
+            ((ThingWithComps)new IntVec3(4, 0, 4).GetThingList(Program.map).Single()).GetComp<CompRottable>().RotProgress = 1000f;
+            Assert.DoesNotContain("(4, 0, 4)", JobTests.Host("find food"));
+            Assert.Equal(4, server.GetTotalByDef(World.Def("MealSimple")));
+
+            Thing beer = server.InnerContainer.First(t => t.def.defName == "Beer");
+            ForbidUtility.Forbidden.Add(beer);
+            Assert.Contains("found nothing", JobTests.Host("find drug"));
+            ForbidUtility.Forbidden.Clear();
+            Program.map.reservationManager.Reserve(Program.dog, null, beer);
+            Assert.Contains("found nothing", JobTests.Host("find drug"));
+        }
+
+        [Fact]
         public void StoringFillsTheHigherPriorityServerAndStopsAtCapacity()
         {
             var w = new World();
