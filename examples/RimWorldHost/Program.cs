@@ -340,8 +340,8 @@ public static class Program
         ing.filter.SetAllow(DefDatabase<ThingCategoryDef>.GetNamed("Medicine"), true);
         recipe.ingredients.Add(ing);
         var bill = new Bill_Medical { recipe = recipe, billStack = new BillStack { billGiver = colonist } };
-        var candidates = map.listerThings.AllThings.Where(t => t.def.IsMedicine)
-            .Concat(map.listerThings.AllThings.OfType<StorageNetwork.Building_StorageServer>().SelectMany(s => s.InnerContainer).Where(t => t.def.IsMedicine)).ToList();
+        var candidates = map.listerThings.AllThings.Concat(map.listerThings.AllThings.OfType<StorageNetwork.Building_StorageServer>().SelectMany(s => s.InnerContainer))
+            .Where(t => t.def.IsMedicine).ToList();
         var chosen = new List<ThingCount>();
         bool ok = (bool)typeof(WorkGiver_DoBill).GetMethod("TryFindBestBillIngredientsInSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
             .Invoke(null, new object[] { candidates, bill, chosen, colonist.Position, false, new List<IngredientCount>() });
