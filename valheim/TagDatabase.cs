@@ -1,15 +1,9 @@
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Text;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace StorageNetwork
 {
@@ -25,7 +19,7 @@ namespace StorageNetwork
 
 		private const string DefaultFileContents = "# Storage Network - extra default tags\n# Format:   Tag: PrefabName, PrefabName, ...\n# A prefab can appear under several tags. Lines starting with # are ignored.\n# Biome tags (Meadows, BlackForest, Swamp, Mountain, Plains, Ocean, Mistlands, Ashlands, DeepNorth)\n# are combined with each item's category, e.g. Plains + MobDrop => PlainsMobDrop, Plains + Food => PlainsFood.\n# Item categories are detected automatically: Material, Food, Potion, Weapon, Armor, Shield, Ammo, Trophy,\n# Tool, Utility, Fish, plus MobDrop / Harvest / Mined / TreeDrop based on where the item comes from.\n# Edit freely; delete this file to regenerate it. Changes apply after restarting the game.\n\nMeadows: Wood, Stone, Flint, Resin, LeatherScraps, DeerHide, RawMeat, DeerMeat, NeckTail, Raspberry, Mushroom, Dandelion, HardAntler, Feathers, Honey, QueenBee, BeechSeeds, TrophyDeer, TrophyBoar, TrophyNeck, TrophyEikthyr, CookedMeat, CookedDeerMeat, NeckTailGrilled\nBlackForest: FineWood, RoundLog, CopperOre, TinOre, Copper, Tin, Bronze, Blueberries, Carrot, CarrotSeeds, Thistle, BoneFragments, TrollHide, GreydwarfEye, SurtlingCore, AncientSeed, PineCone, FirCone, BirchSeeds, MushroomYellow, CryptKey, TrophyGreydwarf, TrophyGreydwarfBrute, TrophyGreydwarfShaman, TrophyFrostTroll, TrophySkeleton, TrophyTheElder, CarrotSoup\nSwamp: IronScrap, Iron, ElderBark, Guck, Bloodbag, Entrails, Ooze, Chain, Turnip, TurnipSeeds, WitheredBone, Root, TrophyDraugr, TrophyDraugrElite, TrophyBlob, TrophyLeech, TrophySkeletonPoison, TrophyWraith, TrophyAbomination, TrophyBonemass, Sausages, TurnipStew, BlackSoup\nMountain: SilverOre, Silver, Obsidian, WolfPelt, WolfFang, WolfClaw, WolfMeat, FreezeGland, Crystal, Onion, OnionSeeds, DragonEgg, DragonTear, TrophyWolf, TrophyHatchling, TrophyCultist, TrophySGolem, TrophyFenring, TrophyUlv, TrophyDragonQueen, CookedWolfMeat, OnionSoup, Eyescream\nPlains: BlackMetalScrap, BlackMetal, Barley, BarleyFlour, Flax, LinenThread, Cloudberry, LoxPelt, LoxMeat, Needle, Tar, GoblinTotem, TrophyLox, TrophyGoblin, TrophyGoblinBrute, TrophyGoblinShaman, TrophyDeathsquito, TrophyGrowth, TrophyGoblinKing, CookedLoxMeat, Bread, FishWraps, LoxPie, BloodPudding\nOcean: Chitin, SerpentMeat, SerpentScale, TrophySerpent, SerpentMeatCooked, SerpentStew\nMistlands: YggdrasilWood, Sap, BlackMarble, BlackCore, Eitr, Softtissue, Carapace, Mandible, GiantBloodSack, Bilebag, BugMeat, HareMeat, ScaleHide, RoyalJelly, MushroomJotunPuffs, MushroomMagecap, Wisp, JuteRed, DvergrNeedle, TrophySeeker, TrophySeekerBrute, TrophyGjall, TrophyHare, TrophyTick, TrophyDvergr, TrophySeekerQueen, CookedBugMeat, CookedHareMeat, MisthareSupreme, Salad, MushroomOmelette, MeatPlatter, HoneyGlazedChicken, MagicallyStuffedShroom, YggdrasilPorridge, SeekerAspic\nAshlands: Blackwood, FlametalOreNew, FlametalNew, Grausten, CelestialFeather, AskHide, AskBladder, CharcoalResin, CharredCogwheel, MorgenSinew, MorgenHeart, MoltenCore, Vineberry, VineberrySeeds, VoltureEgg, VoltureMeat, AsksvinMeat, BoneMawSerpentMeat, ProustitePowder, SulfurStone, Fiddleheadfern, SmokePuff, TrophyAsksvin, TrophyCharredArcher, TrophyCharredMage, TrophyCharredMelee, TrophyFallenValkyrie, TrophyMorgen, TrophyVolture, TrophyFader\n\nOre: CopperOre, TinOre, IronScrap, SilverOre, BlackMetalScrap, FlametalOreNew, CopperScrap\nBar: Copper, Tin, Bronze, Iron, Silver, BlackMetal, FlametalNew\nSeed: CarrotSeeds, TurnipSeeds, OnionSeeds, BeechSeeds, BirchSeeds, PineCone, FirCone, Acorn, VineberrySeeds, Barley, Flax\nFuel: Wood, Coal, Resin, FineWood, RoundLog\n";
 
-		private static readonly string[] Biomes = new string[9] { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Ocean", "Mistlands", "Ashlands", "DeepNorth" };
+		private static readonly string[] Biomes = new string[] { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Ocean", "Mistlands", "Ashlands", "DeepNorth" };
 
 		/// <summary>
 		/// All tag sets ignore case, so "Food" and "food" are the same tag.
@@ -50,7 +44,7 @@ namespace StorageNetwork
 				}
 				catch (Exception ex)
 				{
-					Plugin.Log.LogWarning((object)("Could not write default tag file: " + ex.Message));
+					Plugin.Log.LogWarning("Could not write default tag file: " + ex.Message);
 				}
 			}
 			LoadFile();
@@ -119,7 +113,7 @@ namespace StorageNetwork
 						// and duplicates collapse.
 						if (!_fileTags.TryGetValue(prefab, out var set))
 						{
-							set = (_fileTags[prefab] = NewSet());
+							set = _fileTags[prefab] = NewSet();
 						}
 						set.Add(tag);
 					}
@@ -167,13 +161,12 @@ namespace StorageNetwork
 				return list;
 			}
 			HashSet<string> seen = NewSet();
-			string[] array = csv.Split(',');
-			foreach (string tag in array)
+			foreach (string tag in csv.Split(','))
 			{
-				string text = Sanitize(tag);
-				if (text.Length > 0 && seen.Add(text))
+				string clean = Sanitize(tag);
+				if (clean.Length > 0 && seen.Add(clean))
 				{
-					list.Add(text);
+					list.Add(clean);
 				}
 			}
 			return list;
@@ -185,10 +178,7 @@ namespace StorageNetwork
 		/// </summary>
 		internal static string JoinList(IEnumerable<string> tags)
 		{
-			return string.Join(",", (from t in (from t in tags.Select(Sanitize)
-					where t.Length > 0
-					select t).Distinct(StringComparer.OrdinalIgnoreCase)
-				select t).ToArray());
+			return string.Join(",", tags.Select(Sanitize).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase));
 		}
 
 		/// <summary>
@@ -201,9 +191,9 @@ namespace StorageNetwork
 			{
 				return "";
 			}
-			if ((Object)(object)item.m_dropPrefab != (Object)null)
+			if (item.m_dropPrefab != null)
 			{
-				return ((Object)item.m_dropPrefab).name;
+				return item.m_dropPrefab.name;
 			}
 			return item.m_shared.m_name;
 		}
@@ -217,7 +207,7 @@ namespace StorageNetwork
 			{
 				return "";
 			}
-			if ((object)Localization.instance == null)
+			if (Localization.instance == null)
 			{
 				return item.m_shared.m_name;
 			}
@@ -235,18 +225,18 @@ namespace StorageNetwork
 				return _allItems;
 			}
 			_allItems = new List<ItemDrop>();
-			if ((Object)(object)ObjectDB.instance == (Object)null)
+			if (ObjectDB.instance == null)
 			{
 				return _allItems;
 			}
-			foreach (GameObject item in ObjectDB.instance.m_items)
+			foreach (GameObject prefab in ObjectDB.instance.m_items)
 			{
-				if (!((Object)(object)item == (Object)null))
+				if (prefab != null)
 				{
-					ItemDrop component = item.GetComponent<ItemDrop>();
-					if ((Object)(object)component != (Object)null && component.m_itemData != null && component.m_itemData.m_shared != null)
+					ItemDrop itemDrop = prefab.GetComponent<ItemDrop>();
+					if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null)
 					{
-						_allItems.Add(component);
+						_allItems.Add(itemDrop);
 					}
 				}
 			}
@@ -255,13 +245,13 @@ namespace StorageNetwork
 
 		internal static ItemDrop.ItemData FindItemData(string prefab)
 		{
-			if ((Object)(object)ObjectDB.instance == (Object)null)
+			if (ObjectDB.instance == null)
 			{
 				return null;
 			}
 			GameObject itemPrefab = ObjectDB.instance.GetItemPrefab(prefab);
-			ItemDrop itemDrop = ((!((Object)(object)itemPrefab != (Object)null)) ? null : itemPrefab.GetComponent<ItemDrop>());
-			if (!((Object)(object)itemDrop != (Object)null))
+			ItemDrop itemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
+			if (itemDrop == null)
 			{
 				return null;
 			}
@@ -292,19 +282,19 @@ namespace StorageNetwork
 			{
 				return;
 			}
-			if ((Object)(object)ObjectDB.instance == (Object)null || ObjectDB.instance.m_items.Count == 0 || (Object)(object)ZNetScene.instance == (Object)null)
+			if (ObjectDB.instance == null || ObjectDB.instance.m_items.Count == 0 || ZNetScene.instance == null)
 			{
 				return;
 			}
 			Dictionary<string, HashSet<string>> sources = ScanSources();
-			Dictionary<string, HashSet<string>> dictionary = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+			Dictionary<string, HashSet<string>> defaults = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 			foreach (ItemDrop item in AllItems())
 			{
-				string name = ((Object)((Component)item).gameObject).name;
-				dictionary[name] = ComputeTags(name, item.m_itemData, sources);
+				string name = item.gameObject.name;
+				defaults[name] = ComputeTags(name, item.m_itemData, sources);
 			}
-			_defaults = dictionary;
-			Plugin.Log.LogInfo((object)$"Built default tags for {dictionary.Count} items");
+			_defaults = defaults;
+			Plugin.Log.LogInfo($"Built default tags for {defaults.Count} items");
 		}
 
 		/// <summary>
@@ -313,17 +303,17 @@ namespace StorageNetwork
 		/// </summary>
 		private static Dictionary<string, HashSet<string>> ScanSources()
 		{
-			Dictionary<string, HashSet<string>> map2 = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+			Dictionary<string, HashSet<string>> sources = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 			try
 			{
 				foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
 				{
-					if ((Object)(object)prefab == (Object)null)
+					if (prefab == null)
 					{
 						continue;
 					}
 					CharacterDrop characterDrop = prefab.GetComponent<CharacterDrop>();
-					if ((Object)(object)characterDrop != (Object)null && characterDrop.m_drops != null)
+					if (characterDrop != null && characterDrop.m_drops != null)
 					{
 						foreach (CharacterDrop.Drop drop in characterDrop.m_drops)
 						{
@@ -331,27 +321,27 @@ namespace StorageNetwork
 						}
 					}
 					Pickable pickable = prefab.GetComponent<Pickable>();
-					if ((Object)(object)pickable != (Object)null)
+					if (pickable != null)
 					{
 						Add(pickable.m_itemPrefab, "Harvest");
 					}
 					MineRock mineRock = prefab.GetComponent<MineRock>();
-					if ((Object)(object)mineRock != (Object)null)
+					if (mineRock != null)
 					{
 						AddTable(mineRock.m_dropItems, "Mined");
 					}
 					MineRock5 mineRock5 = prefab.GetComponent<MineRock5>();
-					if ((Object)(object)mineRock5 != (Object)null)
+					if (mineRock5 != null)
 					{
 						AddTable(mineRock5.m_dropItems, "Mined");
 					}
 					TreeLog treeLog = prefab.GetComponent<TreeLog>();
-					if ((Object)(object)treeLog != (Object)null)
+					if (treeLog != null)
 					{
 						AddTable(treeLog.m_dropWhenDestroyed, "TreeDrop");
 					}
 					TreeBase treeBase = prefab.GetComponent<TreeBase>();
-					if ((Object)(object)treeBase != (Object)null)
+					if (treeBase != null)
 					{
 						AddTable(treeBase.m_dropWhenDestroyed, "TreeDrop");
 					}
@@ -359,21 +349,18 @@ namespace StorageNetwork
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource log = Plugin.Log;
-				string str = "Source scan failed (default tags will be less detailed): ";
-				Exception ex2 = ex;
-				log.LogWarning((object)(str + ((ex2 != null) ? ex2.ToString() : null)));
+				Plugin.Log.LogWarning("Source scan failed (default tags will be less detailed): " + ex);
 			}
-			return map2;
+			return sources;
 			// Keys use the drop prefab's object name, which must match the ItemDrop gameObject
 			// name used as the lookup key in EnsureBuilt.
 			void Add(GameObject item, string tag)
 			{
-				if (!((Object)(object)item == (Object)null))
+				if (item != null)
 				{
-					if (!map2.TryGetValue(((Object)item).name, out var value))
+					if (!sources.TryGetValue(item.name, out var value))
 					{
-						map2[((Object)item).name] = value = NewSet();
+						sources[item.name] = value = NewSet();
 					}
 					value.Add(tag);
 				}
@@ -398,15 +385,15 @@ namespace StorageNetwork
 		/// </summary>
 		private static HashSet<string> ComputeTags(string prefab, ItemDrop.ItemData data, Dictionary<string, HashSet<string>> sources)
 		{
-			HashSet<string> oth = NewSet();
+			HashSet<string> tags = NewSet();
 			HashSet<string> biomes = NewSet();
 			HashSet<string> categories = NewSet();
 			if (data != null && data.m_shared != null)
 			{
 				ItemDrop.ItemData.SharedData shared = data.m_shared;
-				string text = shared.m_itemType.ToString();
-				oth.Add(text);
-				switch (text)
+				string itemType = shared.m_itemType.ToString();
+				tags.Add(itemType);
+				switch (itemType)
 				{
 				case "Material":
 					categories.Add("Material");
@@ -418,7 +405,7 @@ namespace StorageNetwork
 					{
 						categories.Add("Food");
 					}
-					else if ((Object)(object)shared.m_consumeStatusEffect != (Object)null)
+					else if (shared.m_consumeStatusEffect != null)
 					{
 						categories.Add("Potion");
 					}
@@ -433,11 +420,11 @@ namespace StorageNetwork
 				case "Bow":
 				case "Attach_Atgeir":
 					categories.Add("Weapon");
-					oth.Add("Equipment");
+					tags.Add("Equipment");
 					break;
 				case "Shield":
 					categories.Add("Shield");
-					oth.Add("Equipment");
+					tags.Add("Equipment");
 					break;
 				case "Shoulder":
 				case "Helmet":
@@ -445,7 +432,7 @@ namespace StorageNetwork
 				case "Hands":
 				case "Legs":
 					categories.Add("Armor");
-					oth.Add("Equipment");
+					tags.Add("Equipment");
 					break;
 				case "Ammo":
 				case "AmmoNonEquipable":
@@ -457,12 +444,12 @@ namespace StorageNetwork
 				case "Torch":
 				case "Tool":
 					categories.Add("Tool");
-					oth.Add("Equipment");
+					tags.Add("Equipment");
 					break;
 				case "Utility":
 				case "Trinket":
 					categories.Add("Utility");
-					oth.Add("Equipment");
+					tags.Add("Equipment");
 					break;
 				case "Fish":
 					categories.Add("Fish");
@@ -470,12 +457,12 @@ namespace StorageNetwork
 				// Item types not listed above become their own category, so they still pair with
 				// biomes.
 				default:
-					categories.Add(text);
+					categories.Add(itemType);
 					break;
 				}
 				if (!shared.m_teleportable)
 				{
-					oth.Add("NonTeleportable");
+					tags.Add("NonTeleportable");
 				}
 			}
 			if (_fileTags != null && _fileTags.TryGetValue(prefab, out var fileTags))
@@ -484,13 +471,13 @@ namespace StorageNetwork
 				{
 					// Biome matching ignores case, so "plains" in the file counts as a biome. The
 					// tag keeps the spelling written in the file.
-					if (Enumerable.Contains((IEnumerable<string>)Biomes, tag, (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase))
+					if (Biomes.Contains(tag, StringComparer.OrdinalIgnoreCase))
 					{
 						biomes.Add(tag);
 					}
 					else
 					{
-						oth.Add(tag);
+						tags.Add(tag);
 					}
 				}
 			}
@@ -503,18 +490,18 @@ namespace StorageNetwork
 					categories.Add(sourceTag);
 				}
 			}
-			oth.UnionWith((IEnumerable<string>)biomes);
-			oth.UnionWith((IEnumerable<string>)categories);
+			tags.UnionWith(biomes);
+			tags.UnionWith(categories);
 			// The pairs are built only from biome names found in the file. Any other file tag
 			// becomes a plain tag and is never combined with a category.
 			foreach (string biome in biomes)
 			{
 				foreach (string category in categories)
 				{
-					oth.Add(biome + category);
+					tags.Add(biome + category);
 				}
 			}
-			return oth;
+			return tags;
 		}
 	}
 	internal class NetworkPanelMarker : MonoBehaviour
