@@ -49,7 +49,7 @@ namespace StorageNetwork
             {
                 // A network without terminals could not hand anything out, so its servers are
                 // skipped.
-                if (net.Terminals.Any() == false || net.Servers.Count == 0) continue;
+                if (!net.Terminals.Any() || net.Servers.Count == 0) continue;
                 foreach (var server in net.Servers)
                 {
                     if (!server.IsPowered) continue;
@@ -76,12 +76,12 @@ namespace StorageNetwork
 
             // The candidate came from a server's InnerContainer, so its holder is taken to be that
             // server.
-            var server2 = (Building_StorageServer)betterFromStorage.ParentHolder;
-            var net2 = manager.GetNetworkOf(server2);
-            if (net2 == null) return;
+            var holder = (Building_StorageServer)betterFromStorage.ParentHolder;
+            var holderNet = manager.GetNetworkOf(holder);
+            if (holderNet == null) return;
             Building_StorageTerminal term = null;
             float bestDist = float.MaxValue;
-            foreach (var t in net2.Terminals)
+            foreach (var t in holderNet.Terminals)
             {
                 if (!t.Spawned) continue;
                 var d = (t.Position - healer.Position).LengthHorizontalSquared;

@@ -73,11 +73,11 @@ namespace StorageNetwork
                 // The path starts at the item, or at the carrier when the item is not spawned
                 // anywhere. On the terminal leg, the cell vanilla picked is kept as the target
                 // when it is valid.
-                IntVec3 dest0 = terminalMode && foundCell.IsValid ? foundCell
+                IntVec3 destCell = terminalMode && foundCell.IsValid ? foundCell
                                                                    : ((Thing)haulDestination).Position;
                 // This cost is the bar that every alternative must strictly beat, so on a tie
                 // vanilla's pick stays.
-                float bestCost = ComputePathCost(map, carrier, pos, dest0);
+                float bestCost = ComputePathCost(map, carrier, pos, destCell);
                 if (bestCost < 0f) return;                // destination itself unreachable — never rescue
 
                 IntVec3 bestFoundCell = foundCell;

@@ -1,9 +1,3 @@
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace StorageNetwork
 {
     internal static class BuildInfo

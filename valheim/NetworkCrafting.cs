@@ -261,9 +261,9 @@ namespace StorageNetwork
         {
             List<Container> result = new List<Container>();
             HashSet<Container> seen = new HashSet<Container>();
-            // 100 is the outer search radius; each chest's own configured range then decides
+            // MaxRange is the outer search radius; each chest's own configured range then decides
             // whether it reaches this position.
-            foreach (Container source in ContainerTracker.InRange(pos, 100f))
+            foreach (Container source in ContainerTracker.InRange(pos, ChestConfig.MaxRange))
             {
                 if (ChestConfig.GetRole(source) != ChestRole.Input)
                 {

@@ -570,7 +570,7 @@ namespace StorageNetwork
             UiKit.MakeButton(row, "-", () => SetPendingRange(_pendingRange - 1f), w: 38f, h: 34f, size: 20f);
             // The slider may not be created. In that case a flexible spacer keeps the +/- buttons
             // and the value label in the same places.
-            _rangeSlider = UiKit.MakeSlider(row, 2f, 100f, v => SetPendingRange(v));
+            _rangeSlider = UiKit.MakeSlider(row, ChestConfig.MinRange, ChestConfig.MaxRange, v => SetPendingRange(v));
             if (_rangeSlider == null) UiKit.Layout(UiKit.NewUi("Spacer", row), -1f, -1f, 1f, -1f, -1f);
             UiKit.MakeButton(row, "+", () => SetPendingRange(_pendingRange + 1f), w: 38f, h: 34f, size: 20f);
             _rangeValue = UiKit.Label(row, "", 19f, UiKit.Orange, false, TextAlignmentOptions.MidlineRight);
@@ -608,7 +608,7 @@ namespace StorageNetwork
             }, w: -1f, h: 32f, size: 15f);
             _rangeConfirm.SetActive(false);
 
-            UiKit.Label(body, $"Storage chests within this distance of the input chest belong to its network ({2f:0}–{100f:0} m).",
+            UiKit.Label(body, $"Storage chests within this distance of the input chest belong to its network ({ChestConfig.MinRange:0}–{ChestConfig.MaxRange:0} m).",
                 14f, UiKit.Muted, false, TextAlignmentOptions.Left);
 
             return page;
@@ -1033,7 +1033,7 @@ namespace StorageNetwork
         {
             // Whole metres only, between 2 and 100. A slider value of 7.6 becomes 8. Any change
             // closes a pending confirmation.
-            _pendingRange = Mathf.Clamp(Mathf.Round(value), 2f, 100f);
+            _pendingRange = Mathf.Clamp(Mathf.Round(value), ChestConfig.MinRange, ChestConfig.MaxRange);
             if (_rangeConfirm.activeSelf) _rangeConfirm.SetActive(false);
             UpdateRangePreview();
         }

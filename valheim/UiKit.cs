@@ -129,8 +129,8 @@ namespace StorageNetwork
             }
             Field = FindSprite(sprites, "text_field", "InputField");
             _button = gui.m_takeAllButton != null ? gui.m_takeAllButton.gameObject : null;
-            var s2 = gui.GetComponentsInChildren<Slider>(true).FirstOrDefault(x => x != null);
-            _slider = s2 != null ? s2.gameObject : null;
+            var slider = gui.GetComponentsInChildren<Slider>(true).FirstOrDefault(x => x != null);
+            _slider = slider != null ? slider.gameObject : null;
             _slot = gui.m_playerGrid != null ? gui.m_playerGrid.m_elementPrefab : null;
             // Buttons and slots are required, but the slider is optional: MakeSlider returns null
             // without it.
@@ -675,9 +675,9 @@ namespace StorageNetwork
             hrt.pivot = new Vector2(0.5f, 1f);
             hrt.sizeDelta = new Vector2(0, 1f);
             hrt.anchoredPosition = Vector2.zero;
-            var hi_img = hi.AddComponent<Image>();
-            hi_img.color = new Color(1f, 0.85f, 0.60f, 0.15f);
-            hi_img.raycastTarget = false;
+            var hiImg = hi.AddComponent<Image>();
+            hiImg.color = new Color(1f, 0.85f, 0.60f, 0.15f);
+            hiImg.raycastTarget = false;
             Layout(go, 2f);
         }
 
