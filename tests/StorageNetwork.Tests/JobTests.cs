@@ -10,7 +10,7 @@ using Xunit;
 
 namespace StorageNetwork.Tests
 {
-    /// <summary>One test per job of the RimWorld host (R2–R12).</summary>
+    /// <summary>One test per job of the RimWorld host.</summary>
     public class JobTests
     {
         public JobTests() { ModLoad.Ensure(); Program.Start(); }
@@ -27,7 +27,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R2_NetworkFormsSplitsAndTheInspectTextFollows()
+        public void NetworkFormsSplitsAndTheInspectTextFollows()
         {
             string o = Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "place SN_Cable 8 5",
                 "place SN_FoodServer 9 5", "tick", "select 7 5");
@@ -39,7 +39,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R3_HaulingThroughTheTerminalStoresUpToCapacityAndFilter()
+        public void HaulingThroughTheTerminalStoresUpToCapacityAndFilter()
         {
             var w = new World();
             var (terminal, server) = w.Network("SN_FoodServer");
@@ -58,7 +58,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R4_ServerReportsPowerOverheatsRefusesDeconstructionAndKeepsFoodFresh()
+        public void ServerReportsPowerOverheatsRefusesDeconstructionAndKeepsFoodFresh()
         {
             Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_FoodServer 7 5", "tick",
                 "item MealSimple 5 5 5", "tick 250");
@@ -71,7 +71,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R5_TerminalWindowListsSortsFavouritesAndTakesAStack()
+        public void TerminalWindowListsSortsFavouritesAndTakesAStack()
         {
             var w = new World();
             var (terminal, _) = w.Network();
@@ -110,7 +110,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R6_SettingsWindowChangesPriorityFiltersAndAnimals()
+        public void SettingsWindowChangesPriorityFiltersAndAnimals()
         {
             Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Dye 10 5 5");
             Assert.Contains("found nothing", Host("find Dye Rex"));
@@ -121,7 +121,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R7_ColonistFindsTheNearestNetworkItemsAndJobsWithdrawTheirCount()
+        public void ColonistFindsTheNearestNetworkItemsAndJobsWithdrawTheirCount()
         {
             Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Steel 28 28 28");
             foreach (var (def, n) in new[] { ("Steel", 50), ("MealSimple", 5), ("MedicineIndustrial", 4), ("Beer", 3), ("Dye", 10) })
@@ -141,7 +141,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R8_CountersSeeWhatTheNetworkHolds()
+        public void CountersSeeWhatTheNetworkHolds()
         {
             var w = new World();
             var (_, server) = w.Network();
@@ -162,7 +162,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R9_FrameGetsItsMaterialsFromTheNetwork()
+        public void FrameGetsItsMaterialsFromTheNetwork()
         {
             var w = new World();
             w.Network();
@@ -177,7 +177,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R10_PoweredBeaconMakesNetworkItemsSellableAndCaravanReady()
+        public void PoweredBeaconMakesNetworkItemsSellableAndCaravanReady()
         {
             var w = new World();
             var (_, server) = w.Network();
@@ -197,7 +197,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R11_LoadRestoresWhatWasSavedAndReleasesReservations()
+        public void LoadRestoresWhatWasSavedAndReleasesReservations()
         {
             Host("place SN_StorageTerminal 5 5", "place SN_Cable 6 5", "place SN_Server_Small 7 5", "tick", "item Steel 75 5 5", "item Steel 9 5 5",
                 "select 5 5", "gizmo 1", "click Priority: Important", "click Critical", "click Animals may use", "close");
@@ -218,7 +218,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void R12_GodModeDevGizmosRun()
+        public void GodModeDevGizmosRun()
         {
             var w = new World();
             var terminal = (Building_StorageTerminal)w.Make("SN_StorageTerminal", 1, 5, 5);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace StorageNetwork.Tests
 {
-    /// <summary>One test per job of the Valheim host (V2–V9), each in a fresh world.</summary>
+    /// <summary>One test per job of the Valheim host, each in a fresh world.</summary>
     public class JobTests
     {
         public JobTests() { Program.Start(StartupTests.ConfigPath); }
@@ -33,7 +33,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V2_PanelSetsRoleTagsAndLockAndHoverDescribesTheChest()
+        public void PanelSetsRoleTagsAndLockAndHoverDescribesTheChest()
         {
             Run("open a");
             Assert.Contains("[Storage]", Program.PanelLines());
@@ -48,7 +48,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V3_ClosingAnInputChestSortsByTagRangeAndOverflow()
+        public void ClosingAnInputChestSortsByTagRangeAndOverflow()
         {
             Storage("b", "Material");
             Storage("a", "Overflow");
@@ -61,7 +61,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V4_OverviewListsNetworkItemsAndFlashesTheirChests()
+        public void OverviewListsNetworkItemsAndFlashesTheirChests()
         {
             Storage("b", null);
             Run("open c", "click Input", "click Overview");
@@ -78,7 +78,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V5_ItemTagRulesReachTheWorldFileAndResetToDefaults()
+        public void ItemTagRulesReachTheWorldFileAndResetToDefaults()
         {
             Storage("b", null);
             Run("open c", "click Input", "click Item tags", "type Resin", "click Resin", "field 1", "type Special", "click Save");
@@ -89,7 +89,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V6_RangeChangesAndSaves()
+        public void RangeChangesAndSaves()
         {
             Storage("a", null);
             Run("open c", "click Input", "click Range", "click -", "click Save range");
@@ -108,7 +108,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V7_CraftingAtTheWorkbenchTakesMaterialsFromChestsInRange()
+        public void CraftingAtTheWorkbenchTakesMaterialsFromChestsInRange()
         {
             Storage("a", null);
             Storage("b", null);
@@ -137,7 +137,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V8_HotkeysAreBlockedWhileTypingAndEscapeUnfocuses()
+        public void HotkeysAreBlockedWhileTypingAndEscapeUnfocuses()
         {
             Storage("a", null);
             Run("open c", "click Input", "click Overview", "type wo");
@@ -151,7 +151,7 @@ namespace StorageNetwork.Tests
         }
 
         [Fact]
-        public void V9_FlashShowsTheConfiguredColourBeamAndGlowAndStopsAfterTheTimeout()
+        public void FlashShowsTheConfiguredColourBeamAndGlowAndStopsAfterTheTimeout()
         {
             Storage("b", null);
             Run("open c", "click Input", "click Overview", "click 20", "close");

@@ -14,7 +14,7 @@ namespace StorageNetwork.Tests
         internal static readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "sn-valheim-" + Guid.NewGuid());
 
         [Fact]
-        public void V1_PluginStartPatchesTheGameAndCreatesItsParts()
+        public void PluginStartPatchesTheGameAndCreatesItsParts()
         {
             var log = new StringWriter();
             TextWriter previous = Console.Out;

@@ -7,11 +7,11 @@ using Xunit;
 
 namespace StorageNetwork.Tests
 {
-    /// <summary>V5 across two games: this test's game joins a server that another host process runs.</summary>
+    /// <summary>Item tags across two games: this test's game joins a server that another host process runs.</summary>
     public class SyncTests
     {
         [Fact]
-        public void V5_AClientsItemTagEditReachesTheServersFileAndTheServersEditReachesTheClient()
+        public void AClientsItemTagEditReachesTheServersFileAndTheServersEditReachesTheClient()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
