@@ -18,7 +18,7 @@ using Verse.AI;
 namespace StorageNetwork
 {
     // ══════════════════════════════════════════════════════════
-    // FIX 1: RegionProcessorClosestThingReachable
+    // RegionProcessorClosestThingReachable
     // Feeds terminal items into region scans that skip haul sources.
     // ══════════════════════════════════════════════════════════
 
@@ -155,7 +155,7 @@ namespace StorageNetwork
     }
 
     // ══════════════════════════════════════════════════════════
-    // FIX 2: FoodUtility.TryFindBestFoodSourceFor
+    // FoodUtility.TryFindBestFoodSourceFor
     //   If vanilla found no food, pick the best edible item held in
     //   a reachable terminal and spawn it for the getter.
     // ══════════════════════════════════════════════════════════

@@ -19,7 +19,7 @@ using Verse.AI;
 namespace StorageNetwork
 {
     // ══════════════════════════════════════════════════════════
-    // FIX 3: ResourceCounter (existing, kept with perf improvements)
+    // ResourceCounter
     // ══════════════════════════════════════════════════════════
 
     [HarmonyPatch(typeof(ResourceCounter), "UpdateResourceCounts")]
@@ -120,7 +120,7 @@ namespace StorageNetwork
     }
 
     // ══════════════════════════════════════════════════════════
-    // FIX 4: ItemAvailability
+    // ItemAvailability
     // ══════════════════════════════════════════════════════════
 
     [HarmonyPatch(typeof(ItemAvailability), "ThingsAvailableAnywhere")]
@@ -220,7 +220,7 @@ namespace StorageNetwork
     }
 
     // ══════════════════════════════════════════════════════════
-    // FIX 5: ThinkNode_JobGiver.TryIssueJobPackage
+    // ThinkNode_JobGiver.TryIssueJobPackage
     // ══════════════════════════════════════════════════════════
 
     [HarmonyPatch(typeof(ThinkNode_JobGiver), "TryIssueJobPackage")]
@@ -319,8 +319,8 @@ namespace StorageNetwork
     }
 
     // ══════════════════════════════════════════════════════════
-    // FIX 6: GenClosest fallback — last resort for any vanilla JobGiver
-    //        still using ClosestThingReachable.
+    // GenClosest fallback — last resort for any vanilla JobGiver
+    // still using ClosestThingReachable.
     // ══════════════════════════════════════════════════════════
 
     [HarmonyPatch(typeof(Verse.GenClosest), nameof(Verse.GenClosest.ClosestThingReachable))]
