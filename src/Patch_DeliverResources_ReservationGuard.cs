@@ -31,7 +31,7 @@ namespace StorageNetwork
 
         private static void Postfix(ref Job __result, Pawn pawn)
         {
-            var t0 = Profiler.StartSample();
+            var sample = Profiler.StartSample();
             try
             {
                 if (__result == null) return;
@@ -52,7 +52,7 @@ namespace StorageNetwork
             {
                 // The finally block records the sample on every return path, including the early
                 // returns above.
-                Profiler.EndSample("Patch_DeliverResReservationGuard", t0);
+                Profiler.EndSample("Patch_DeliverResReservationGuard", sample);
             }
         }
     }

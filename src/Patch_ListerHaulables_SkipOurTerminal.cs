@@ -17,7 +17,7 @@ namespace StorageNetwork
     {
         private static bool Prefix(IHaulSource source)
         {
-            long __sw = Profiler.StartSample();
+            long sample = Profiler.StartSample();
             try
             {
                 if (source is Building_StorageTerminal t) return false;
@@ -26,7 +26,7 @@ namespace StorageNetwork
             }
             finally
             {
-                Profiler.EndSample("Patch_ListerHaulables_Skip", __sw);
+                Profiler.EndSample("Patch_ListerHaulables_Skip", sample);
             }
         }
     }

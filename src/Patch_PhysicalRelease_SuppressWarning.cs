@@ -35,14 +35,14 @@ internal static class Patch_PhysicalRelease_SuppressWarning
 
     private static bool Prefix(PhysicalInteractionReservationManager __instance, Pawn claimant, Job job, LocalTargetInfo target)
     {
-        long __sw = Profiler.StartSample();
+        long sample = Profiler.StartSample();
         try
         {
             return _Prefix(__instance, claimant, job, target);
         }
         finally
         {
-            Profiler.EndSample("Patch_PhysicalRelease", __sw);
+            Profiler.EndSample("Patch_PhysicalRelease", sample);
         }
     }
 

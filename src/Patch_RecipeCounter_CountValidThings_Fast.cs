@@ -34,14 +34,14 @@ internal static class Patch_RecipeCounter_CountValidThings_Fast
         ThingDef def,
         ref int __result)
     {
-        long __sw = Profiler.StartSample();
+        long sample = Profiler.StartSample();
         try
         {
             return _Prefix(thingOwner, bill, def, ref __result);
         }
         finally
         {
-            Profiler.EndSample("Patch_RecipeCounter_Fast", __sw);
+            Profiler.EndSample("Patch_RecipeCounter_Fast", sample);
         }
     }
 

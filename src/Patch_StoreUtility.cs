@@ -42,7 +42,7 @@ namespace StorageNetwork
             if (carrier == null || map == null || t == null) return;
             if (haulDestination == null) return;
 
-            long __sw = Profiler.StartSample();
+            long sample = Profiler.StartSample();
             try
             {
                 // ── LOCATE OUR NETWORK ───────────────────────────────────────────────
@@ -150,7 +150,7 @@ namespace StorageNetwork
             }
             finally
             {
-                Profiler.EndSample("Patch_NetworkPathRoute", __sw);
+                Profiler.EndSample("Patch_NetworkPathRoute", sample);
             }
         }
 
