@@ -41,20 +41,20 @@ namespace StorageNetwork
             {
                 // Scans the radial cells within this radius around the server, counting only cells
                 // that are in bounds and in the same room.
-                var num = GenRadial.NumCellsInRadius(6.9f);
-                for (var i = 0; i < num; i++)
+                var cellCount = GenRadial.NumCellsInRadius(6.9f);
+                for (var i = 0; i < cellCount; i++)
                 {
                     var c = rootCell + GenRadial.RadialPattern[i];
                     if (!c.InBounds(map) || c.GetRoom(map) != room) continue;
                     var thingList = c.GetThingList(map);
                     for (var j = 0; j < thingList.Count; j++)
                     {
-                        // reason2 starts empty for each thing. The first thing that prevents
+                        // nearbyReason starts empty for each thing. The first thing that prevents
                         // selling supplies its reason and ends the whole check.
-                        var reason2 = "";
-                        if (thingList[j].PreventPlayerSellingThingsNearby(ref reason2))
+                        var nearbyReason = "";
+                        if (thingList[j].PreventPlayerSellingThingsNearby(ref nearbyReason))
                         {
-                            reason = reason2;
+                            reason = nearbyReason;
                             __result = false;
                             return false;
                         }

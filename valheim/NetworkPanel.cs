@@ -421,7 +421,7 @@ namespace StorageNetwork
                 "An item's prefab name (e.g. BlackMetalScrap) as a tag targets that exact item. Click a tag below to add it.",
                 14f, UiKit.Muted, false, TextAlignmentOptions.Left);
 
-            _storageChips = UiKit.MakeScroll(storage, 120f, out _, h2: 64f);
+            _storageChips = UiKit.MakeScroll(storage, 120f, out _, stepHeight: 64f);
             AddChipGrid(_storageChips);
         }
 
@@ -474,7 +474,7 @@ namespace StorageNetwork
                 RefreshOverviewSlots();
             }, w: 110f, h: 34f, size: 15f);
 
-            _ovContent = UiKit.MakeScroll(body, 140f, out _, h2: UiKit.SlotSize.y + 4f);
+            _ovContent = UiKit.MakeScroll(body, 140f, out _, stepHeight: UiKit.SlotSize.y + 4f);
             var grid = _ovContent.gameObject.AddComponent<GridLayoutGroup>();
             grid.cellSize = UiKit.SlotSize;
             grid.spacing = new Vector2(Gap, Gap);
@@ -512,7 +512,7 @@ namespace StorageNetwork
             _tagSearch.onValueChanged.AddListener(_ => RebuildTagList());
             _inputs.Add(_tagSearch);
 
-            _tagList = UiKit.MakeScroll(body, 110f, out _, h2: 90f);
+            _tagList = UiKit.MakeScroll(body, 110f, out _, stepHeight: 90f);
             var list = _tagList.gameObject.AddComponent<VerticalLayoutGroup>();
             list.spacing = 2f;
             list.childControlWidth = true;

@@ -835,7 +835,7 @@ namespace StorageNetwork
         // moves the content in fixed steps through StepScroll; the ScrollRect's own
         // wheel and inertia are switched off.
         internal static RectTransform MakeScroll(Transform parent, float minHeight,
-            out ScrollRect scroll, float h2 = 60f)
+            out ScrollRect scroll, float stepHeight = 60f)
         {
             var go = NewUi("SN_Scroll", parent);
             var img = go.AddComponent<Image>();
@@ -867,7 +867,7 @@ namespace StorageNetwork
             var step = go.AddComponent<StepScroll>();
             step.Content = crt;
             step.Viewport = rt;
-            step.Step = h2;
+            step.Step = stepHeight;
             Layout(go, flexW: 1f, flexH: 1f, minH: minHeight);
             return crt;
         }
